@@ -1,0 +1,26 @@
+namespace ValvoVia.Terminal.Session.SessionToken
+{
+    /// <summary>
+    /// Session token parameters for TELNET connection
+    /// </summary>
+    public class IChSessionTokenProperties_TELNET : IChNotifyPropertyChanged
+    {
+        private int m_iRemotePort = 23;
+        /// <summary>
+        /// TCP port number of the server
+        /// </summary>
+        public int RemotePort
+        {
+            get => m_iRemotePort;
+            set => SetValue(ref m_iRemotePort, value > 0 ? value : 23);
+        }
+
+        /// <summary>
+        /// Set TELNET connection parameters to the default values
+        /// </summary>
+        public void Reset()
+        {
+            RemotePort = 23;
+        }
+    }
+}

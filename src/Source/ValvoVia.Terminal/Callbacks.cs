@@ -1,0 +1,7 @@
+using System.Windows.Input;
+
+namespace ValvoVia.Terminal
+{
+    public delegate void TextInputCallback(string strText);
+    public delegate bool KeyInputCallback(Key enKey, ModifierKeys enModifierKeyFlags);
+}

@@ -1,0 +1,9 @@
+namespace ValvoVia.Terminal
+{
+    public enum EnumEraseMode
+    {
+        ToEnd = 0,
+        FromStart,
+        All,
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValvoVia.Terminal
+{
+    public enum EnumNewLineMode : byte
+    {
+        SysDef = 0,
+        CR,
+        CRLF,
+        LF,
+    }
+}
