@@ -1,0 +1,42 @@
+using System.Text;
+using ValvoVia;
+using ValvoVia.Text;
+
+namespace Drabedex.Tests;
+
+// A pass-through print job sent as a data: URI, decoded piece by piece into its file.
+public class DataURITests
+{
+	[Fact]
+	public void Base64Job_SplitAnywhere_DecodesIntoTheFile()
+	{
+		IChDataURI dataUri = IChDataURI.ParseHeader("data:application/pdf;filename=report%201.pdf;base64", CharacterEncoding.CodePage.utf8);
+		byte[] ARR_btBody = Encoding.ASCII.GetBytes("SGVsbG8s\r\nIHByaW50ZXI");
+		MemoryStream stream = new MemoryStream();
+
+		dataUri.Consume(stream, ARR_btBody, 0, 5);
+		dataUri.Consume(stream, ARR_btBody, 5, ARR_btBody.Length);
+		dataUri.Flush(stream);
+
+		Assert.Equal("application/pdf", dataUri.ContentType);
+		Assert.Equal("report 1.pdf", dataUri.GetFileName());
+		Assert.Equal("Hello, printer", Encoding.ASCII.GetString(stream.ToArray()));
+	}
+
+	[Fact]
+	public void UrlEncodedJob_AndHeadersThatAreNotDataURIs()
+	{
+		IChDataURI dataUri = IChDataURI.ParseHeader("data:", CharacterEncoding.CodePage.utf8);
+		byte[] ARR_btBody = Encoding.ASCII.GetBytes("a%20b%2");
+		MemoryStream stream = new MemoryStream();
+
+		dataUri.Consume(stream, ARR_btBody, 0, ARR_btBody.Length);
+		dataUri.Consume(stream, Encoding.ASCII.GetBytes("1"), 0, 1);
+
+		Assert.Equal("text/plain", dataUri.ContentType);
+		Assert.EndsWith(".txt", dataUri.GetFileName());
+		Assert.Equal("a b!", Encoding.ASCII.GetString(stream.ToArray()));
+		Assert.Null(IChDataURI.ParseHeader("http://host/file", CharacterEncoding.CodePage.utf8));
+		Assert.True(IChDataURI.IsDataURI(new Uri("data:,x")));
+	}
+}
