@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows;
 
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 
 using Microsoft.Win32;
 

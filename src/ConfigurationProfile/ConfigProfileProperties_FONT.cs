@@ -1,4 +1,4 @@
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 
 namespace ValvoVia.Terminal.Session.ConfigurationProfile
 {

@@ -2,7 +2,7 @@ using ValvoVia;
 using ValvoVia.Controls;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Terminal;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Util;
 using System.Windows;
 using System.Windows.Controls;

@@ -10,7 +10,7 @@ using System.Windows.Media;
 using ValvoVia;
 using ValvoVia.IO;
 using ValvoVia.Controls;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Sockets.SSH2;
 
 namespace Drabedex.Controls.FileTransfer

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Terminal;
 using ValvoVia.Terminal.Session.ConfigurationProfile;
 using ValvoVia.Sockets;    // For Error Codes

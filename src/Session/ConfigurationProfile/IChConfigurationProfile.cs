@@ -4,7 +4,7 @@ using System.Xml.Linq;
 using System.Runtime.CompilerServices;
 
 using ValvoVia;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 
 namespace ValvoVia.Terminal.Session.ConfigurationProfile
 {

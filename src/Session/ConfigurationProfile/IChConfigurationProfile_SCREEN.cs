@@ -1,7 +1,7 @@
 using System.ComponentModel;
 
 using ValvoVia;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 
 namespace ValvoVia.Terminal.Session.ConfigurationProfile
 {

@@ -1,7 +1,7 @@
 using ValvoVia;
 using ValvoVia.Sockets;
 using ValvoVia.Sockets.SSH2;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Util;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -6,7 +6,7 @@ using ValvoVia;
 using ValvoVia.Sockets;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Terminal;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Util;
 
 namespace Drabedex.Controls.FileTransfer

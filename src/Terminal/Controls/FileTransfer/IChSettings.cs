@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 
 using ValvoVia;
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Sockets;
 using ValvoVia.Util;

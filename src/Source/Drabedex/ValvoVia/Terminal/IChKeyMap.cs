@@ -3,7 +3,7 @@ using System.Windows.Input;
 using System.IO;
 using System.Xml;
 
-using ValvoVia.Text.CharacterEncoding;
+using static ValvoVia.Text.CharacterEncoding;
 
 
 namespace ValvoVia.Terminal
