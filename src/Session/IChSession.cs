@@ -191,7 +191,7 @@ namespace ValvoVia.Terminal.Session
                                         SessionToken.TCPIP.TCPDirect.RemotePort = iPort;
                                         bool bEnableTls;
                                         string strTlsRemoteValidationHostName;
-                                        Sockets.TCPDirect.IChTCPDirect.DecodeSettings(ConnectUrl.Fragment, out bEnableTls, out strTlsRemoteValidationHostName);
+                                        Sockets.TCPDirect.IChTCPDirect.DecodeSettings(ConnectUrl.Query, out bEnableTls, out strTlsRemoteValidationHostName);
                                         SessionToken.TCPIP.TCPDirect.EnableTls = bEnableTls;
                                         SessionToken.TCPIP.TCPDirect.TlsRemoteValidationHostName = strTlsRemoteValidationHostName;
                                         break;

@@ -36,7 +36,7 @@ namespace ValvoVia
 		}
 
 		// The element at the end of the path of child names, created on the way when bCreateIfNotExists.
-		public static XElement GetXmlNode(XContainer XmlParent, bool bCreateIfNotExists, params string[] ARR_strNodeNames)
+		public static XElement GetXmlNode(this XContainer XmlParent, bool bCreateIfNotExists, params string[] ARR_strNodeNames)
 		{
 			XContainer xCurrent = XmlParent;
 			foreach (string strName in ARR_strNodeNames)

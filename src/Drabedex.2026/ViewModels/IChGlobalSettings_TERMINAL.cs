@@ -1,5 +1,5 @@
 using ValvoVia;
-using ValvoVia.Terminal.IChTerminal;
+using static ValvoVia.Terminal.IChTerminal;
 using System.Xml;
 using System.Xml.Linq;
 

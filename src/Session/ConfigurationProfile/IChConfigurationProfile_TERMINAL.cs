@@ -1,5 +1,4 @@
 using ValvoVia;
-using ValvoVia.Collections;
 
 namespace ValvoVia.Terminal.Session.ConfigurationProfile
 {

@@ -200,7 +200,13 @@ public static IChConnectUrl? Parse(string strUrl)
 //--------------------------------------------------------------------------
 private static void ParseForQueryFragment(ref string strSource, IChConnectUrl ConnectUrl)
 {
-	int	pos	= strSource.LastIndexOf('?');
+	int	pos	= strSource.LastIndexOf('#');
+	if (pos >= 0) {
+		ConnectUrl.Fragment	= strSource.Substring(pos+1).Trim();
+		strSource			= strSource.Substring(0, pos);
+	}
+
+	pos	= strSource.LastIndexOf('?');
 	if (pos >= 0) {
 		ConnectUrl.Query	= strSource.Substring(pos+1).Trim();
 		strSource			= strSource.Substring(0, pos);

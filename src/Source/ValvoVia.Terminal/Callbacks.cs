@@ -4,4 +4,5 @@ namespace ValvoVia.Terminal
 {
     public delegate void TextInputCallback(string strText);
     public delegate bool KeyInputCallback(Key enKey, ModifierKeys enModifierKeyFlags);
+    public delegate void FeedOutputLineCallback(string strText, bool bHasLineEnd);
 }

@@ -14,6 +14,8 @@ namespace ValvoVia.Terminal.Session
     //-----------------------------------------------------------------------------
     // Callback function to have access to main UI-thread via Dispatcher
     public delegate void DispatchMsgBoxCallback(string strMsg, string strTitle);
+    // Callback function to ask the user for input (or the owner window) through the UI
+    public delegate Task UserInputAsyncCallback(object objArgs);
 
     public enum EnumConnectionType
     {

@@ -1,5 +1,4 @@
 using ValvoVia.Terminal.Session;
-using ValvoVia.Terminal.Session.AddressBook;
 using ValvoVia.Terminal.Session.SessionToken;
 
 namespace ValvoVia.Sockets
