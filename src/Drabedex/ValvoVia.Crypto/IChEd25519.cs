@@ -4,7 +4,8 @@ using System.Threading.Tasks;
 using System.Windows;
 
 using ValvoVia.LibInterop;
-using ValvoVia.Security.WinWebAuthN;
+using static ValvoVia.Security.WinWebAuthN;
+using ValvoVia.Security;
 
 namespace ValvoVia.Crypto
 {
@@ -51,7 +52,7 @@ namespace ValvoVia.Crypto
 		}
 		public async Task<SignResult?> SignAsync(Window UIOwnerWindow, byte[] ARR_btData, int iDataOffset, int iDataLength)
 		{
-			IChSignResponse? SignResult = await WinWebAuthN.WinWebAuthN.SignAsync(UIOwnerWindow, ARR_btData, iDataOffset, iDataLength, new IChSignOptions()
+			IChSignResponse? SignResult = await WinWebAuthN.SignAsync(UIOwnerWindow, ARR_btData, iDataOffset, iDataLength, new IChSignOptions()
 			{
 				RelyingPartyId = m_strApplicationId,
 				KeyFlags = m_btKeyFlags,
@@ -117,7 +118,7 @@ namespace ValvoVia.Crypto
 		}
 		public static async Task<IChEd25519_SK?> GeneratePrivateKeyAsync(Window UIOwnerWindow, IChEnrollOptions opts)
 		{
-			IChEnrollResponse? EnrollResult = await WinWebAuthN.WinWebAuthN.EnrollAsync(UIOwnerWindow, opts);
+			IChEnrollResponse? EnrollResult = await WinWebAuthN.EnrollAsync(UIOwnerWindow, opts);
 			if (EnrollResult != null)
 			{
 				IChPublicKeyParams_EDDSA? PublicKeyParams = EnrollResult.AuthData?.AttestedCredentialData?.PublicKeyParams as IChPublicKeyParams_EDDSA;

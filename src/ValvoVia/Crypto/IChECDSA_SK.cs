@@ -1,4 +1,5 @@
-using ValvoVia.Security.WinWebAuthN;
+using static ValvoVia.Security.WinWebAuthN;
+using ValvoVia.Security;
 using ValvoVia.LibInterop;
 using System;
 using System.Formats.Asn1;
@@ -68,7 +69,7 @@ namespace ValvoVia.Crypto
                 KeyFlags = m_btKeyFlags,
                 SecureKeyHandle = m_ARR_btKeyHandle
             };
-            var respSign = await ChWinWebAuthN_SK.SignAsync(UIOwnerWindow, ARR_btData, iDataOffset, iDataSize, optSign);
+            var respSign = await WinWebAuthN.SignAsync(UIOwnerWindow, ARR_btData, iDataOffset, iDataSize, optSign);
             if (respSign is not null)
             {
                 byte[] ARR_btSignR, ARR_btSignS;
@@ -117,7 +118,7 @@ namespace ValvoVia.Crypto
                 KeyFlags = m_btKeyFlags,
                 SecureKeyHandle = m_ARR_btKeyHandle
             };
-            var respSign = await ChWinWebAuthN_SK.SignAsync(UIOwnerWindow, ARR_btRandomData, 0, ARR_btRandomData.Length, 
+            var respSign = await WinWebAuthN.SignAsync(UIOwnerWindow, ARR_btRandomData, 0, ARR_btRandomData.Length, 
                     optSignData);
 
             return (respSign?.PrfSecret);
@@ -167,7 +168,7 @@ namespace ValvoVia.Crypto
 
         public static async Task<IChECDSA_SK?> GeneratePrivateKeyAsync(Window UIOwnerWindow, IChEnrollOptions opts)
         {
-            var respEnroll = await ChWinWebAuthN_SK.EnrollAsync(UIOwnerWindow, opts);
+            var respEnroll = await WinWebAuthN.EnrollAsync(UIOwnerWindow, opts);
             if (respEnroll is not null)
             {
                 return DoImport(respEnroll);
