@@ -22,6 +22,11 @@ public class IChCipher_AES_CTR : IChCipher
 		m_ARR_btNonce = [];
 	}
 
+	public IChCipher_AES_CTR( byte[] ARR_btKey, byte[] ARR_btIV ) : this( $"aes{ARR_btKey.Length * 8}-ctr", ARR_btKey.Length )
+	{
+		Init( ARR_btIV, ARR_btKey, true );
+	}
+
 	protected override void Dispose( bool bDisposing )
 	{
 		if ( bDisposing )
@@ -46,6 +51,12 @@ public class IChCipher_AES_CTR : IChCipher
 
 		IsEncrypt = bEncrypt;
 		IsReady = true;
+	}
+
+	public void Crypt( byte[] ARR_btIn, int iInOffset, int iSize, byte[] ARR_btOut, int iOutOffset )
+	{
+		Buffer.BlockCopy( ARR_btIn, iInOffset, ARR_btOut, iOutOffset, iSize );
+		Crypt( 0, ARR_btOut, iOutOffset, iSize );
 	}
 
 	public override unsafe void Crypt( uint uPacketSeqNum, byte[] ARR_btInOut, int iOffset, int iSize )

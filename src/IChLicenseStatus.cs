@@ -43,6 +43,12 @@ namespace Drabedex
 
 
         /// <summary>
+        /// 체험 모드 표시 문자열
+        /// </summary>
+        public const string   TrialModeString = "Trial mode";
+
+
+        /// <summary>
         /// [라이선스] 또는 [체험 모드] 라벨
         /// </summary>
         public string StatusLabel { get; private set; }

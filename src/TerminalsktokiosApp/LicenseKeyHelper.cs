@@ -5,6 +5,7 @@ using System.Windows;
 
 using ValvoVia;
 using ValvoVia.Crypto;
+using ValvoVia.Sockets.SSH2;
 
 using Microsoft.Win32;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using ValvoVia.Terminal.Controls;
 using ValvoVia.Terminal.Session.SessionToken;
-using ValvoVia.Terminal.Util;
 
 namespace ValvoVia.Sockets.TELNET
 {

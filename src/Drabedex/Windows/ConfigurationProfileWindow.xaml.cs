@@ -16,7 +16,6 @@ using Telerik.Windows.Controls.Animation;
 using Telerik.Windows.Controls.Data.PropertyGrid;
 using ValvoVia;
 using ValvoVia.Text;
-using ValvoVia.UI;
 using ValvoVia.Util;
 using ValvoVia.Controls;
 using ValvoVia.Terminal;

@@ -23,8 +23,8 @@ namespace ValvoVia.Sockets
             string strAddress = IChConnectUrl.FormatHostInfo(
                 this.m_strRemoteHostName
                 , this.m_iRemotePort, iDefaultPortNumber
-                , bShowPortNumber: bAlwaysAddPortNumber
-                , bShowBrackets: string.IsNullOrEmpty(strUserName));
+                , bAlwaysAddPortNumber: bAlwaysAddPortNumber
+                , bReturnRawIfPortEmpty: string.IsNullOrEmpty(strUserName));
 
             if (!string.IsNullOrEmpty(strUserName))
                 return (strUserName + "@" + strAddress);

@@ -1,4 +1,3 @@
-using ValvoVia.Sockets.SSH2.NetIO;
 
 namespace ValvoVia.Sockets.SSH2 {
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using ValvoVia.Terminal.Session;
 using ValvoVia.Terminal.Session.SessionToken;
-using ValvoVia.Terminal.Profile;
 
 namespace ValvoVia.Sockets.SSH2
 {
