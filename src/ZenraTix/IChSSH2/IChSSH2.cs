@@ -20,6 +20,10 @@ namespace ValvoVia.Sockets.SSH2
 {
 	public class IChSSH2 : IChTcpLink
 	{
+		public const byte SSH2_MSG_CHANNEL_OPEN_CONFIRMATION = SSH2Protocol.MSG_CHANNEL_OPEN_CONFIRMATION;
+		public const byte SSH2_MSG_CHANNEL_SUCCESS = SSH2Protocol.MSG_CHANNEL_SUCCESS;
+		public const uint SSH2_OPEN_UNKNOWN_CHANNEL_TYPE = SSH2Protocol.OPEN_UNKNOWN_CHANNEL_TYPE;
+
 		private const string _CONST_strUrlArg_ExecCommand = "exec";
 		private const string _CONST_strUrlArg_EnableX11 = "x11";
 		private const string _CONST_strUrlArg_UserAuthPublicKey = "publickey";

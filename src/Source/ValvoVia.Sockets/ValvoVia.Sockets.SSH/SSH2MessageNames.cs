@@ -44,4 +44,29 @@ namespace ValvoVia.Sockets.SSH2
         public const byte SSH2_AGENTC_REQUEST_IDENTITIES = SSH2Protocol.SSH_AGENTC_REQUEST_IDENTITIES;
         public const byte SSH2_AGENTC_SIGN_REQUEST = SSH2Protocol.SSH_AGENTC_SIGN_REQUEST;
     }
+
+    // SSH_MSG_<X>.MsgID: the message number of each message the transport and channels handle.
+    public static class SSH_MSG_Disconnect { public const byte MsgID = SSH2Protocol.MSG_DISCONNECT; }
+    public static class SSH_MSG_Ignore { public const byte MsgID = SSH2Protocol.MSG_IGNORE; }
+    public static class SSH_MSG_ServiceRequest { public const byte MsgID = SSH2Protocol.MSG_SERVICE_REQUEST; }
+    public static class SSH_MSG_ServiceAccept { public const byte MsgID = SSH2Protocol.MSG_SERVICE_ACCEPT; }
+    public static class SSH_MSG_ExtInfo { public const byte MsgID = SSH2Protocol.MSG_EXT_INFO; }
+    public static class SSH_MSG_KexInit { public const byte MsgID = SSH2Protocol.MSG_KEXINIT; }
+    public static class SSH_MSG_NewKeys { public const byte MsgID = SSH2Protocol.MSG_NEWKEYS; }
+    public static class SSH_MSG_KexDhReply { public const byte MsgID = SSH2Protocol.MSG_KEXDH_REPLY; }
+    public static class SSH_MSG_UserAuthFailure { public const byte MsgID = SSH2Protocol.MSG_USERAUTH_FAILURE; }
+    public static class SSH_MSG_UserAuthSuccess { public const byte MsgID = SSH2Protocol.MSG_USERAUTH_SUCCESS; }
+    public static class SSH_MSG_UserAuthBanner { public const byte MsgID = SSH2Protocol.MSG_USERAUTH_BANNER; }
+    public static class SSH_MSG_UserAuthSpecial { public const byte MsgID = SSH2Protocol.MSG_USERAUTH_INFO_REQUEST; }
+    public static class SSH_MSG_ChannelOpen { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_OPEN; }
+    public static class SSH_MSG_ChannelOpenConfirmation { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_OPEN_CONFIRMATION; }
+    public static class SSH_MSG_ChannelOpenFailure { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_OPEN_FAILURE; }
+    public static class SSH_MSG_ChannelWindowAdjust { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_WINDOW_ADJUST; }
+    public static class SSH_MSG_ChannelData { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_DATA; }
+    public static class SSH_MSG_ChannelExtendedData { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_EXTENDED_DATA; }
+    public static class SSH_MSG_ChannelEOF { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_EOF; }
+    public static class SSH_MSG_ChannelClose { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_CLOSE; }
+    public static class SSH_MSG_ChannelRequest { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_REQUEST; }
+    public static class SSH_MSG_ChannelRequestSuccess { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_SUCCESS; }
+    public static class SSH_MSG_ChannelRequestFailure { public const byte MsgID = SSH2Protocol.MSG_CHANNEL_FAILURE; }
 }
