@@ -219,7 +219,7 @@ namespace ValvoVia.Sockets.Serial
 					if (!strPortName.EndsWith(strTmpPortInfo, StringComparison.OrdinalIgnoreCase))
 						strPortName = $"{strPortName} {strTmpPortInfo}";
 				}
-				strInfo = FormatAsConnectionInfoLine("Port Name", strPortName, bCheckEmpty: false);
+				strInfo = FormatAsConnectionInfoLine("Port Name", strPortName, bStartNewLine: false);
 
 				var strParams = string.Format("{0}, {1}, {2}, {3}",
 					SEL_dev.BaudRate,

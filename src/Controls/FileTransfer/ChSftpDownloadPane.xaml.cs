@@ -299,7 +299,7 @@ namespace Drabedex.Controls.FileTransfer
 
         private async void StartDownloadAfloat()
         {
-            if(m_SETTINGS.CoreSSH2.LinkState == EnumLinkState.CLOSED)
+            if(m_SETTINGS.CoreSSH2.LinkState == EnumLinkState.Disconnected)
             {
                 ShowMsgBoxAfloat_ERROR("Session is closed and file transfer channels cannot be created.");
                 return;
@@ -356,7 +356,7 @@ namespace Drabedex.Controls.FileTransfer
             InlineDialogPane.IsCancelButtonEnabled = true;
 
             // the connection may be lost after the transfer begins.
-            InlineDialogPane.IsOkButtonEnabled = m_SETTINGS.CoreSSH2.LinkState != EnumLinkState.CLOSED;
+            InlineDialogPane.IsOkButtonEnabled = m_SETTINGS.CoreSSH2.LinkState != EnumLinkState.Disconnected;
         }
 
         private void SftpDownloadStatusPanel_CloseClick(object? sender, EventArgs e)

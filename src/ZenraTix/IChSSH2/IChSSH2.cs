@@ -55,7 +55,7 @@ namespace ValvoVia.Sockets.SSH2
 							return (false);
 						}
 
-						return (!CHANNEL_current.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.eof_closed));
+						return (!CHANNEL_current.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.eof | IChChannel.EnumStateFlags.closed));
 					}
 
 					return (false);
@@ -1846,7 +1846,7 @@ namespace ValvoVia.Sockets.SSH2
 					return;
 				}
 
-				while ( m_CoreSSH2.IsConnected() && ((m_CHANNEL != null) && !m_CHANNEL.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.eof_closed)) )
+				while ( m_CoreSSH2.IsConnected() && ((m_CHANNEL != null) && !m_CHANNEL.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.eof | IChChannel.EnumStateFlags.closed)) )
 				{
 					CommitCmd_READDIR(ItemListBuilder);
 					if ( m_REPLY.StatusCode != SSH_FX_OK )
@@ -2206,7 +2206,7 @@ namespace ValvoVia.Sockets.SSH2
 			{
 				FileTransferStatus.InitUpdate();
 
-				CommitCmd_OPEN(strRemoteFilePath, SSH_FXF_WRITE | SSH_FXF_CREAT);
+				CommitCmd_OPEN(strRemoteFilePath, SSH_FXF_WRITE | SSH_FXF_CREAT | SFTPConst.FXF_TRUNC);
 				if ( (m_REPLY.StatusCode != SSH_FX_OK) || !m_bIsValidHandle )
 				{
 					ThrowReplyException(strRemoteFilePath);
