@@ -99,7 +99,7 @@ namespace Drabedex.Controls
             if (this.IsLoaded)
                 UIHelper.DispatchToUI(this, OneTimeFocusOnLoaded);
 
-            return (await this.DoShowAsync(gridLayoutRoot) == ChCommitButtonsBar.EnumCommit.OK) ? this.CurrentPassphraseBox.Passphrase : null;
+            return (await this.DoShowAsync(gridLayoutRoot) == ChCommitButtonsBar.EnumCommit.Ok) ? this.CurrentPassphraseBox.Passphrase : null;
         }
     }
 }

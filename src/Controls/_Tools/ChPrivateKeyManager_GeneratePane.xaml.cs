@@ -330,6 +330,7 @@ namespace Drabedex.Controls {
             ShowMsgBoxAfloat_ERROR("Passphrases do not match.");
             return null;
          }
+         m_PARAMS.Passphrase = PassphrasePasswordBox.Password;
          return strAbsFilePath;
       }
 
