@@ -105,6 +105,104 @@ namespace ValvoVia.LibInterop
 		}
 
 		//
+		// BLOWFISH STATE (the steps of OpenBSD's blf.h that bcrypt-pbkdf needs: the initial state, the expensive key
+		// schedule with and without salt, and ECB encryption of 32-bit word pairs). The state is P (18 words) then the
+		// four S-boxes (4 x 256 words); its initial value is the fraction of pi in hexadecimal.
+		//
+		private const int _CONST_iBlowfishStateWords = 18 + 4 * 256;
+
+		private static readonly Lazy<uint[]> m_ARR_uBlowfishInitState = new Lazy<uint[]>(() => PiFractionWords(_CONST_iBlowfishStateWords));
+
+		// The first iWords 32-bit words of the fraction of pi, by Machin's formula in fixed point (64 guard bits).
+		private static uint[] PiFractionWords(int iWords)
+		{
+			int iBits = iWords * 32 + 64;
+			BigInteger One = BigInteger.One << iBits;
+			BigInteger Pi = 16 * ArcTanInverse(5, One) - 4 * ArcTanInverse(239, One);
+			BigInteger Fraction = (Pi - 3 * One) >> 64;
+			uint[] ARR_uWords = new uint[iWords];
+			for (int i = 0; i < iWords; i++)
+				ARR_uWords[i] = (uint)((Fraction >> (32 * (iWords - 1 - i))) & uint.MaxValue);
+			return ARR_uWords;
+		}
+
+		// arctan(1/x) in fixed point.
+		private static BigInteger ArcTanInverse(int x, BigInteger One)
+		{
+			BigInteger Power = One / x, Sum = Power;
+			int iSquare = x * x;
+			for (int n = 3, iSign = -1; !Power.IsZero; n += 2, iSign = -iSign)
+			{
+				Power /= iSquare;
+				Sum += iSign * (Power / n);
+			}
+			return Sum;
+		}
+
+		private static uint Blowfish_F(uint[] ARR_uState, uint x)
+			=> ((ARR_uState[18 + (x >> 24)] + ARR_uState[18 + 256 + ((x >> 16) & 0xff)]) ^ ARR_uState[18 + 512 + ((x >> 8) & 0xff)]) + ARR_uState[18 + 768 + (x & 0xff)];
+
+		private static void Blowfish_Encipher(uint[] ARR_uState, ref uint xl, ref uint xr)
+		{
+			uint L = xl ^ ARR_uState[0], R = xr;
+			for (int i = 1; i <= 16; i += 2)
+			{
+				R ^= Blowfish_F(ARR_uState, L) ^ ARR_uState[i];
+				L ^= Blowfish_F(ARR_uState, R) ^ ARR_uState[i + 1];
+			}
+			xl = R ^ ARR_uState[17];
+			xr = L;
+		}
+
+		// Four bytes big-endian from a byte stream that wraps around.
+		private static uint Blowfish_StreamToWord(byte[] ARR_btData, ref int iCurrent)
+		{
+			uint uWord = 0;
+			for (int i = 0; i < 4; i++)
+			{
+				uWord = (uWord << 8) | ARR_btData[iCurrent];
+				iCurrent = (iCurrent + 1) % ARR_btData.Length;
+			}
+			return uWord;
+		}
+
+		public static nint CryptoBlowfish_InitState() => AllocHandle((uint[])m_ARR_uBlowfishInitState.Value.Clone());
+
+		// Blowfish_expandstate: the key into P, then P and the S-boxes re-made by enciphering, mixing in the data (salt).
+		public static void CryptoBlowfish_ExpandState(nint pState, byte[] ARR_btData, byte[] ARR_btKey)
+		{
+			uint[] ARR_uState = FromHandle<uint[]>(pState);
+			int iKeyPos = 0, iDataPos = 0;
+			for (int i = 0; i < 18; i++)
+				ARR_uState[i] ^= Blowfish_StreamToWord(ARR_btKey, ref iKeyPos);
+			uint L = 0, R = 0;
+			for (int i = 0; i < _CONST_iBlowfishStateWords; i += 2)
+			{
+				if (ARR_btData != null)
+				{
+					L ^= Blowfish_StreamToWord(ARR_btData, ref iDataPos);
+					R ^= Blowfish_StreamToWord(ARR_btData, ref iDataPos);
+				}
+				Blowfish_Encipher(ARR_uState, ref L, ref R);
+				ARR_uState[i] = L;
+				ARR_uState[i + 1] = R;
+			}
+		}
+
+		// Blowfish_expand0state: the same without data.
+		public static void CryptoBlowfish_Expand0State(nint pState, byte[] ARR_btKey) => CryptoBlowfish_ExpandState(pState, null, ARR_btKey);
+
+		// blf_enc: enciphers the word pairs of ARR_uData in place.
+		public static void CryptoBlowfish_Encrypt(nint pState, uint[] ARR_uData)
+		{
+			uint[] ARR_uState = FromHandle<uint[]>(pState);
+			for (int i = 0; i + 1 < ARR_uData.Length; i += 2)
+				Blowfish_Encipher(ARR_uState, ref ARR_uData[i], ref ARR_uData[i + 1]);
+		}
+
+		public static void CryptoBlowfish_FreeState(nint pState) => FreeHandle(pState);
+
+		//
 		// BIG NUMBERS (unsigned, big-endian)
 		//
 		public static nint CryptoBigNum_bin2bn(byte[] ARR_btBigEndian) => AllocHandle(new BigInteger(ARR_btBigEndian, isUnsigned: true, isBigEndian: true));
