@@ -52,5 +52,9 @@ namespace ValvoVia.Terminal.Session
 
             return Path.Combine(GetAbsFolderPath(enHomeFolder), strRelFilePath);
         }
+
+        /// <summary>The known-hosts list (OpenSSH's known_hosts format) in the SSH sub-folder.
+        /// </summary>
+        public string FILEPATH_SSHKnownHosts { get { return GetAbsFilePath(EnumHomeFolder.SSH, "known_hosts"); } }
     }
 }
