@@ -37,47 +37,34 @@ namespace ValvoVia.Sockets.SSH2
         // Null if the blob is not a public key of a known type.
         public static IChPublicKeyFile Create(byte[] ARR_btKeyBlob, string strComment)
         {
-            try
+            IChBlobReader reader = new IChBlobReader(ARR_btKeyBlob);
+            string strSSHKeyIdent = ByteUtil.ByteArrayToAsciiString(reader.read_STRING());
+            IChPublicKeyAlgorithm.EnumType? enKeyType = IChPublicKeyAlgorithm.KeyTypeFromSSHKeyIdent(strSSHKeyIdent);
+            int iKeySizeInBits = 0;
+
+            switch (enKeyType)
             {
-                IChBlobReader reader = new IChBlobReader(ARR_btKeyBlob);
-                string strSSHKeyIdent = ByteUtil.ByteArrayToAsciiString(reader.read_STRING());
-                IChPublicKeyAlgorithm.EnumType? enKeyType = IChPublicKeyAlgorithm.KeyTypeFromSSHKeyIdent(strSSHKeyIdent);
-                int iKeySizeInBits = 0;
-
-                switch (enKeyType)
-                {
-                    case IChPublicKeyAlgorithm.EnumType.RSA:
-                        reader.read_STRING(); // e
-                        iKeySizeInBits = (int)new BigInteger(reader.read_STRING(), isUnsigned: true, isBigEndian: true).GetBitLength();
-                        break;
-                    case IChPublicKeyAlgorithm.EnumType.ECDSA:
-                        iKeySizeInBits = IChECDSA.GetKeySizeInBits(IChECDSA.PublicKeyToCurveNameNid(SkipCurveName(reader).read_STRING()) ?? 0);
-                        break;
-                    case IChPublicKeyAlgorithm.EnumType.ECDSA_SK:
-                        iKeySizeInBits = (SkipCurveName(reader).read_STRING().Length == 65) ? 256 : 0;
-                        break;
-                    case IChPublicKeyAlgorithm.EnumType.Ed25519:
-                    case IChPublicKeyAlgorithm.EnumType.Ed25519_SK:
-                        iKeySizeInBits = (reader.read_STRING().Length == IChEd25519.PublicKeySize) ? 256 : 0;
-                        break;
-                }
-
-                if (iKeySizeInBits > 0)
-                {
-                    return new IChPublicKeyFile(ARR_btKeyBlob, strSSHKeyIdent, enKeyType.Value, iKeySizeInBits, strComment);
-                }
+                case IChPublicKeyAlgorithm.EnumType.RSA:
+                    reader.read_STRING(); // e
+                    iKeySizeInBits = (int)new BigInteger(reader.read_STRING(), isUnsigned: true, isBigEndian: true).GetBitLength();
+                    break;
+                case IChPublicKeyAlgorithm.EnumType.ECDSA:
+                case IChPublicKeyAlgorithm.EnumType.ECDSA_SK:
+                    reader.read_STRING(); // curve name
+                    iKeySizeInBits = IChECDSA.GetKeySizeInBits(IChECDSA.PublicKeyToCurveNameNid(reader.read_STRING()) ?? 0);
+                    break;
+                case IChPublicKeyAlgorithm.EnumType.Ed25519:
+                case IChPublicKeyAlgorithm.EnumType.Ed25519_SK:
+                    iKeySizeInBits = (reader.read_STRING().Length == IChEd25519.PublicKeySize) ? 256 : 0;
+                    break;
             }
-            catch (ArgumentException)
+
+            if (iKeySizeInBits > 0)
             {
+                return new IChPublicKeyFile(ARR_btKeyBlob, strSSHKeyIdent, enKeyType.Value, iKeySizeInBits, strComment);
             }
 
             return null;
-        }
-
-        private static IChBlobReader SkipCurveName(IChBlobReader reader)
-        {
-            reader.read_STRING();
-            return reader;
         }
 
         // The public key file's line (the first line that is neither empty nor a comment), as it stands.
@@ -113,7 +100,7 @@ namespace ValvoVia.Sockets.SSH2
         }
 
         // "<key type> <base64 blob> [comment]"; null if the line is not such a line or its two key types differ.
-        internal static IChPublicKeyFile Parse(string strLine)
+        private static IChPublicKeyFile Parse(string strLine)
         {
             string[] ARR_strFields = strLine.Trim().Split((char[])null, 3, StringSplitOptions.RemoveEmptyEntries);
 
