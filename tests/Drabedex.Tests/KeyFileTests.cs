@@ -10,7 +10,7 @@ public class KeyFileTests : IDisposable
 
 	public void Dispose() => Directory.Delete(m_strDir, true);
 
-	private static string SshKeygen(params string[] ARR_strArgs)
+	internal static string SshKeygen(params string[] ARR_strArgs)
 	{
 		ProcessStartInfo psi = new ProcessStartInfo("ssh-keygen") { RedirectStandardOutput = true, RedirectStandardError = true };
 		foreach (string strArg in ARR_strArgs)

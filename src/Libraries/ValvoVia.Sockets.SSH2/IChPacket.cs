@@ -76,8 +76,8 @@ public class IChPacket
     protected void ReadStart()
     {
         m_iReadOffset = _CONST_NoCipherBlockSize / 2;
-        // subtract padding length
-        m_iWriteOffset -= read_BYTE();
+        // subtract padding length (and leave the MAC or tag after the packet out of the read bound)
+        m_iWriteOffset = m_iSize - read_BYTE();
     }
 
     public int ResetReadOffset()

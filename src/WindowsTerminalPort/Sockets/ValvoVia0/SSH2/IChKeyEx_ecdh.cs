@@ -162,6 +162,9 @@ namespace ValvoVia.Sockets.SSH2
 
         protected override IChECDSA GeneratePrivateKey()
             => IChECDSA.GeneratePrivateKey(CryptoConst.EnumCurveNameNid.nistp384);
+
+        protected override HashAlgorithm CreateHashAlgorithm()
+            => SHA384.Create();
     }
 
     public class IChKeyEx_ecdh_sha2_nistp521 : IChKeyEx_ecdh_sha2
@@ -174,6 +177,9 @@ namespace ValvoVia.Sockets.SSH2
 
         protected override IChECDSA GeneratePrivateKey()
             => IChECDSA.GeneratePrivateKey(CryptoConst.EnumCurveNameNid.nistp521);
+
+        protected override HashAlgorithm CreateHashAlgorithm()
+            => SHA512.Create();
     }
 
     // Implements the curve25519-sha256 key exchange method defined in RFC 8731
