@@ -7,8 +7,6 @@ using System.Windows.Input;
 
 using ValvoVia;
 using ValvoVia.Controls;
-using ValvoVia.Windows;
-using ValvoVia.DataManagement;
 using ValvoVia.Sockets;
 
 namespace Drabedex.Controls

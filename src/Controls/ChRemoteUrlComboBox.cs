@@ -10,8 +10,6 @@ using System.Windows.Input;
 using Telerik.Windows.Controls;
 using ValvoVia;
 using ValvoVia.Controls;
-using ValvoVia.Windows;
-using ValvoVia.Mvvm;
 using ValvoVia.Sockets;
 
 namespace Drabedex.Controls

@@ -1,6 +1,5 @@
 using ValvoVia;
 using ValvoVia.Sockets.SSH2;
-using ValvoVia.Terminal.Cmd.ChAction;
 using ValvoVia.Terminal.Session;
 using Microsoft.Win32;
 using System;

@@ -1,6 +1,6 @@
 using ValvoVia;
 using ValvoVia.Controls;
-using ValvoVia.Controls.ChCommitButtonsBar;
+using static ValvoVia.Controls.ChCommitButtonsBar;
 using ValvoVia.Terminal;
 using ValvoVia.Terminal.Session;
 using System;

@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Diagrams.Core;
 using Telerik.Windows.Controls.Docking;
-using ValvoVia.CoreTelnet;
-using ValvoVia.CoreComm;
 namespace Drabedex.Controls.FileTransfer
 {
     /// <summary>

@@ -8,7 +8,6 @@ using System.Windows.Media;
 
 
 using ValvoVia;
-using ValvoVia.IO;
 using ValvoVia.Controls;
 using static ValvoVia.Text.CharacterEncoding;
 using ValvoVia.Sockets.SSH2;

@@ -1,7 +1,6 @@
 using ValvoVia;
 using ValvoVia.Terminal;
 using ValvoVia.Terminal.Session;
-using ValvoVia.Terminal.Window;
 using ValvoVia.Util;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Data.PropertyGrid;
 using Drabedex.DataModels;
-using Drabedex.DataModels.Session;
 
 namespace Drabedex;
 

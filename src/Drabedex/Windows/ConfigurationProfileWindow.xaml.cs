@@ -21,10 +21,6 @@ using ValvoVia.Controls;
 using ValvoVia.Terminal;
 using ValvoVia.Terminal.Session;
 using ValvoVia.Terminal.Session.ConfigurationProfile;
-using ValvoVia.Terminal.Script;
-using ValvoVia.Terminal.ConnInit;
-using ValvoVia.Terminal.ProtocolAdapter;
-using ValvoVia.Terminal.ProtocolAdapter.Com;
 using Drabedex.Controls;
 
 namespace Drabedex

@@ -1,4 +1,5 @@
 using ValvoVia;
+using ValvoVia.Sockets;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Terminal.Session.SessionToken;
 using System;

@@ -1,6 +1,7 @@
 using ValvoVia;
 using ValvoVia.Sockets;
 using ValvoVia.Sockets.Serial;
+using SerialDevice = ValvoVia.SerialDevice;
 using ValvoVia.Terminal.Session.SessionToken;
 using System;
 using System.ComponentModel;

@@ -213,7 +213,7 @@ namespace Drabedex.Controls
 
 		private async void DisableCacheSSHLoginDataRequested(object sender, EventArgs e)
 		{
-			if (await IChInlineMsgBox.ShowAsync(LayoutRootGrid, "When you disable 'Cache SSH login data' option, currently cached login credentials will be discarded. Continue?",
+			if (await ChInlineMsgBox.ShowAsync(LayoutRootGrid, "When you disable 'Cache SSH login data' option, currently cached login credentials will be discarded. Continue?",
 				null, MessageBoxImage.Warning, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 				return;
 			LoginAgent.DeleteAll(false);
@@ -464,7 +464,7 @@ namespace Drabedex.Controls
 		{
 			if (MainListView.SelectedItems.Count <= 0)
 				return;
-			if (await IChInlineMsgBox.ShowAsync(LayoutRootGrid, $"Are you sure you want to remove the selected {((MainListView.SelectedItems.Count > 1) ? "entries" : "entry")}?", null,
+			if (await ChInlineMsgBox.ShowAsync(LayoutRootGrid, $"Are you sure you want to remove the selected {((MainListView.SelectedItems.Count > 1) ? "entries" : "entry")}?", null,
 				MessageBoxImage.Warning, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 				return;
 			ArrayList DELETING_ITEMS = new ArrayList(MainListView.SelectedItems);

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using ValvoVia;
-using ValvoVia.Windows;
 
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ColorEditor;

@@ -7,7 +7,6 @@ using ValvoVia;
 using ValvoVia.Terminal;
 using ValvoVia.Terminal.Session.ConfigurationProfile;
 using ValvoVia.Text;
-using ValvoVia.Windows;
 
 namespace Drabedex.Controls
 {

@@ -1,5 +1,6 @@
 using ValvoVia;
 using ValvoVia.Terminal.Session;
+using Drabedex.Controls;
 using System.IO;
 using System.Windows;
 using System.Windows.Automation;
@@ -71,7 +72,7 @@ namespace Drabedex
             }
 
         }
-        public void ProcessFileMenu_EDIT<TWindow>(Action<Exception> ShowErrorCallback, Action<TWindow>? OnInitCallback = null, Action<TWindow, bool?>? OnCloseCallback = null) where TWindow : Window
+        public void ProcessFileMenu_EDIT<TWindow>(Action<Exception> ShowErrorCallback, Action<TWindow>? OnInitCallback = null, Action<TWindow, bool?>? OnCloseCallback = null) where TWindow : Telerik.Windows.Controls.RadWindow
         {
             try
             {
