@@ -274,13 +274,14 @@ namespace ValvoVia
 				Target.Top = Math.Max(rcWorkArea.Top, Math.Min(Target.Top, rcWorkArea.Bottom - dHeight));
 		}
 
-		// The last column takes what the other columns leave of the grid's width.
+		// The last column keeps its width but leaves the other columns their minimum (star) or actual widths.
 		public static void AutoAdjustLastGridColumnWidth(Grid LayoutRootGrid)
 		{
 			if (LayoutRootGrid.ColumnDefinitions.Count < 2)
 				return;
-			double dOthers = LayoutRootGrid.ColumnDefinitions.Take(LayoutRootGrid.ColumnDefinitions.Count - 1).Sum(col => col.ActualWidth);
-			LayoutRootGrid.ColumnDefinitions[LayoutRootGrid.ColumnDefinitions.Count - 1].Width = new GridLength(Math.Max(0, LayoutRootGrid.ActualWidth - dOthers));
+			ColumnDefinition LastColumn = LayoutRootGrid.ColumnDefinitions[LayoutRootGrid.ColumnDefinitions.Count - 1];
+			double dOthers = LayoutRootGrid.ColumnDefinitions.Where(col => col != LastColumn).Sum(col => col.Width.IsStar ? col.MinWidth : col.ActualWidth);
+			LastColumn.Width = new GridLength(Math.Max(LastColumn.MinWidth, Math.Min(LastColumn.ActualWidth, LayoutRootGrid.ActualWidth - dOthers)));
 		}
 
 		// Limits the element's height to what the scroll viewer around the grid shows, less the grid's other rows.
