@@ -846,7 +846,7 @@ namespace ValvoVia
 		// Case-insensitive search check:
 		// - Returns empty string if the 'strFind' value was not found in the 'SourceList' enumeration.
 		// - Return value (if matched) is the found string as it first appeared in the 'SourceList' enumeration.
-		public static string CheckIfStringExists(IEnumerable<string> SourceList, string strFind, bool bIgnoreCase = true)
+		public static string CheckIfStringExists(this IEnumerable<string> SourceList, string strFind, bool bIgnoreCase = true)
 		{
 			return (SourceList.FirstOrDefault((str) => (string.Compare(str, strFind, bIgnoreCase) == 0)) ?? string.Empty);
 		}

@@ -62,9 +62,9 @@ namespace Drabedex.Controls
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        protected override void OnGotFocus(object sender, RoutedEventArgs e)
+        protected override void OnGotFocus(RoutedEventArgs e)
         {
-            base.OnGotFocus(sender, e);
+            base.OnGotFocus(e);
             if (IsEditing)
             {
                 // Handling a change of the focus while in editing mode:

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 
 using ValvoVia;
+using ValvoVia.Controls;
 using Windows.Services.Store;
 
 namespace Drabedex.Controls

@@ -5,6 +5,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shell;
 
@@ -14,6 +15,12 @@ namespace Telerik.Windows.Controls
 	{
 		public bool? Cancel { get; set; }
 		public bool? DialogResult { get; set; }
+	}
+
+	/// <summary>Commands of a window's content: Close closes the RadWindow it is in.</summary>
+	public static class WindowCommands
+	{
+		public static readonly RoutedUICommand Close = new RoutedUICommand("Close", nameof(Close), typeof(WindowCommands));
 	}
 
 	/// <summary>Marks elements in a window's header bar that take the mouse (instead of dragging the window).</summary>
@@ -78,6 +85,7 @@ namespace Telerik.Windows.Controls
 		{
 			WindowStyle = WindowStyle.None;
 			WindowChrome.SetWindowChrome(this, WindowChromeParts.Create(CaptionHeight));
+			CommandBindings.Add(new CommandBinding(WindowCommands.Close, (sender, e) => Close()));
 		}
 
 		public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }

@@ -1,5 +1,6 @@
 using ValvoVia;
 using ValvoVia.Controls;
+using ValvoVia.Sockets;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Terminal;
 using static ValvoVia.Text.CharacterEncoding;

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ValvoVia;
 using ValvoVia.Controls;
+using ValvoVia.Sockets;
 using ValvoVia.Sockets.SSH2;
 using ValvoVia.Terminal;
 using static ValvoVia.Text.CharacterEncoding;
@@ -237,7 +238,7 @@ public partial class ChSftpUploadPane : ChDialogUserControl
 
         while (string.IsNullOrEmpty(m_SETTINGS.RemoteFolderPath))
         {
-            string? strRemoteFolderPath = ChSftpSelectRemoteFolderPane.ShowInWindow(this, m_SETTINGS.CoreSSH2, m_SETTINGS.CharCodePage, m_SETTINGS.ItemsFontFamily, m_SETTINGS.ItemsFontSize, m_SETTINGS.ItemsFontWeight);
+            string? strRemoteFolderPath = ChSftpSelectRemoteFolderPane.ShowInWindow(this, m_SETTINGS.CoreSSH2, m_SETTINGS.CharCodePage, m_SETTINGS.RemoteFolderPath, m_SETTINGS.ItemsFontFamily, m_SETTINGS.ItemsFontSize, m_SETTINGS.ItemsFontWeight);
 
             if (!string.IsNullOrEmpty(strRemoteFolderPath))
             {
@@ -505,7 +506,7 @@ public partial class ChSftpUploadPane : ChDialogUserControl
 
     private async void StartUploadAfloat()
     {
-        if (m_SETTINGS.CoreSSH2.LinkState == ChLinkStateEnum.Close)
+        if (m_SETTINGS.CoreSSH2.LinkState == EnumLinkState.Disconnected)
         {
             this.ShowMsgBoxAfloat_ERROR("Session is closed and file transfer channels cannot be created.");
             return;
@@ -567,7 +568,7 @@ public partial class ChSftpUploadPane : ChDialogUserControl
 
         InlineDialogPane.OkButtonContent        = "Upload";
         InlineDialogPane.IsCancelButtonEnabled  = true;
-        InlineDialogPane.IsOkButtonEnabled      = m_SETTINGS.CoreSSH2.LinkState != ChLinkStateEnum.Close;
+        InlineDialogPane.IsOkButtonEnabled      = m_SETTINGS.CoreSSH2.LinkState != EnumLinkState.Disconnected;
     }
 
     //==========================================================

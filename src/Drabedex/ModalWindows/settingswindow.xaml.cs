@@ -14,6 +14,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Data.PropertyGrid;
+using Drabedex.Controls;
 using Drabedex.DataModels;
 
 namespace Drabedex;
@@ -322,7 +323,7 @@ public partial class SettingsWindow : RadWindow
                     if (ValvoVia.UIHelper.FindChildByName(bkgdModeSettingField, "BackgroundModeComboBox") is RadComboBox bkgdModeCmbBox)
                     {
                         if (bkgdModeCmbBox.ItemsSource is null)
-                            bkgdModeCmbBox.ItemsSource = new[] { IChGlobalBaseSettings_BACKGROUND.EnumMode.None, IChGlobalBaseSettings_BACKGROUND.EnumMode.Select, IChGlobalBaseSettings_BACKGROUND.EnumMode.Random };
+                            bkgdModeCmbBox.ItemsSource = new[] { IChGlobalBaseSettings_BACKGROUND.EnumMode.None, IChGlobalBaseSettings_BACKGROUND.EnumMode.SelectedImage, IChGlobalBaseSettings_BACKGROUND.EnumMode.RandomImage };
 
                         bkgdModeCmbBox.SelectionChanged -= BackgroundModeComboBox_SelectionChanged;
                         bkgdModeCmbBox.SelectionChanged += BackgroundModeComboBox_SelectionChanged;
@@ -402,7 +403,7 @@ public partial class SettingsWindow : RadWindow
         if (cmbBox.IsDropDownOpen is false)
             return;
 
-        if ((cmbBox.SelectedItem as IChGlobalBaseSettings_BACKGROUND.EnumMode?) is IChGlobalBaseSettings_BACKGROUND.EnumMode.Select)
+        if ((cmbBox.SelectedItem as IChGlobalBaseSettings_BACKGROUND.EnumMode?) is IChGlobalBaseSettings_BACKGROUND.EnumMode.SelectedImage)
         {
             ValvoVia.UIHelper.DispatchToUI(this, () => SelectBackgroundImageButton_Click(null, null));
         }
@@ -589,7 +590,7 @@ public partial class SettingsWindow : RadWindow
 
         var strMessage = "Before loading the window layout and settings from the newly selected home folder, all the current terminal screens and dock panes will be closed. Continue?";
 
-        if (MessageBoxResult.OK is ValvoVia.Controls.ChInlineMsgBox.ShowInWindow(this, strMessage, AppTextAssets.AppMsg.FormatMsgBoxCaption("Home Folder"), MessageBoxImage.Warning, MessageBoxButton.OKCancel))
+        if (MessageBoxResult.OK == ValvoVia.Controls.ChInlineMsgBox.ShowInWindow(this, strMessage, AppTextAssets.AppMsg.FormatMsgBoxCaption("Home Folder"), MessageBoxImage.Warning, MessageBoxButton.OKCancel))
         {
             m_GlobalSettings.HomeFolder = strNewPath;
 

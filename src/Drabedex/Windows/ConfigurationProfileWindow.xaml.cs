@@ -426,7 +426,7 @@ namespace Drabedex
 					new IChPropertyNewItem("Terminal answerback", "TERMINAL.TerminalAnswerback"),
 					new IChPropertyNewItem("Keyboard mapping", "TERMINAL.KeyMapFileName"),
 					new IChPropertyNewItem("ASCII BELL (CTRL+G) sound", "TERMINAL.BeepSoundFileName"),
-					new IChPropertyNewItem("Initial States"),
+					new IChPropertyNewItem("Initial States", string.Empty),
 					new IChPropertyNewItem("Local newline mode (send)", "TERMINAL.LocalNewLineMode", 1),
 					new IChPropertyNewItem("Remote newline mode (receive)", "TERMINAL.RemoteNewLineMode", 1),
 					new IChPropertyNewItem("Line auto-wrap", "TERMINAL.LineAutowrap", 1),

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.ComponentModel;
 
 using ValvoVia;
+using ValvoVia.Controls;
 
 namespace Drabedex.Controls
 {

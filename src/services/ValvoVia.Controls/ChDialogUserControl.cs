@@ -166,6 +166,9 @@ namespace ValvoVia.Controls
 			return m_TCS_InlineResult.Task;
 		}
 
+		// Shows the dialog over the grid without waiting for it to close.
+		public void Show(Grid LayoutRootGrid) => _ = DoShowAsync(LayoutRootGrid);
+
 		// Shows the dialog in a modal window titled with the pane's header; true when closed with an OK commit.
 		public bool? ShowInWindow(FrameworkElement PositionRefControl, ChInlineDialogPane InlineDialogPane, double dWidth, double dHeight)
 		{

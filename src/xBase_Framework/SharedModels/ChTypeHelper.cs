@@ -226,7 +226,7 @@ namespace ValvoVia
             return strPath;
         }
 
-        public static string GetLastPathItem(string strPath)
+        public static string GetLastPathItem(this string strPath)
         {
             return GetLastPathItem(strPath, Path.DirectorySeparatorChar);
         }
@@ -241,7 +241,7 @@ namespace ValvoVia
             return strPath;
         }
 
-        public static string RemoveLastPathItem(string strPath)
+        public static string RemoveLastPathItem(this string strPath)
         {
             return RemoveLastPathItem(strPath, Path.DirectorySeparatorChar);
         }
@@ -292,7 +292,7 @@ namespace ValvoVia
             return strFileNameOrPath;
         }
 
-        public static string GetFileNameExt(string strFileName)
+        public static string GetFileNameExt(this string strFileName)
         {
             if (strFileName.LastIndexOf('.') is int iLastDotIndex && iLastDotIndex >= 0)
             {
@@ -564,7 +564,7 @@ namespace ValvoVia
             }
         }
 
-        public static string GetFileSizeAsString(ulong ulSize)
+        public static string GetFileSizeAsString(this ulong ulSize)
         {
             string strWFormat = GetFileSizeDisplayFormat(ulSize, out double dSizeTitle);
             return string.Format(strWFormat, ulSize / dSizeTitle);

@@ -60,6 +60,12 @@ namespace Drabedex.Controls
                 UIHelper.DispatchToUI(this, () => UIHelper.FindNextControlToFocus(this, null, false)?.Focus());
         }
 
+        protected void ShowProgressRing(bool bShow)
+        {
+            if (Content is Grid LayoutRootGrid)
+                UIHelper.ShowProgressRing(LayoutRootGrid, bShow);
+        }
+
         protected void SetRemoteUrl() => RemoteUrl = GetAsRemoteUrl();
 
         // The URL of the fields just reset (before the user changes any).

@@ -252,8 +252,8 @@ namespace Drabedex.Controls
         void SetSampleText()
         {
             m_CTRL_TerminalScreen.HideCaret();
-            m_CTRL_TerminalScreen.ClearScreen();
-            m_CTRL_TerminalScreen.ClearScrollback();
+            m_CTRL_TerminalScreen.ClearScreen(true);
+            m_CTRL_TerminalScreen.ClearScrollback(0);
 
             byte[] ARR_Utf8Bytes = this.BuildSampleTextBytes();
             m_CTRL_TerminalScreen.TERM.PauseScreenUpdate(false);
