@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Docking;
+using Telerik.Windows.Controls.Data.PropertyGrid;
 
 using ValvoVia;
 using ValvoVia.Controls;
@@ -87,15 +88,22 @@ namespace Drabedex
 
         #region Property grids
 
-        public static void AddPropertyItems(RadPropertyGrid PropertyGrid, string strGroupName, IChPropertyNewItem[] ARR_Items)
+        // Adds a property definition for each item (under the group); OnNewPropertyDefinition sees each one before it is added.
+        public static void AddPropertyItems(RadPropertyGrid PropertyGrid, string strGroupName, IChPropertyNewItem[] ARR_Items,
+            Action<PropertyDefinition> OnNewPropertyDefinition = null, Func<int, Style> GetSubPropertyLabelStyleFunc = null)
         {
-            AddPropertyItems(PropertyGrid, strGroupName, string.Empty, ARR_Items);
+            AddPropertyItems(PropertyGrid, strGroupName, string.Empty, ARR_Items, OnNewPropertyDefinition, GetSubPropertyLabelStyleFunc);
         }
 
-        public static void AddPropertyItems(RadPropertyGrid PropertyGrid, string strGroupName, string strBindingPathPrefix, IChPropertyNewItem[] ARR_Items)
+        public static void AddPropertyItems(RadPropertyGrid PropertyGrid, string strGroupName, string strBindingPathPrefix, IChPropertyNewItem[] ARR_Items,
+            Action<PropertyDefinition> OnNewPropertyDefinition = null, Func<int, Style> GetSubPropertyLabelStyleFunc = null)
         {
             foreach (IChPropertyNewItem Item in ARR_Items)
-                PropertyGrid.PropertyDefinitions.Add(Item.CreatePropertyDefinition(strGroupName, strBindingPathPrefix, null));
+            {
+                PropertyDefinition NewPropDef = Item.CreatePropertyDefinition(strGroupName, strBindingPathPrefix, GetSubPropertyLabelStyleFunc);
+                OnNewPropertyDefinition?.Invoke(NewPropDef);
+                PropertyGrid.PropertyDefinitions.Add(NewPropDef);
+            }
         }
 
         // The label style of a sub-property: indented by its level (none for level 0).
