@@ -74,7 +74,7 @@ namespace Drabedex.Controls
 			m_strHostName = strHostName;
 
 			var enResult = await DoShowAsync(LayoutRootGrid);
-			if (enResult == EnumModalResult.OK)
+			if (enResult == ChCommitButtonsBar.EnumCommit.Ok)
 			{
 				if (m_SETTINGS.IsModified || m_SETTINGS.RememberFileName) m_SETTINGS.Save(strAbsSettingsFilePath, "DrabedexGlobalSettings");
 

@@ -11,6 +11,20 @@ namespace Drabedex
     public class IChPropertyNewItem
     {
         /// <summary>
+        /// How the item's editor is made: one editor for its binding, or several (a composite editor template) that bind themselves
+        /// </summary>
+        public enum EnumPropertyType
+        {
+            Default,
+            Composite,
+        }
+
+        /// <summary>
+        /// Gets the given property type
+        /// </summary>
+        public EnumPropertyType PropertyType { get; private set; }
+
+        /// <summary>
         /// Gets the given label
         /// </summary>
         public string Label { get; private set; }
@@ -36,6 +50,18 @@ namespace Drabedex
             this.Label = strLabel;
             this.BindingPath = strBindingPath;
             this.SubItemLevel = iSubItemLevel;
+        }
+
+        /// <summary>
+        /// Constructor to create new item with its property type
+        /// </summary>
+        /// <param name="strLabel">label text for <see cref="PropertyDefinition.DisplayName"/></param>
+        /// <param name="strBindingPath">path of property to bind, set empty string for no binding</param>
+        /// <param name="enPropertyType">how the item's editor is made</param>
+        public IChPropertyNewItem(string strLabel, string strBindingPath, EnumPropertyType enPropertyType)
+            : this(strLabel, strBindingPath)
+        {
+            this.PropertyType = enPropertyType;
         }
 
         /// <summary>

@@ -329,6 +329,12 @@ namespace ValvoVia
 			return true;
 		}
 
+		public static void ScrollSelectedItemIntoView(ListBox ctrlList)
+		{
+			if (ctrlList.SelectedItem != null)
+				ctrlList.ScrollIntoView(ctrlList.SelectedItem);
+		}
+
 		public static List<T> CloneSelectedItems<T>(ListBox ctrlList)
 		{
 			return ctrlList.SelectedItems.OfType<T>().ToList();

@@ -283,6 +283,11 @@ namespace Telerik.Windows.Controls
 		public event RoutedEventHandler PasswordChanged;
 
 		public new bool Focus() => m_PasswordBox.Focus();
+
+		public void SelectAll() => m_PasswordBox.SelectAll();
+
+		/// <summary>The caret's position: WPF keeps the hosted password box's caret private, so it reads as the end and setting it is ignored.</summary>
+		public int CaretIndex { get => m_PasswordBox.Password.Length; set { } }
 	}
 
 	/// <summary>An editable combo box that raises text-changed, query-submitted and suggestion-chosen events.</summary>

@@ -240,9 +240,9 @@ namespace ValvoVia.Controls
 			ChInlineMsgBox.ShowAfloat(MsgBoxRootGrid, strMsg, strTitle, enIcon, enButtons, ctrlFocus == null ? null : () => ctrlFocus.Focus());
 		}
 
-		protected void ShowMsgBoxAfloat_ERROR(string strMsg)
+		protected void ShowMsgBoxAfloat_ERROR(string strMsg, string strTitle = null)
 		{
-			ChInlineMsgBox.ShowAfloat_ERROR(MsgBoxRootGrid, strMsg);
+			ChInlineMsgBox.ShowAfloat_ERROR(MsgBoxRootGrid, strMsg, strTitle);
 		}
 
 		protected void ShowMsgBoxAfloat_ERROR(Exception exError, string strTitle = null)
