@@ -83,7 +83,7 @@ namespace Drabedex.Controls.FileTransfer
 					break;
 
 				case EnumFileTransferCommand.ClosePane:
-					this.SafeEventHandlerCall(CloseClick, this, null);
+					UIHelper.SafeEventHandlerCall(CloseClick, this, null);
 					break;
 			}
 		}
