@@ -24,7 +24,7 @@ namespace ValvoVia.Terminal
                 m_SCREEN.EraseScreen(EnumEraseMode.All);
 
             if (bClearLineBuffer)
-                m_SCREEN.ClearScrollback();
+                m_SCREEN.ClearScrollback(0);
         }
 
         protected void AltKeypadMode_Enter()
@@ -232,7 +232,7 @@ namespace ValvoVia.Terminal
                     break;
 
                 case 0x33: // '3'              Reset the screen along with scrollback
-                    m_SCREEN.ClearScrollback();
+                    m_SCREEN.ClearScrollback(0);
                     break;
             }
         }
@@ -582,7 +582,7 @@ namespace ValvoVia.Terminal
                         break;
 
                     case 3: // ?3 DEC Set/Reset 80/132 Column Mode
-                        m_SCREEN.SetFixedScreenMode(bSet ? EnumFixedScreenMode.Fixed132 : EnumFixedScreenMode.Fixed80);
+                        m_SCREEN.SetFixedScreenMode(bSet ? EnumFixedScreenMode.Col132 : EnumFixedScreenMode.Col80);
                         m_SCREEN.EraseScreen(EnumEraseMode.All);
                         MoveCursor(0, 0);
                         break;
