@@ -120,7 +120,7 @@ namespace ValvoVia.Terminal
 
                     if ((iChecklen = fs.Read(ARR_bBuffer, 0, ARR_bBuffer.Length)) > 0)
                     {
-                        while (--iChecklen > 0)
+                        while (--iChecklen >= 0)
                         {
                             if (ARR_bBuffer[iChecklen] < 0x20 && ARR_bBuffer[iChecklen] != 0x0d && ARR_bBuffer[iChecklen] != 0x0a && ARR_bBuffer[iChecklen] != 0x0c && ARR_bBuffer[iChecklen] != 0x09)
                                 return false;

@@ -170,7 +170,7 @@ namespace ValvoVia.Terminal {
 
 			this.m_CTRL_TerminalView.InsertCharMode = this.m_TERM.TerminalFeatures_ISSET(EnumTerminalFeature.InsertCharMode);
 			this.m_CTRL_TerminalView.LineTrimMode = this.m_TERM.TerminalFeatures_ISSET(EnumTerminalFeature.LineWrap)
-					? TerminalView.EnumLineTrimMode.TRIM_STRICT : TerminalView.EnumLineTrimMode.APPEND_SPACE;
+					? TerminalView.EnumLineTrimMode.AutoWrap : TerminalView.EnumLineTrimMode.ScreenWidth;
 
 			BindingOperations.SetBinding(this.m_CTRL_TerminalView, PaddingProperty,
 					new Binding("Padding") { Source = this, Mode = BindingMode.OneWay });
@@ -397,7 +397,7 @@ namespace ValvoVia.Terminal {
 
 		private void TerminalSizeBox_SHOW() {
 			if (this.m_TIMER_RemoveSizeText == null) {
-				this.m_TIMER_RemoveSizeText = new DispatcherTimer { Interval = TimeSpan.FromMicroseconds(500d) };
+				this.m_TIMER_RemoveSizeText = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500d) };
 				this.m_TIMER_RemoveSizeText.Tick += this.TIMER_OnRemoveSizeTextTick;
 				this.m_TIMER_RemoveSizeText.Start();
 				return;
@@ -492,7 +492,7 @@ namespace ValvoVia.Terminal {
 		private void TERM_TerminalFeatureChanged(object sender, TerminalFeatureEventArgs e) {
 			if (e.ChangedFeatures.HasFlag(EnumTerminalFeature.LineWrap)) {
 				this.m_CTRL_TerminalView.LineTrimMode = this.m_TERM.TerminalFeatures_ISSET(EnumTerminalFeature.LineWrap)
-						? TerminalView.EnumLineTrimMode.TRIM_STRICT : TerminalView.EnumLineTrimMode.APPEND_SPACE;
+						? TerminalView.EnumLineTrimMode.AutoWrap : TerminalView.EnumLineTrimMode.ScreenWidth;
 			}
 
 			if (e.ChangedFeatures.HasFlag(EnumTerminalFeature.InsertCharMode)) {
@@ -862,7 +862,7 @@ namespace ValvoVia.Terminal {
 
 		private void EndUpdateTimer_START() {
 			if (this.m_TIMER_EndUpdate == null) {
-				this.m_TIMER_EndUpdate = new DispatcherTimer { Interval = TimeSpan.FromMicroseconds(_CONST_iDelayEndUpdate_WAIT_TIME) };
+				this.m_TIMER_EndUpdate = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(_CONST_iDelayEndUpdate_WAIT_TIME) };
 				this.m_TIMER_EndUpdate.Tick += this.TIMER_OnEndUpdateTick;
 			}
 

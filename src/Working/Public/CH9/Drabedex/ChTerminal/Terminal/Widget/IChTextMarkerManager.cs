@@ -3,7 +3,7 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
 
-using ValvoVia.Terminal.Control;
+using ValvoVia.Terminal.Controls;
 
 using System;
 using System.Collections.Generic;
