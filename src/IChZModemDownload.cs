@@ -225,7 +225,7 @@ namespace ValvoVia.Terminal
                 switch (iLength++)
                 {
                 case 0: // Byte Size
-                    m_TransferStatus.CURRENT.Size = (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i]);
+                    m_TransferStatus.CURRENT.Size = (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i], 0);
                     break;
                 case 1: // Unixtime
                     try
@@ -239,13 +239,13 @@ namespace ValvoVia.Terminal
                 // 3 - Serial Number Of Transmission    [Not support yet]
                 case 4: // Total Number Of Files Remaining
                     if (m_TransferStatus.TOTAL.Count == null)
-                        m_TransferStatus.TOTAL.Count = StringToValueHelper.ToInt(ARR_strPartialInfos[i]);
-                    m_TransferStatus.TOTAL.CompletedCount = m_TransferStatus.TOTAL.Count.Value - StringToValueHelper.ToInt(ARR_strPartialInfos[i]);
+                        m_TransferStatus.TOTAL.Count = StringToValueHelper.ToInt(ARR_strPartialInfos[i], 0);
+                    m_TransferStatus.TOTAL.CompletedCount = m_TransferStatus.TOTAL.Count.Value - StringToValueHelper.ToInt(ARR_strPartialInfos[i], 0);
                     break;
                 case 5: // Total Number Of Bytes Remaining
                     if (m_TransferStatus.TOTAL.Size == null)
-                        m_TransferStatus.TOTAL.Size = (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i]);
-                    m_TransferStatus.TOTAL.TransferredBytes = m_TransferStatus.TOTAL.Size.Value - (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i]);
+                        m_TransferStatus.TOTAL.Size = (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i], 0);
+                    m_TransferStatus.TOTAL.TransferredBytes = m_TransferStatus.TOTAL.Size.Value - (ulong)StringToValueHelper.ToInt64(ARR_strPartialInfos[i], 0);
                     break;
                 }
             }

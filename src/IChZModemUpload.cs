@@ -43,7 +43,7 @@ namespace ValvoVia.Terminal
 
         private static string[]? PickLocalFiles()
         {
-            return SharedUtil.PickAnyLocalFiles("ZModem Upload");
+            return SharedUtil.PickAnyLocalFiles("ZModem Upload", true);
         }
 
 

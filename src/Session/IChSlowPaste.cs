@@ -171,12 +171,13 @@ namespace ValvoVia.Terminal.Session
             else
             {
                 // Add send wait time command
-                if (m_SETTINGS.WaitTimeForNoIncomingData && m_SETTINGS.WaitTime > 0)
+                int iWaitTime = m_SETTINGS.WaitTime;
+                if (m_SETTINGS.WaitTimeForNoIncomingData && iWaitTime > 0)
                 {
-                    m_SETTINGS.WaitTime *= -1;
+                    iWaitTime *= -1;
                 }
 
-                TargetMacro.Add(new IChMacro.IChCommand(IChMacro.EnumCommand.SetSendWaitTime, m_SETTINGS.WaitTime));
+                TargetMacro.Add(new IChMacro.IChCommand(IChMacro.EnumCommand.SetSendWaitTime, iWaitTime));
             }
 
             AddCommandsFunc(PARAM_AddMacro);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using ValvoVia.Sockets;
-using ValvoVia.UI.PFS.ViewModel;
 
 namespace ValvoVia.Terminal
 {

@@ -6,8 +6,6 @@ using Microsoft.Win32;
 
 using ValvoVia.Sockets;
 
-using ProtocolState = ValvoVia.Terminal.IChTermProfile.EnumProtocolState;
-
 namespace ValvoVia.Terminal
 {
     public class IChXModemDownload : IChXModemCore

@@ -3,8 +3,6 @@ using ValvoVia.Sockets;
 
 using Microsoft.Win32;
 
-using ProtocolState = ValvoVia.Terminal.IChTermProfile.EnumProtocolState;
-
 namespace ValvoVia.Terminal
 {
     public class IChXModemUpload : IChXModemCore
@@ -58,6 +56,13 @@ namespace ValvoVia.Terminal
         {
             if (m_STREAM_CoreFile == null)
             {
+                //resend EOT if the remote peer NAKs it
+                if (ARR_btData[iOffset] == _CONST_btNAK)
+                {
+                    SendReply_EOT();
+                    return iOffset + 1;
+                }
+
                 Done();
 
                 //eat _ACK_ if exist
@@ -109,10 +114,10 @@ namespace ValvoVia.Terminal
                         Abort(null);
                         return iOffset;
                     }
-                    break;
+                    return iOffset;
             }
 
-            return iOffsetUpperBound;
+            return iOffset + 1;
         }
 
         void SendData_PACKET(bool bNext)

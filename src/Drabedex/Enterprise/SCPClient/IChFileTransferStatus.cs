@@ -156,7 +156,7 @@ namespace ValvoVia.Terminal
                         strmFile.Dispose();
 
                         if (FileModifiedTime is not null && !string.IsNullOrEmpty(strPath))
-                        { File.SetLastWriteTimeUtc(strPath, FileModifiedTime.Value.DateTime); }
+                        { File.SetLastWriteTimeUtc(strPath, FileModifiedTime.Value.UtcDateTime); }
                     }
                     catch { }
                 }

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using ValvoVia.IO;
 using ValvoVia.Sockets;
-using ValvoVia.Utils;
 
 namespace ValvoVia.Terminal
 {
@@ -541,13 +539,13 @@ namespace ValvoVia.Terminal
 
                 uint wCrc = uint.MaxValue;
                 wCrc = LookupCrc32(btType, wCrc);
-                m_TxPacket.Append(btType);
+                EscapeZDLE(m_TxPacket, btType);
 
                 for (int i = 0, iAddBits = 0; i < 4; i++, iAddBits += 8)
                 {
                     byte btSend = (byte)(uHdrData >> iAddBits);
                     wCrc = LookupCrc32(btSend, wCrc);
-                    m_TxPacket.Append(btSend);
+                    EscapeZDLE(m_TxPacket, btSend);
                 }
 
                 AppendCrc32(m_TxPacket, wCrc);
