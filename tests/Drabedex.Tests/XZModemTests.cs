@@ -75,8 +75,10 @@ public class XZModemTests : IDisposable
 		return (XZModem.GetLastMsg(out _), peer.ExitCode);
 	}
 
-	[Fact]
-	public void ZModemDownload_TwoFilesFromSz()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void ZModemDownload_TwoFilesFromSz(bool b16BitCrc)
 	{
 		string strSrc = Dir("src"), strDst = Dir("dst");
 		byte[] ARR_btSmall = "hello over zmodem\n"u8.ToArray();
@@ -85,7 +87,7 @@ public class XZModemTests : IDisposable
 
 		var download = Make<IChZModemDownload>(strDst, false);
 		var status = new IChXZModemBase.IChTransferStatus();
-		var (strMsg, iExitCode) = Run(download, strSrc, "sz", ["-q", "small.txt", "large.bin"],
+		var (strMsg, iExitCode) = Run(download, strSrc, "sz", b16BitCrc ? ["-q", "-o", "small.txt", "large.bin"] : ["-q", "small.txt", "large.bin"],
 			OnNewFileInfo: _ => { if (status.TOTAL.Count == null) download.TakeStatusSnapshot(status); });
 
 		Assert.Equal(string.Empty, strMsg);
@@ -106,7 +108,7 @@ public class XZModemTests : IDisposable
 		byte[] ARR_btLarge = WriteFile(Path.Combine(strSrc, "large.bin"), 1_200_000, 3);
 
 		var upload = IChZModemUpload.Create(true, [Path.Combine(strSrc, "seventeen.bin"), Path.Combine(strSrc, "large.bin")]);
-		var (strMsg, iExitCode) = Run(upload, strDst, "rz", ["-q"]);
+		var (strMsg, iExitCode) = Run(upload, strDst, "rz", ["-q"], bStartOnPeerOutput: true);
 
 		Assert.Equal(string.Empty, strMsg);
 		Assert.Equal(0, iExitCode);
