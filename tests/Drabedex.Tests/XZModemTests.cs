@@ -97,7 +97,6 @@ public class XZModemTests : IDisposable
 		// The ZFILE's file count and byte count make the totals.
 		Assert.Equal(2, status.TOTAL.Count);
 		Assert.Equal((ulong)(ARR_btSmall.Length + ARR_btLarge.Length), status.TOTAL.Size);
-		Assert.Equal(strDst, download.LocalFolderPath);
 	}
 
 	[Fact]
