@@ -17,6 +17,8 @@ namespace ValvoVia.Controls
 	//#####################################################################################################################
 	public class ChInlineMsgBox : ContentControl, IIChCommitButtonsHandler
 	{
+		private static readonly Brush OverlayBrush = new SolidColorBrush(Color.FromArgb(0x60, 0, 0, 0));
+
 		#region Member variables
 		private readonly ChInlineDialogPane m_CTRL_DialogPane;
 		private readonly MessageBoxButton m_enButtons;
@@ -116,6 +118,7 @@ namespace ValvoVia.Controls
 			Action<ChInlineMsgBox> OnMsgBoxInit = null)
 		{
 			ChInlineMsgBox MsgBox = new ChInlineMsgBox(strMsg, strTitle, enIcon, enButtons);
+			MsgBox.m_CTRL_DialogPane.Background = OverlayBrush;      // the layout below shows dimmed
 			OnMsgBoxInit?.Invoke(MsgBox);
 
 			Grid.SetRowSpan(MsgBox, Math.Max(1, LayoutRootGrid.RowDefinitions.Count));

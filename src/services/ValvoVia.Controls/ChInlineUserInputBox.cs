@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using static ValvoVia.Controls.ChCommitButtonsBar;
 
 namespace ValvoVia.Controls
@@ -24,6 +25,7 @@ namespace ValvoVia.Controls
 				CommitButtons = EnumCommitButtonSet.OkCancel,
 				ContentMaxWidth = 480,
 				VerticalContentAlignment = VerticalAlignment.Center,
+				Background = new SolidColorBrush(Color.FromArgb(0x60, 0, 0, 0)),     // the layout below shows dimmed
 			};
 			Content = m_CTRL_DialogPane;
 		}
