@@ -45,4 +45,6 @@ namespace ValvoVia.Sockets
 	public delegate int ReceiveDataCallback(byte[] ARR_btData, int iOffset, int iOffsetUpperBound);
 
 	public delegate void SendDataCallback(byte[] ARR_btSend, int iOffset, int iSize);
+
+	public delegate void LinkStateChangedCallback(IChLink Sender, EnumLinkState enNewState);
 }
