@@ -487,7 +487,7 @@ internal static class ByteUtil
     public static string EncodeToHexString(byte[] ARR_btSource) =>
         CryptographicBuffer.EncodeToHexString(ARR_btSource.AsBuffer());
 
-    public static string EncodeToHexStringChunks(byte[] ARR_btSource, int iChunkSize = 0/* 0 if do not split */, string strChunkMark = "")
+    public static string EncodeToHexStringChunks(this byte[] ARR_btSource, int iChunkSize = 0/* 0 if do not split */, string strChunkMark = "")
     {
         if (ARR_btSource == null || ARR_btSource.Length == 0)
             return string.Empty;

@@ -110,7 +110,7 @@ namespace Telerik.Windows.Controls
 	}
 
 	/// <summary>A tabbed group of panes; a right click on its tabs lists the panes.</summary>
-	public class RadPaneGroup : TabControl
+	public class RadPaneGroup : TabControl, ISplitItem
 	{
 		private readonly ContextMenu m_DropDownMenu = new ContextMenu { Placement = PlacementMode.MousePoint };
 
@@ -186,7 +186,7 @@ namespace Telerik.Windows.Controls
 	}
 
 	/// <summary>Lays out its pane groups and split containers side by side (Horizontal) or one above the other, with splitters.</summary>
-	public class RadSplitContainer : ContentControl
+	public class RadSplitContainer : ContentControl, ISplitItem
 	{
 		private readonly Grid m_Grid = new Grid();
 
@@ -580,6 +580,12 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.Docking
 {
+	/// <summary>A pane group or split container in the docking layout.</summary>
+	public interface ISplitItem
+	{
+		IEnumerable<RadPane> EnumeratePanes();
+	}
+
 	/// <summary>The tab strip of unpinned panes; the stand-in keeps unpinned panes in their groups and shows no such strip.</summary>
 	public class AutoHideArea : TabControl
 	{

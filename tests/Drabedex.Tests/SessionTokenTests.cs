@@ -57,7 +57,7 @@ public class SessionTokenTests : IDisposable
 		settings.PropertyChanged += (sender, e) => LIST_strChanged.Add(e.PropertyName);
 
 		settings.GENERAL.ColorTheme = IChGlobalSettings_GENERAL.EnumColorTheme.Dark;
-		settings.GENERAL.BACKGROUND.Mode = IChGlobalSettings_BACKGROUND.EnumMode.RandomImage;
+		settings.GENERAL.BACKGROUND.Mode = IChGlobalBaseSettings_BACKGROUND.EnumMode.RandomImage;
 		settings.TERMINAL.ScrollbackBufferSize = 5000;
 		settings.TERMINAL.UseLeftAltAsUnixMeta = true;
 		settings.LOGIN_AGENT.CacheSSHLoginData = true;
@@ -69,7 +69,7 @@ public class SessionTokenTests : IDisposable
 
 		IChGlobalSettings loaded = new IChGlobalSettings();
 		loaded.LoadFromHomeFolder(m_strHome);
-		Assert.Equal((IChGlobalSettings_GENERAL.EnumColorTheme.Dark, IChGlobalSettings_BACKGROUND.EnumMode.RandomImage, 5000, true, true, IChLocalPrint.EnumMode.SaveToFile),
+		Assert.Equal((IChGlobalSettings_GENERAL.EnumColorTheme.Dark, IChGlobalBaseSettings_BACKGROUND.EnumMode.RandomImage, 5000, true, true, IChLocalPrint.EnumMode.SaveToFile),
 			(loaded.GENERAL.ColorTheme, loaded.GENERAL.BACKGROUND.Mode, loaded.TERMINAL.ScrollbackBufferSize, loaded.TERMINAL.UseLeftAltAsUnixMeta, loaded.LOGIN_AGENT.CacheSSHLoginData, loaded.PRINT.Mode));
 		Assert.False(loaded.IsModified);
 	}

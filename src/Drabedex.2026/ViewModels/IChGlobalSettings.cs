@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace Drabedex.DataModels
 {
-    public class IChGlobalSettings_BACKGROUND : IChNotifyPropertyChanged
+    public class IChGlobalBaseSettings_BACKGROUND : IChNotifyPropertyChanged
     {
         public enum EnumMode
         {
@@ -84,7 +84,7 @@ namespace Drabedex.DataModels
 
         public EnumColorTheme ColorTheme { get => m_enColorTheme; set => SetValue(ref m_enColorTheme, value); }
 
-        public IChGlobalSettings_BACKGROUND BACKGROUND { get; } = new();
+        public IChGlobalBaseSettings_BACKGROUND BACKGROUND { get; } = new();
 
         public IChGlobalSettings_GENERAL()
         {
@@ -218,6 +218,8 @@ namespace Drabedex.DataModels
             }
             return true;
         }
+
+        public void SaveToFile() => SaveToFile(IChAppHomeFolderManager.GetAbsFilePath_GlobalSettings(HomeFolder));
 
         public void SaveToFile(string strAbsFilePath)
         {

@@ -14,7 +14,7 @@ namespace ValvoVia.Controls
 	public class ChInlineUserInputBox : ChDialogUserControl
 	{
 		private readonly StackPanel m_CTRL_InputPanel = new StackPanel();
-		private readonly Dictionary<string, TextBox> m_DICT_Inputs = new Dictionary<string, TextBox>();
+		private readonly Dictionary<string, Control> m_DICT_Inputs = new Dictionary<string, Control>();
 		private readonly ChInlineDialogPane m_CTRL_DialogPane;
 
 		public ChInlineUserInputBox()
@@ -38,11 +38,19 @@ namespace ValvoVia.Controls
 			m_DICT_Inputs[strName] = NewTextBox;
 		}
 
+		public void AddInput_PASSWORD(string strName, string strLabel)
+		{
+			PasswordBox NewPasswordBox = new PasswordBox { Margin = new Thickness(0, 4, 0, 8) };
+			m_CTRL_InputPanel.Children.Add(new TextBlock { Text = strLabel, TextWrapping = TextWrapping.Wrap });
+			m_CTRL_InputPanel.Children.Add(NewPasswordBox);
+			m_DICT_Inputs[strName] = NewPasswordBox;
+		}
+
 		public T GetUserInputAs<T>(string strName)
 		{
-			if (!m_DICT_Inputs.TryGetValue(strName, out TextBox InputTextBox))
+			if (!m_DICT_Inputs.TryGetValue(strName, out Control InputBox))
 				return default;
-			return (T)Convert.ChangeType(InputTextBox.Text, typeof(T));
+			return (T)Convert.ChangeType(InputBox is PasswordBox InputPasswordBox ? InputPasswordBox.Password : ((TextBox)InputBox).Text, typeof(T));
 		}
 
 		// Shows the inputs over the grid; true when the user commits them.
@@ -62,9 +70,9 @@ namespace ValvoVia.Controls
 
 		protected override void OneTimeFocusOnLoaded()
 		{
-			TextBox FirstTextBox = m_DICT_Inputs.Values.FirstOrDefault();
-			FirstTextBox?.SelectAll();
-			FirstTextBox?.Focus();
+			Control FirstInputBox = m_DICT_Inputs.Values.FirstOrDefault();
+			(FirstInputBox as TextBox)?.SelectAll();
+			FirstInputBox?.Focus();
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e)
