@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Drabedex.Controls;
+using Drabedex.Controls.FileTransfer;
 
 namespace Drabedex.DockPanes
 {
@@ -171,7 +172,7 @@ namespace Drabedex.DockPanes
             return Task.FromResult(true);
         }
 
-        private async void StartDataCaptureAfloat(IChSessionDataCapture.EnumCaptureMode enCaptureMode)
+        private async void StartDataCaptureAfloat(IChSessionDataCapture.EnumCaptureMode? enCaptureMode)
         {
             if (enCaptureMode == IChSessionDataCapture.EnumCaptureMode.None || TerminalScreen.TERM.SessionDataCapture_IsEnabled())
                 return;
@@ -319,6 +320,54 @@ namespace Drabedex.DockPanes
             if (!string.IsNullOrEmpty(strMsg))
                 TerminalScreen.WriteStatusLine(strMsg);
         }
+
+        //
+        // CONTEXT MENU: what a terminal pane opens on its session
+        //
+        private void ContextMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            bool bReady = m_Session.IsUserInteractionReady() && !TerminalScreen.TERM.IsXZModemActive();
+            SftpDownloadMenuItem.IsEnabled = bReady && m_Session.GetLinkAs<IChSSH2>() != null;
+            XModemDownloadMenuItem.IsEnabled = XModemUploadMenuItem.IsEnabled = ZModemDownloadMenuItem.IsEnabled = ZModemUploadMenuItem.IsEnabled = bReady;
+            DataCaptureMenuItem.Header = TerminalScreen.TERM.SessionDataCapture_IsEnabled() ? "Stop data capture" : "Data capture...";
+            ReconnectMenuItem.IsEnabled = IsSessionClosed && !string.IsNullOrEmpty(m_strRemoteUrl);
+            CloseSessionMenuItem.IsEnabled = !IsSessionClosed;
+        }
+
+        private void SftpDownload_Click(object sender, RoutedEventArgs e)
+        {
+            ChSftpDownloadPane SftpDownloadPane = new ChSftpDownloadPane();
+            SftpDownloadPane.Init(m_Session.GetLinkAs<IChSSH2>(), TerminalScreen.TERM, TerminalScreen);
+            SftpDownloadPane.Show(LayoutRootGrid);
+        }
+
+        private void XZModem_Click(object sender, RoutedEventArgs e)
+        {
+            IChXZModemBase XZModem =
+                sender == XModemDownloadMenuItem ? IChXModemDownload.Create() :
+                sender == XModemUploadMenuItem ? IChXModemUpload.Create() :
+                sender == ZModemDownloadMenuItem ? IChZModemDownload.Create() :
+                IChZModemUpload.Create();
+            if (XZModem == null)
+                return;
+
+            ChXZModemStatusPane StatusPane = new ChXZModemStatusPane();
+            StatusPane.Init(XZModem);
+            TerminalScreen.TERM.XZModem_START(XZModem);
+            StatusPane.Show(LayoutRootGrid);
+        }
+
+        private void DataCapture_Click(object sender, RoutedEventArgs e)
+        {
+            if (TerminalScreen.TERM.SessionDataCapture_IsEnabled())
+                TerminalScreen.TERM.SessionDataCapture_STOP();
+            else
+                StartDataCaptureAfloat(null);
+        }
+
+        private void Reconnect_Click(object sender, RoutedEventArgs e) => Connect();
+
+        private void CloseSession_Click(object sender, RoutedEventArgs e) => CloseSession();
 
         //
         // LOCAL PRINT (ESC [5i ... ESC [4i)
