@@ -35,6 +35,7 @@ namespace Drabedex
         private const string _CONST_strXmlNodeName_Download = "Download";
         private const string _CONST_strXmlNodeName_RecentSessions = "DrabedexRecentSessions";
         private const string _CONST_strXmlNodeName_Session = "Session";
+        private const int _CONST_iMaxRecentSessions = 20;
 
         // Names Windows keeps for devices: a file of that name cannot be made in any folder.
         private static readonly string[] _CONST_ARR_strReservedFileNames =
@@ -196,6 +197,24 @@ namespace Drabedex
             {
                 // a damaged list is shown as far as it could be read
             }
+        }
+
+        /// <summary>Puts a session URL first in the recent-session list (once, at most 20 kept) and saves the list.</summary>
+        public void AddRecentSession(string strUrl)
+        {
+            if (string.IsNullOrEmpty(strUrl))
+                return;
+
+            foreach (IChSessionUrlItem Item in RecentSessionList.Where(item => item.Url == strUrl).ToList())
+                RecentSessionList.Remove(Item);
+            RecentSessionList.Insert(0, new IChSessionUrlItem(strUrl));
+            while (RecentSessionList.Count > _CONST_iMaxRecentSessions)
+                RecentSessionList.RemoveAt(RecentSessionList.Count - 1);
+
+            string strAbsFilePath = GetAbsFilePath(EnumHomeFolder.Settings, _CONST_strFileName_RecentSessions);
+            Directory.CreateDirectory(Path.GetDirectoryName(strAbsFilePath));
+            XmlHelper.SaveXmlToFile(new XDocument(new XElement(_CONST_strXmlNodeName_RecentSessions,
+                RecentSessionList.Select(item => new XElement(_CONST_strXmlNodeName_Session, new XAttribute("Url", item.Url))))), strAbsFilePath);
         }
 
         private bool OnReadXmlElement_RecentSessions(string strCurrentElementPath, XmlReader XmlSource, object objReadArgs)

@@ -128,13 +128,14 @@ public class HomeFolderTests : IDisposable
 	}
 
 	[Fact]
-	public void RecentSessionList_ReadFromHomeFolder()
+	public void RecentSessionList_SavedNewestFirstAndReadBack()
 	{
 		m_HomeFolderManager.RefreshRecentSessionList();
 		Assert.Empty(m_HomeFolderManager.RecentSessionList);
 
-		File.WriteAllText(m_HomeFolderManager.GetAbsFilePath(EnumHomeFolder.Settings, "RecentSessions.xml"),
-			"<DrabedexRecentSessions><Session Url=\"ssh://alice@example.org:2222\"/><Session Url=\"\"/><Session Url=\"ab://Servers/Mail\"/></DrabedexRecentSessions>");
+		m_HomeFolderManager.AddRecentSession("ssh://alice@example.org:2222");
+		m_HomeFolderManager.AddRecentSession("ab://Servers/Mail");
+		m_HomeFolderManager.AddRecentSession("ssh://alice@example.org:2222");
 		m_HomeFolderManager.RefreshRecentSessionList();
 		Assert.Equal([("ssh", "alice@example.org:2222"), ("ab", "Servers/Mail")],
 			m_HomeFolderManager.RecentSessionList.Select(item => (item.UrlScheme, item.ToString())));

@@ -196,6 +196,7 @@ namespace Drabedex.DockPanes
                     TerminalScreen.IsSessionClosed = false;
                     TerminalScreen.TERM.SessionDataCapture_OnSessionStarted($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {m_Session.SessionTokenUrl}");
                     m_Session.NotifyTerminalSizeChange();
+                    App.HomeFolderManager.AddRecentSession(m_Session.SessionTokenUrl);
                     TerminalScreen.TERM.StartMacro();
                     TerminalScreen.Focus();
                     break;
