@@ -212,7 +212,6 @@ namespace Drabedex
                 RecentSessionList.RemoveAt(RecentSessionList.Count - 1);
 
             string strAbsFilePath = GetAbsFilePath(EnumHomeFolder.Settings, _CONST_strFileName_RecentSessions);
-            Directory.CreateDirectory(Path.GetDirectoryName(strAbsFilePath));
             XmlHelper.SaveXmlToFile(new XDocument(new XElement(_CONST_strXmlNodeName_RecentSessions,
                 RecentSessionList.Select(item => new XElement(_CONST_strXmlNodeName_Session, new XAttribute("Url", item.Url))))), strAbsFilePath);
         }
