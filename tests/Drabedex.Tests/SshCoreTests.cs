@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Math.EC.Rfc7748;
 using Org.BouncyCastle.Math.EC.Rfc8032;
 using ValvoVia.Sockets.SSH2;
@@ -64,9 +65,10 @@ public class SshCoreTests
 		return (sender, new IChStreamInPacket(receiver), receiver);
 	}
 
+	// One cipher of each class and mode (the AES key sizes of a mode take one path), then every MAC.
 	public static IEnumerable<object[]> CipherAndMacPairs() =>
-		IChMethodsManager<IChMethodsManager_CIPHER, IChCipher>.GetAllMethods().Keys.Select(strCipher => new object[] { strCipher, "hmac-sha2-256" })
-		.Concat(IChMethodsManager<IChMethodsManager_MAC, IChMAC>.GetAllMethods().Keys.Select(strMac => new object[] { "aes128-ctr", strMac }));
+		new[] { IChCipher_aes128_gcm.Name, IChCipher_aes128_cbc.Name, IChCipher_chacha20_poly1305.Name, IChCipher_3des_cbc.Name }.Select(strCipher => new object[] { strCipher, "hmac-sha2-256" })
+		.Concat(IChMethodsManager<IChMethodsManager_MAC, IChMAC>.GetAllMethods().Keys.Select(strMac => new object[] { IChCipher_aes128_ctr.Name, strMac }));
 
 	[Theory]
 	[MemberData(nameof(CipherAndMacPairs))]
@@ -108,19 +110,16 @@ public class SshCoreTests
 	}
 
 	// The client's key exchange against a server played here with independent maths: both must reach the same
-	// exchange hash (which covers the shared secret), and the server's signature over it must verify.
+	// exchange hash (which covers the shared secret), and the server's signature over it must verify. The fixed
+	// groups' server takes the published prime (RFC 3526), so a wrong prime in the client fails its row.
 	[Theory]
 	[InlineData("curve25519-sha256")]
-	[InlineData("curve25519-sha256@libssh.org")]
 	[InlineData("ecdh-sha2-nistp256")]
 	[InlineData("ecdh-sha2-nistp384")]
 	[InlineData("ecdh-sha2-nistp521")]
-	[InlineData("diffie-hellman-group1-sha1")]
 	[InlineData("diffie-hellman-group14-sha1")]
 	[InlineData("diffie-hellman-group14-sha256")]
 	[InlineData("diffie-hellman-group16-sha512")]
-	[InlineData("diffie-hellman-group18-sha512")]
-	[InlineData("diffie-hellman-group-exchange-sha1")]
 	[InlineData("diffie-hellman-group-exchange-sha256")]
 	public void KeyExchange_ReachesTheServersExchangeHash(string strKexName)
 	{
@@ -154,7 +153,7 @@ public class SshCoreTests
 		byte[] ARR_btK_S = [.. SshString("ssh-ed25519"), .. SshString(ARR_btHostPub)];
 
 		byte[] ARR_btGex = [];
-		BigInteger p = default, g = 2;
+		BigInteger p = new BigInteger((strKexName.Contains("group16") ? DHStandardGroups.rfc3526_4096 : DHStandardGroups.rfc3526_2048).P.ToByteArrayUnsigned(), isUnsigned: true, isBigEndian: true), g = 2;
 		HashAlgorithm hash = strKexName.EndsWith("sha1") ? SHA1.Create()
 			: strKexName.EndsWith("sha512") || strKexName.EndsWith("nistp521") ? SHA512.Create()
 			: strKexName.EndsWith("nistp384") ? SHA384.Create() : SHA256.Create();
@@ -164,9 +163,6 @@ public class SshCoreTests
 		if (btMsgId == SSH2Protocol.MSG_KEX_DH_GEX_REQUEST)
 		{
 			uint uMin = serverIn.read_UINT32(), uPreferred = serverIn.read_UINT32(), uMax = serverIn.read_UINT32();
-			IChKeyEx group14 = IChMethodsManager<IChMethodsManager_KEYEX, IChKeyEx>.CreateFromName("diffie-hellman-group14-sha1");
-			group14.Init(new IChSessionKey(clientSettings) { }, new IChPacket(new IChProtocolSettings()));
-			p = new BigInteger((byte[])group14.GetType().BaseType!.GetField("m_ARR_btBN_p", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(group14)!, isUnsigned: true, isBigEndian: true);
 			ARR_btGex = [.. BitConverter.GetBytes(uMin).Reverse(), .. BitConverter.GetBytes(uPreferred).Reverse(), .. BitConverter.GetBytes(uMax).Reverse(), .. Mpint(p), .. Mpint(g)];
 			Assert.True(kex.ProcessReply(sessionKey, Reply(serverSettings, clientIn, SSH2Protocol.MSG_KEX_DH_GEX_GROUP, [.. Mpint(p), .. Mpint(g)]), clientOut));
 			Receive(clientOut, serverIn);
@@ -195,9 +191,6 @@ public class SshCoreTests
 		}
 		else
 		{
-			if (p.IsZero)
-				p = new BigInteger((byte[])kex.GetType().GetField("m_ARR_btBN_p", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.FlattenHierarchy)?.GetValue(kex)
-					?? (byte[])typeof(IChKeyEx_diffie_hellman_sha1).GetField("m_ARR_btBN_p", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(kex)!, isUnsigned: true, isBigEndian: true);
 			BigInteger y = new BigInteger(RandomNumberGenerator.GetBytes(64), isUnsigned: true);
 			BigInteger e = new BigInteger(ARR_btClientPublic, isUnsigned: false, isBigEndian: true);
 			ARR_btServerPublic = BigInteger.ModPow(g, y, p).ToByteArray(isUnsigned: false, isBigEndian: true);

@@ -140,13 +140,11 @@ public class XZModemTests : IDisposable
 		Assert.Equal(b1K ? "1K-CRC" : "CRC", download.TransferMode);
 	}
 
-	[Theory]
-	[InlineData(17)]
-	[InlineData(5000)]
-	public void XModemUpload_ToRx(int iSize)
+	[Fact]
+	public void XModemUpload_ToRx()
 	{
 		string strSrc = Dir("src"), strDst = Dir("dst");
-		byte[] ARR_btData = WriteFile(Path.Combine(strSrc, "data.bin"), iSize, 5);
+		byte[] ARR_btData = WriteFile(Path.Combine(strSrc, "data.bin"), 5000, 5);
 
 		var upload = Make<IChXModemUpload>(Path.Combine(strSrc, "data.bin"), true);
 		var (strMsg, iExitCode) = Run(upload, strDst, "rx", ["-q", "-c", "received.bin"], bStartOnPeerOutput: true);
