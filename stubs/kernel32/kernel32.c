@@ -164,14 +164,6 @@ int GetCPInfoExW(uint32_t code_page, uint32_t flags, CPINFOEXW *info)
 	if (!IsValidCodePage(code_page))
 		return 0;
 	memset(info, 0, sizeof(*info));
-	switch (code_page)
-	{
-	case 65001: case 54936: info->MaxCharSize = 4; break;
-	case 932: case 936: case 949: case 950: case 1361: case 20932: case 51932: case 51949: info->MaxCharSize = 2; break;
-	default: info->MaxCharSize = 1; break;
-	}
-	info->DefaultChar[0] = '?';
-	info->UnicodeDefaultChar = '?';
 	info->CodePage = code_page;
 	snprintf(text, sizeof(text), "%-5u (%s)", code_page, code_page_name(code_page, buf, sizeof(buf)));
 	for (i = 0; text[i] != 0 && i < MAX_PATH - 1; i++)
