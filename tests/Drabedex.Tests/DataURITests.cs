@@ -39,4 +39,32 @@ public class DataURITests
 		Assert.Null(IChDataURI.ParseHeader("http://host/file", CharacterEncoding.CodePage.utf8));
 		Assert.True(IChDataURI.IsDataURI(new Uri("data:,x")));
 	}
+
+	// The print manager asks the captured text's code page (IChLocalPrintFileSource.GetFileContentType): a direct
+	// print job gets CodePage.none, which must count as not known yet so that the file is inspected as here.
+	[Fact]
+	public void CapturedTextJob_Utf16WithoutBom_IsToldFromUtf8()
+	{
+		string strAbsFilePath = Path.GetTempFileName();
+		try
+		{
+			File.WriteAllBytes(strAbsFilePath, Encoding.Unicode.GetBytes("Total: 12 €\r\n"));
+			using (Stream fs = File.OpenRead(strAbsFilePath))
+			{
+				SharedUtil.DetectUnicode16(fs, out bool? bIsBigEndian);
+				Assert.False(bIsBigEndian);
+			}
+			File.WriteAllBytes(strAbsFilePath, Encoding.UTF8.GetBytes("Total: 12 € ÄÖÜ\r\n"));
+			using (Stream fs = File.OpenRead(strAbsFilePath))
+			{
+				SharedUtil.DetectUnicode16(fs, out bool? bIsBigEndian);
+				Assert.Null(bIsBigEndian);
+			}
+			Assert.Equal(CharacterEncoding.CodePage.unknown, CharacterEncoding.CodePage.none);
+		}
+		finally
+		{
+			File.Delete(strAbsFilePath);
+		}
+	}
 }

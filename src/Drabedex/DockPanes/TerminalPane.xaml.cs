@@ -380,15 +380,16 @@ namespace Drabedex.DockPanes
                 case IChLocalPrint.EnumState.Init:
                     IChLocalPrint LocalPrint = new IChLocalPrint(Dispatcher);
                     LocalPrint.Init(App.GlobalSettings.PRINT, TerminalScreen.CodePage);
-                    LocalPrint.SetShowMsgCallback((strText, bIsError) => TerminalScreen.ShowTimedText(strText, false, bIsError ? 0d : 3000d));
+                    LocalPrint.SetShowMsgCallback((strText, bIsError) => TerminalScreen.ShowTimedText(strText, false, bIsError ? 3000d : 0d));
                     return LocalPrint;
 
                 case IChLocalPrint.EnumState.Print:
                     this.DispatchToUI(() =>
                     {
+                        TerminalScreen.RemoveTimedText(Source?.StatusTextBlock);
                         IChLocalPrintFileSource FileSource = Source?.UnloadSourceFile(Dispatcher);
                         if (FileSource?.HasValidFile == true && Source?.IsSaveOnly != true)
-                            FileSource.AbsFilePath.OpenUrl(true);
+                            ChLocalPrintManager.Print(FileSource, LayoutRootGrid);
                     });
                     return true;
             }

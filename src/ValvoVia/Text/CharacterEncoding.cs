@@ -7,8 +7,8 @@ namespace ValvoVia.Text
 	{
 		public enum CodePage
 		{
-			unknown = -1,
 			none = 0,
+			unknown = none, // not set yet: found out from the text
 			us_ascii_dos = 437,
 			central_european = 1250,
 			western_european = 1252,
