@@ -52,14 +52,15 @@ namespace Drabedex.Controls
         public void SelectAll() => m_CTRL_PasswordBox.SelectAll();
 
         // Clears the box for the key file; the master key button shows when there is a master key. bIfAutoFillAfterwards
-        // is null without a master key (the passphrase is filled only when the user asks).
+        // is null without a master key, true when the master key gave the key file's passphrase (it is filled at once),
+        // else false (the passphrase is filled only when the user asks).
         public void InitStates(string strPrivateKeyFileName, out bool? bIfAutoFillAfterwards)
         {
             Passphrase = string.Empty;
             MasterKey = null;
             CanUserInvokeMasterKey = ChPassphraseMasterKey.HasMasterKey();
             m_CTRL_MasterKeyButton.Visibility = CanUserInvokeMasterKey ? Visibility.Visible : Visibility.Collapsed;
-            bIfAutoFillAfterwards = CanUserInvokeMasterKey ? false : null;
+            bIfAutoFillAfterwards = CanUserInvokeMasterKey ? ChPassphraseMasterKey.IsLinkedPublicKeyFile(strPrivateKeyFileName) : null;
         }
 
         // Fills the box with the master key's passphrase for the salt; false when there is no master key.

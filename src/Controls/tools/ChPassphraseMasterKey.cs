@@ -116,6 +116,19 @@ namespace Drabedex.Controls
 		}
 
 
+		/// <summary>Whether the private key file's passphrase is the one the present master key gives (the link list names both).</summary>
+		public static bool IsLinkedPublicKeyFile(string strPrivateKeyFileName)
+		{
+			if (HasMasterKey() == false || File.Exists(FILEPATH_LinkList) == false)
+				return false;
+
+			IChPrivateKeyFile MasterKey = IChPrivateKeyFile.Load(FILEPATH_MasterKey);
+			string strMasterKey = (MasterKey != null) ? IChKnownHosts.GetFingerprintSHA256(MasterKey.GetPublicKeyBlob()) : null;
+			return LoadLinkList().Root.Elements(_CONST_strXml_LinkedKey).Any(xLink => (string)xLink.Attribute(_CONST_strXml_FileName) == strPrivateKeyFileName
+				&& (string)xLink.Attribute(_CONST_strXml_MasterKey) == strMasterKey);
+		}
+
+
 		/// <summary>The private key file strOldFileName (in the keys folder) is now strNewFileName.</summary>
 		public static void RenameFile(string strOldFileName, string strNewFileName)
 		{

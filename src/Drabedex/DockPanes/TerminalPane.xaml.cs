@@ -313,13 +313,27 @@ namespace Drabedex.DockPanes
             }
 
             List<string> LIST_strResponses = null;
-            if (await InputBox.ShowAsync(LayoutRootGrid, Prompts.Title))
+            if (Prompts.Prompts.Count == 1 && Prompts.Prompts[0].KeyFileName != null)
+                LIST_strResponses = await AskPrivateKeyPassphraseAsync(Prompts);
+            else if (await InputBox.ShowAsync(LayoutRootGrid, Prompts.Title))
                 LIST_strResponses = Enumerable.Range(0, Prompts.Prompts.Count).Select(i => InputBox.GetUserInputAs<string>(i.ToString())).ToList();
 
             string strMsg = null;
             await Task.Run(() => SSH2.CheckUserInputForUserAuth(LIST_strResponses, out strMsg, out _));
             if (!string.IsNullOrEmpty(strMsg))
                 TerminalScreen.WriteStatusLine(strMsg);
+        }
+
+        // A private key's passphrase, in the passphrase pane that fills it from the master key (salted with the key's public
+        // key) unless the last one given failed, which is said first.
+        private async Task<List<string>> AskPrivateKeyPassphraseAsync(IChUserInputPrompts Prompts)
+        {
+            IChUserInputPrompts.IChPrompt Prompt = Prompts.Prompts[0];
+            if (!Prompt.AllowAutoFill)
+                await ChInlineMsgBox.ShowAsync(LayoutRootGrid, Prompts.Message, Prompt.KeyFileName, MessageBoxImage.Information);
+
+            string strPassphrase = await new ChPrivateKeyPassphrasePane(Prompt.AllowAutoFill ? Prompt.HostKeyBlob : null).ShowAsync(LayoutRootGrid, Prompt.KeyFileName);
+            return (strPassphrase != null) ? new List<string>() { strPassphrase } : null;
         }
 
         //

@@ -115,7 +115,9 @@ namespace ValvoVia.Sockets.SSH2
 		{
 			IChUserInputPrompts UserInputPrompts = new IChUserInputPrompts(Name,
 				AppendAuthFailedMsg($"The private key '{Path.GetFileName(m_strPrivateKeyAbsFilePath)}' is protected by a passphrase."), true);
-			UserInputPrompts.AddSSHUserAuthPassphraseBox(_CONST_strInputPrompt_Passphrase, m_HostKey?.GetPublicKeyBlob(), bAllowAutoFill);
+			string strPublicKeyFilePath = m_strPrivateKeyAbsFilePath + ".pub";
+			UserInputPrompts.AddSSHUserAuthPassphraseBox(_CONST_strInputPrompt_Passphrase, File.Exists(strPublicKeyFilePath) ? IChPublicKeyFile.Load(strPublicKeyFilePath).GetAsBlob() : null,
+				bAllowAutoFill, Path.GetFileName(m_strPrivateKeyAbsFilePath));
 			return UserInputPrompts;
 		}
 
@@ -143,14 +145,15 @@ namespace ValvoVia.Sockets.SSH2
 			return null;
 		}
 
-		// The signature algorithm for the key: an RSA key signs with the strongest hash the server accepts.
+		// The signature algorithm for the key: an RSA key signs with the strongest hash the server accepts (a Windows Hello
+		// key signs with SHA-256 only).
 		private string GetSignatureAlgorithm(out object objSignArgs)
 		{
 			objSignArgs = null;
 			if (m_PrivateKeyFile.SSHKeyIdent != IChHostKey_ssh_rsa.Name)
 				return m_PrivateKeyFile.SSHKeyIdent;
 
-			if (m_enRsaSigHashFlags.HasFlag(IChHostKey_rsa.EnumSignatureHashFlags.SHA512))
+			if (m_enRsaSigHashFlags.HasFlag(IChHostKey_rsa.EnumSignatureHashFlags.SHA512) && !(m_PrivateKeyFile.Algorithm is IChPublicKeyAlgorithm_RSA_WH))
 			{
 				objSignArgs = CryptoConst.EnumHashTypeNid.SHA512;
 				return IChHostKey_rsa_sha2_512.Name;

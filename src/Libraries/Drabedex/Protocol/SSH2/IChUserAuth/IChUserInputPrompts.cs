@@ -17,10 +17,12 @@ namespace ValvoVia.Sockets.SSH2
 			public string Description { get; init; }
 			public string Watermark { get; init; }
 
-			// A passphrase box carries the server's host key, so that a saved answer can be bound to this server.
+			// A passphrase box carries the server's host key, so that a saved answer can be bound to this server; a private
+			// key's passphrase box carries the key file's name and, in place of the host key, the key's public key blob.
 			public bool IsPassphrase { get; init; }
 			public byte[] HostKeyBlob { get; init; }
 			public bool AllowAutoFill { get; init; }
+			public string KeyFileName { get; init; }
 		}
 
 		public string Title { get; }
@@ -41,9 +43,9 @@ namespace ValvoVia.Sockets.SSH2
 			Prompts.Add(new IChPrompt() { Label = strLabel, IsEcho = bEcho, DefaultText = strDefaultText, Description = strDescription, Watermark = strWatermark });
 		}
 
-		public void AddSSHUserAuthPassphraseBox(string strLabel, byte[] ARR_btHostKeyBlob, bool bAllowAutoFill)
+		public void AddSSHUserAuthPassphraseBox(string strLabel, byte[] ARR_btHostKeyBlob, bool bAllowAutoFill, string strKeyFileName = null)
 		{
-			Prompts.Add(new IChPrompt() { Label = strLabel, IsPassphrase = true, HostKeyBlob = ARR_btHostKeyBlob, AllowAutoFill = bAllowAutoFill });
+			Prompts.Add(new IChPrompt() { Label = strLabel, IsPassphrase = true, HostKeyBlob = ARR_btHostKeyBlob, AllowAutoFill = bAllowAutoFill, KeyFileName = strKeyFileName });
 		}
 	}
 }
