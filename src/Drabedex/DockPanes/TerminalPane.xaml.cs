@@ -162,7 +162,7 @@ namespace Drabedex.DockPanes
             if (!string.IsNullOrEmpty(SessionToken.MacroFile))
             {
                 IChMacro Macro = new IChMacro(SendText);
-                using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(System.IO.Path.Combine(App.HomeFolderManager.GetAbsFolderPath(IChHomeFolderManager.EnumHomeFolder.Macros), SessionToken.MacroFile)))
+                using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(System.IO.Path.Combine(App.HomeFolderManager.GetAbsFolderPath(IChHomeFolderManager.EnumHomeFolder.Macros), SessionToken.MacroFile + ".txt")))
                     Macro.Load(STREAM_Macro);
                 TerminalScreen.TERM.SetMacro(Macro);
             }
@@ -187,6 +187,7 @@ namespace Drabedex.DockPanes
             switch (enNewState)
             {
                 case EnumLinkState.Created:
+                    ShowRemoteUrlBox(false);
                     if (Link is IChSSH2 SSH2)
                         InitSSH2(SSH2);
                     break;
@@ -202,6 +203,7 @@ namespace Drabedex.DockPanes
                     break;
 
                 case EnumLinkState.Disconnected:
+                    ShowRemoteUrlBox(true);
                     TerminalScreen.SetSendDataCallback();
                     TerminalScreen.IsSessionClosed = true;
                     TerminalScreen.TERM.XZModem_OnSessionClosed();
@@ -369,6 +371,55 @@ namespace Drabedex.DockPanes
         private void Reconnect_Click(object sender, RoutedEventArgs e) => Connect();
 
         private void CloseSession_Click(object sender, RoutedEventArgs e) => CloseSession();
+
+        //
+        // REMOTE URL BOX: while the pane has no session, the address it takes (Enter or the inline button connects it)
+        // and the options panel of its address type; a recent session picked fills both
+        //
+        public ValvoVia.Util.IChRelayCommand ConnectRemoteUrlCommand => new(obj => Connect(GetRemoteUrlBoxUrl()));
+
+        private void ShowRemoteUrlBox(bool bShow) => RemoteUrlBoxBorder.Visibility = bShow ? Visibility.Visible : Visibility.Collapsed;
+
+        private string GetRemoteUrlBoxUrl() => $"{RemoteUrlBox.GetAddressTypeAsUrlScheme()}://{RemoteUrlBox.Text}";
+
+        private void RemoteUrlBox_ExecuteUrl(object sender, EventArgs e) => Connect(GetRemoteUrlBoxUrl());
+
+        private void RemoteUrlBox_AddressTypeChanged(object sender, EventArgs e) => ShowConnectOptions(GetRemoteUrlBoxUrl());
+
+        private void RemoteUrlBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == RemoteUrlBox && RemoteUrlBox.SelectedItem is IChSessionUrlItem Item)
+                this.DispatchToUI(() => ShowConnectOptions(Item.Url));
+        }
+
+        // The address typed in the box goes to the options panel once the box is left.
+        private void RemoteUrlBox_IsKeyboardFocusWithinChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!RemoteUrlBox.IsKeyboardFocusWithin && ConnectOptionsHost.Content is ChConnectOptions_BasePanel Panel && Panel.RemoteUrl != GetRemoteUrlBoxUrl())
+                Panel.ResetFields(GetRemoteUrlBoxUrl());
+        }
+
+        // The URL the options panel's fields make goes back to the box.
+        private void ConnectOptionsHost_TargetUpdated(object sender, System.Windows.Data.DataTransferEventArgs e)
+        {
+            if (ConnectOptionsHost.Tag is string strUrl && strUrl.Length > 0)
+                RemoteUrlBox.Text = new IChSessionUrlItem(strUrl).Address;
+        }
+
+        private void ShowConnectOptions(string strUrl)
+        {
+            ChConnectOptions_BasePanel Panel = IChUrlScheme.GetScheme(strUrl) switch
+            {
+                "ssh" => new ChConnectOptions_SSHPanel(),
+                "telnet" => new ChConnectOptions_TelnetPanel(),
+                "tcp" => new ChConnectOptions_TCPDirectPanel(),
+                "serial" => new ChConnectOptions_SerialPanel(),
+                "winpty" => new ChConnectOptions_WinPTYPanel(),
+                _ => null
+            };
+            Panel?.ResetFields(strUrl);
+            ConnectOptionsHost.Content = Panel;
+        }
 
         //
         // LOCAL PRINT (ESC [5i ... ESC [4i)
