@@ -21,6 +21,7 @@ namespace ValvoVia.Sockets.WinPTY.ConPTY
         private IntPtr m_hPseudoConsole;
         private IntPtr m_pAttributeList;
         private PROCESS_INFORMATION m_ProcessInfo;
+        private SafeProcessHandle m_hProcess;
 
         private IChPseudoConsole() { }
 
@@ -72,12 +73,17 @@ namespace ValvoVia.Sockets.WinPTY.ConPTY
             if (!CreateProcessW(null, new StringBuilder(strCommandLine), IntPtr.Zero, IntPtr.Zero, false, EXTENDED_STARTUPINFO_PRESENT | CREATE_UNICODE_ENVIRONMENT,
                     IntPtr.Zero, string.IsNullOrEmpty(strStartInFolderPath) ? null : strStartInFolderPath, ref StartupInfo, out m_ProcessInfo))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
+            m_hProcess = new SafeProcessHandle(m_ProcessInfo.hProcess, true);
 
             StringBuilder sbExePath = new StringBuilder(1024);
             int iLength = sbExePath.Capacity;
             if (QueryFullProcessImageNameW(m_ProcessInfo.hProcess, 0, sbExePath, ref iLength))
                 ExePathFromProcess = sbExePath.ToString(0, iLength);
         }
+
+        /// <summary>Returns once the process has exited (ConPTY keeps ReadPipe open after that). The handle stays open
+        /// while it waits, even if the console is disposed meanwhile.</summary>
+        public void WaitForProcessExit() => WaitForSingleObject(m_hProcess, uint.MaxValue);
 
         public void NotifyConsoleSizeChange(int iColumns, int iRows)
         {
@@ -103,7 +109,7 @@ namespace ValvoVia.Sockets.WinPTY.ConPTY
             }
             if (m_ProcessInfo.hProcess != IntPtr.Zero)
             {
-                CloseHandle(m_ProcessInfo.hProcess);
+                m_hProcess.Dispose();
                 CloseHandle(m_ProcessInfo.hThread);
                 m_ProcessInfo = default;
             }
@@ -162,6 +168,9 @@ namespace ValvoVia.Sockets.WinPTY.ConPTY
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr hObject);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern uint WaitForSingleObject(SafeProcessHandle hHandle, uint dwMilliseconds);
 
         #endregion
     }

@@ -169,6 +169,7 @@ namespace ValvoVia.Sockets.WinPTY
 				OnConnected();
 
 				_ = Task.Run(() => { ClientLoop(); });
+				_ = Task.Run(() => { m_PseudoConsole?.WaitForProcessExit(); Close(); }); // the process has exited: the link ends
 			}
 			catch(Exception ex)
 			{
