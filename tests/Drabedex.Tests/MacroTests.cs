@@ -53,6 +53,23 @@ public class MacroTests
 		Assert.True(run.Completed.Wait(10000));
 	}
 
+	// The pane's stop (IChTerminal.EndMacro): a macro stopped in its wait sends nothing more and ends at once.
+	[Fact]
+	public void Abort_StopsTheRunningMacroInItsWait()
+	{
+		var run = new IChRun();
+		run.Macro.Load(new MemoryStream(Encoding.UTF8.GetBytes("#send first\n#wait 5000\n#send second\n")));
+		Assert.True(run.Macro.Run());
+
+		Assert.Equal("first", run.Next());
+		Thread.Sleep(500);
+		Assert.True(run.Macro.IsRunning());
+		run.Macro.Abort();
+		Assert.True(run.Completed.Wait(2000));
+		Assert.False(run.Macro.IsRunning());
+		Assert.True(run.NothingSentFor(300));
+	}
+
 	// Each line waits until no data came in for the wait time; the stored wait time stays as the user set it.
 	[Fact]
 	public void SlowPaste_TimeMode_SendsLineByLineAfterQuiet()

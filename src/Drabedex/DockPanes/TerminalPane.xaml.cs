@@ -46,6 +46,7 @@ namespace Drabedex.DockPanes
             m_Session.SetLinkStateChangedCallback(OnLinkStateChanged);
 
             TerminalScreen.TERM.SetOptions(App.GlobalSettings.TERMINAL);
+            InitTerminalCommands();
             TerminalScreen.TERM.GotNewWindowTitle += TERM_GotNewWindowTitle;
             TerminalScreen.TERM.SetLocalPrintStateChangedCallback(OnLocalPrintStateChanged);
             TerminalScreen.TerminalSizeChanged += (sender, e) => m_Session.NotifyTerminalSizeChange();
@@ -159,14 +160,6 @@ namespace Drabedex.DockPanes
                 SessionToken.ConfigurationProfile = Profile;
             }
 
-            if (!string.IsNullOrEmpty(SessionToken.MacroFile))
-            {
-                IChMacro Macro = new IChMacro(SendText);
-                using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(System.IO.Path.Combine(App.HomeFolderManager.GetAbsFolderPath(IChHomeFolderManager.EnumHomeFolder.Macros), SessionToken.MacroFile)))
-                    Macro.Load(STREAM_Macro);
-                TerminalScreen.TERM.SetMacro(Macro);
-            }
-
             SetTitle(string.IsNullOrEmpty(SessionToken.FilePath) ? m_Session.SessionTokenUrl : SessionToken.FileNameOnly);
             StartDataCaptureAfloat(SessionToken.DataCaptureMode);
             return Task.FromResult(true);
@@ -197,7 +190,8 @@ namespace Drabedex.DockPanes
                     TerminalScreen.TERM.SessionDataCapture_OnSessionStarted($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {m_Session.SessionTokenUrl}");
                     m_Session.NotifyTerminalSizeChange();
                     App.HomeFolderManager.AddRecentSession(m_Session.SessionTokenUrl);
-                    TerminalScreen.TERM.StartMacro();
+                    if (!string.IsNullOrEmpty(m_SessionToken?.MacroFile))
+                        RunMacroFile(m_SessionToken.MacroFile);
                     TerminalScreen.Focus();
                     break;
 
@@ -355,7 +349,7 @@ namespace Drabedex.DockPanes
             ChXZModemStatusPane StatusPane = new ChXZModemStatusPane();
             StatusPane.Init(XZModem);
             TerminalScreen.TERM.XZModem_START(XZModem);
-            StatusPane.Show(LayoutRootGrid);
+            ShowXZModemStatusAfloat(StatusPane);
         }
 
         private void DataCapture_Click(object sender, RoutedEventArgs e)
@@ -393,6 +387,89 @@ namespace Drabedex.DockPanes
                     return true;
             }
             return true;
+        }
+
+        //
+        // PASTE, SLOW PASTE, FIND, COMMAND MACRO; scrollback size, bell, X/ZModem result
+        //
+        private void InitTerminalCommands()
+        {
+            ApplyScrollbackBufferSize(null, null);
+            System.ComponentModel.PropertyChangedEventManager.AddHandler(App.GlobalSettings.TERMINAL, ApplyScrollbackBufferSize, nameof(App.GlobalSettings.TERMINAL.ScrollbackBufferSize));
+            TerminalScreen.TERM.GotBellSoundChar += (sender, e) => this.DispatchToUI(() => (Application.Current.MainWindow as MainWindow)?.PlayBeep(TerminalScreen.TERM.BeepSoundFileName, TerminalScreen.TERM.BeepSoundVolume));
+            TerminalScreen.ContextMenuOpening += (sender, e) => { if (TerminalScreen.TERM.OPT.EnableRightClickPaste && e.CursorLeft >= 0) Paste_Click(sender, e); };
+            TerminalScreen.ContextMenu.Opened += CommandMacroMenu_Opened;
+            TerminalScreen.AttachFindTextBox(FindTextBox);
+            FindTextBox.KeyDown += FindTextBox_KeyDown;
+        }
+
+        private void ApplyScrollbackBufferSize(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            TerminalScreen.ScrollbackBufferSize = App.GlobalSettings.TERMINAL.ScrollbackBufferSize;
+        }
+
+        private void Paste_Click(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            TerminalScreen.PasteFromClipboard();
+        }
+
+        private void SlowPaste_Click(object sender, RoutedEventArgs e)
+        {
+            IChMacro Macro = new IChMacro(SendText);
+            if (new IChSlowPaste().AddMacroCommandFromText(Macro, SharedUtil.GetTextFromClipboard()))
+                TerminalScreen.TERM.SetMacro(Macro, true);
+        }
+
+        private void Find_Click(object sender, RoutedEventArgs e)
+        {
+            FindTextBox.Visibility = Visibility.Visible;
+            this.DispatchToUI(() => FindTextBox.Focus());
+        }
+
+        private void FindTextBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key != System.Windows.Input.Key.Escape)
+                return;
+            FindTextBox.Visibility = Visibility.Collapsed;
+            TerminalScreen.Focus();
+        }
+
+        // The home folder's macro files, each run in the session as the address-book entry's one; and the running one's stop.
+        private void CommandMacroMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            List<string> LIST_strMacroFiles = new List<string>();
+            App.HomeFolderManager.GetFiles_Macro(LIST_strMacroFiles);
+            CommandMacroMenuItem.Items.Clear();
+            foreach (string strMacroFile in LIST_strMacroFiles)
+                CommandMacroMenuItem.Items.Add(new MenuItem { Header = strMacroFile, Tag = strMacroFile, IsEnabled = m_Session.IsUserInteractionReady() });
+            CommandMacroMenuItem.Items.Add(new MenuItem { Header = AppTextAssets.UIDisplayText.Abort, IsEnabled = TerminalScreen.IsMacroRunning });
+        }
+
+        private void CommandMacro_Click(object sender, RoutedEventArgs e)
+        {
+            if ((e.OriginalSource as MenuItem)?.Tag is string strMacroFile)
+                RunMacroFile(strMacroFile);
+            else
+                TerminalScreen.TERM.EndMacro();
+        }
+
+        // A macro file of the home folder (named without ".txt"), run in the session. An address-book entry's one is run once
+        // the session is ready: applying the session's profile resets the terminal, which drops a macro set before.
+        private void RunMacroFile(string strMacroFile)
+        {
+            IChMacro Macro = new IChMacro(SendText);
+            using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(App.HomeFolderManager.GetAbsFilePath(IChHomeFolderManager.EnumHomeFolder.Macros, strMacroFile + ".txt")))
+                Macro.Load(STREAM_Macro);
+            TerminalScreen.TERM.SetMacro(Macro, true);
+        }
+
+        private async void ShowXZModemStatusAfloat(ChXZModemStatusPane StatusPane)
+        {
+            await StatusPane.DoShowAsync(LayoutRootGrid);
+            string strMsg = StatusPane.GetLastMsg(out string strTitle);
+            if (!string.IsNullOrEmpty(strMsg))
+                ChInlineMsgBox.ShowAfloat_ERROR(LayoutRootGrid, strMsg, strTitle);
         }
 
         //
