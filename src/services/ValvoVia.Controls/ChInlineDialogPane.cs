@@ -23,7 +23,7 @@ namespace ValvoVia.Controls
       public static readonly DependencyProperty ContentPaddingProperty = DependencyProperty.Register("ContentPadding", typeof(Thickness), typeof(ChInlineDialogPane));
       public static readonly DependencyProperty ContentMaxWidthProperty = DependencyProperty.Register("ContentMaxWidth", typeof(double), typeof(ChInlineDialogPane), new PropertyMetadata(double.PositiveInfinity));
       public static readonly DependencyProperty IsContentDraggedProperty = DependencyProperty.Register("IsContentDragged", typeof(bool), typeof(ChInlineDialogPane), new PropertyMetadata(false));
-      public static readonly DependencyProperty CommitButtonsProperty = DependencyProperty.Register("CommitButtons", typeof(ChCommitButtonsBar.EnumCommitButtonSet), typeof(ChInlineDialogPane));
+      public static readonly DependencyProperty CommitButtonsProperty = DependencyProperty.Register("CommitButtons", typeof(ChCommitButtonsBar.EnumCommitButtonSet), typeof(ChInlineDialogPane), new PropertyMetadata(ChCommitButtonsBar.EnumCommitButtonSet.OkCancel));
       public static readonly DependencyProperty OkButtonContentProperty = DependencyProperty.Register("OkButtonContent", typeof(object), typeof(ChInlineDialogPane), new PropertyMetadata("Ok"));
       public static readonly DependencyProperty IsOkButtonEnabledProperty = DependencyProperty.Register("IsOkButtonEnabled", typeof(bool), typeof(ChInlineDialogPane), new PropertyMetadata(true));
       public static readonly DependencyProperty NoButtonContentProperty = DependencyProperty.Register("NoButtonContent", typeof(object), typeof(ChInlineDialogPane), new PropertyMetadata("No"));
