@@ -216,12 +216,28 @@ namespace Telerik.Windows.Controls
 		/// <summary>The text edited in place: the value at the tree's TextSearch.TextPath or DisplayMemberPath, else the header's text.</summary>
 		internal string GetItemText()
 		{
-			RadTreeView tree = ParentTreeView;
-			string strPath = (tree == null ? null : TextSearch.GetTextPath(tree)) is { Length: > 0 } p ? p : tree?.DisplayMemberPath;
 			object item = Item;
-			if (!string.IsNullOrEmpty(strPath) && item?.GetType().GetProperty(strPath, BindingFlags.Public | BindingFlags.Instance) is PropertyInfo prop)
+			if (GetItemTextProperty(item) is PropertyInfo prop)
 				return prop.GetValue(item)?.ToString();
 			return Header as string ?? this.FindChildByType<TextBlock>()?.Text ?? Header?.ToString();
+		}
+
+		private PropertyInfo GetItemTextProperty(object item)
+		{
+			RadTreeView tree = ParentTreeView;
+			string strPath = (tree == null ? null : TextSearch.GetTextPath(tree)) is { Length: > 0 } p ? p : tree?.DisplayMemberPath;
+			return string.IsNullOrEmpty(strPath) ? null : item?.GetType().GetProperty(strPath, BindingFlags.Public | BindingFlags.Instance);
+		}
+
+		/// <summary>The edited value: for a bound item, a copy of the item whose text property holds the new text (the item itself is left as it is), else the text.</summary>
+		private object GetEditedValue(string strNewValue)
+		{
+			object item = Item;
+			if (item == this || GetItemTextProperty(item) is not { CanWrite: true } prop)
+				return strNewValue;
+			object itemCopy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(item, null);
+			prop.SetValue(itemCopy, strNewValue);
+			return itemCopy;
 		}
 
 		public bool BeginEdit()
@@ -269,7 +285,7 @@ namespace Telerik.Windows.Controls
 			string strNewValue = m_EditTextBox.Text;
 			EndEdit();
 			if (!Equals(strNewValue, m_OldValue))
-				ParentTreeView?.RaiseEdited(this, m_OldValue, strNewValue);
+				ParentTreeView?.RaiseEdited(this, m_OldValue, GetEditedValue(strNewValue));
 			return true;
 		}
 
