@@ -74,6 +74,16 @@ public class SessionTokenTests : IDisposable
 		Assert.False(loaded.IsModified);
 	}
 
+	// Only the saved settings mark them modified: state kept elsewhere (the master key, the settings window's home folder) does not hold the window open.
+	[Fact]
+	public void GlobalSettings_StateOutsideTheFile_LeavesThemUnmodified()
+	{
+		IChGlobalSettings settings = new IChGlobalSettings();
+		settings.LoadFromHomeFolder(m_strHome);
+		settings.HasPassphraseMasterKey = true;
+		Assert.False(settings.IsModified);
+	}
+
 	[Fact]
 	public void ConnectionSettingsInUrlQuery_EncodeDecode()
 	{

@@ -2,7 +2,6 @@ using ValvoVia;
 using ValvoVia.Terminal;
 using System.ComponentModel;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -140,16 +139,6 @@ namespace Drabedex.DataModels
             FILE_TRANSFER.PropertyChanged += MemberPropertyChanged;
             LOGIN_AGENT.PropertyChanged += MemberPropertyChanged;
             PRINT.PropertyChanged += MemberPropertyChanged;
-        }
-
-        protected override bool SetValue<T>(ref T TargetProperty, T NewValue, [CallerMemberName] string strPropertyName = null)
-        {
-            if (!base.SetValue(ref TargetProperty, NewValue, strPropertyName))
-                return false;
-
-            if (strPropertyName != nameof(IsModified))
-                IsModified = true;
-            return true;
         }
 
         private void MemberPropertyChanged(object sender, PropertyChangedEventArgs e)
