@@ -2,11 +2,11 @@ namespace ValvoVia.Sockets
 {
 	public enum EnumLinkState
 	{
+		Disconnected,
 		Created,
 		Connecting,
 		Connected,
-		UserInteractionReady,
-		Disconnected
+		UserInteractionReady
 	}
 
 	public enum EnumErrorCode
