@@ -1,7 +1,7 @@
 // Stand-in for Telerik UI for WPF docking: RadDocking holds split containers, pane groups and panes in a
 // plain layout (docked containers round the document host; floating ones in tool windows; unpinned panes
-// stay where they are), raises the docking events the program handles and saves or loads the layout as
-// XML, where the RadDocking.SerializationTag attached property names the elements for the program.
+// in auto-hide areas at the docking's edges), raises the docking events the program handles and saves or
+// loads the layout as XML, where the RadDocking.SerializationTag attached property names the elements for the program.
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -82,6 +82,7 @@ namespace Telerik.Windows.Controls
 			if (bHidden)
 				IsActive = false;
 			PaneGroup?.UpdateVisibility();
+			(Parent as AutoHideArea)?.UpdateShown();
 			DockingLogicalTreeHelper.GetParentToolWindow(this)?.UpdateShown();
 			docking?.RaisePaneStateChange(this);
 		}
@@ -98,6 +99,7 @@ namespace Telerik.Windows.Controls
 				else if (docking.ActivePane == this)
 					docking.ActivePane = null;
 			}
+			(Parent as AutoHideArea)?.UpdateShown();
 		}
 
 		/// <summary>Moves the pane into a tool window of its own that can be docked again.</summary>
@@ -116,13 +118,7 @@ namespace Telerik.Windows.Controls
 
 		public RadPaneGroup()
 		{
-			// The group's own list mirrors into the TabControl's items.
-			Items.CollectionChanged += (s, e) =>
-			{
-				base.Items.Clear();
-				foreach (object item in Items)
-					base.Items.Add(item);
-			};
+			Items.CollectionChanged += (s, e) => MirrorItems();
 			m_DropDownMenu.Closed += (s, e) => DropDownClosed?.Invoke(this, new DropDownEventArgs(EnumeratePanes().ToList()));
 		}
 
@@ -134,6 +130,17 @@ namespace Telerik.Windows.Controls
 		public event EventHandler<DropDownEventArgs> DropDownClosed;
 
 		public IEnumerable<RadPane> EnumeratePanes() => Items.OfType<RadPane>();
+
+		/// <summary>The group's own list mirrors into the TabControl's items, but for unpinned panes (they are in the docking's auto-hide areas).</summary>
+		internal void MirrorItems()
+		{
+			List<object> LIST_Shown = Items.Where(i => (i as RadPane)?.IsPinned != false).ToList();
+			if (LIST_Shown.SequenceEqual(base.Items.Cast<object>()))
+				return;
+			base.Items.Clear();
+			foreach (object item in LIST_Shown)
+				base.Items.Add(item);
+		}
 
 		protected override DependencyObject GetContainerForItemOverride() => new RadPane();
 		protected override bool IsItemItsOwnContainerOverride(object item) => item is RadPane;
@@ -178,9 +185,9 @@ namespace Telerik.Windows.Controls
 
 		internal void UpdateVisibility()
 		{
-			Visibility = EnumeratePanes().Any(p => !p.IsHidden) ? Visibility.Visible : Visibility.Collapsed;
+			Visibility = EnumeratePanes().Any(p => !p.IsHidden && p.IsPinned) ? Visibility.Visible : Visibility.Collapsed;
 			if (SelectedPane == null || SelectedPane.IsHidden)
-				SelectedItem = EnumeratePanes().FirstOrDefault(p => !p.IsHidden);
+				SelectedItem = EnumeratePanes().FirstOrDefault(p => !p.IsHidden && p.IsPinned);
 			DockingLogicalTreeHelper.GetParentSplitContainer(this)?.UpdateVisibility();
 		}
 	}
@@ -256,6 +263,7 @@ namespace Telerik.Windows.Controls
 	{
 		private readonly DockPanel m_DockPanel = new DockPanel();
 		private readonly Dictionary<object, ToolWindow> m_DICT_ToolWindows = new Dictionary<object, ToolWindow>();
+		private readonly AutoHideArea[] m_ARR_AutoHideAreas = new[] { Dock.Left, Dock.Top, Dock.Right, Dock.Bottom }.Select(d => new AutoHideArea { TabStripPlacement = d }).ToArray();
 		private RadPane m_ActivePane;
 
 		public static readonly DependencyProperty SerializationTagProperty = DependencyProperty.RegisterAttached("SerializationTag", typeof(string), typeof(RadDocking));
@@ -329,6 +337,7 @@ namespace Telerik.Windows.Controls
 
 		internal void OnPinnedChanged(RadPane pane)
 		{
+			UpdateAutoHideAreas();
 			(pane.IsPinned ? Pin : Unpin)?.Invoke(this, new StateChangeEventArgs(pane));
 			RaisePaneStateChange(pane);
 		}
@@ -375,6 +384,12 @@ namespace Telerik.Windows.Controls
 		internal void Relayout()
 		{
 			m_DockPanel.Children.Clear();
+			foreach (AutoHideArea area in m_ARR_AutoHideAreas)
+			{
+				DockPanel.SetDock(area, area.TabStripPlacement);
+				m_DockPanel.Children.Add(area);
+			}
+			UpdateAutoHideAreas();
 			foreach (FrameworkElement element in Items.OfType<FrameworkElement>().Where(i => i != DocumentHost))
 			{
 				DockState enPosition = (element as RadSplitContainer)?.InitialPosition ?? DockState.DockedLeft;
@@ -396,6 +411,22 @@ namespace Telerik.Windows.Controls
 			{
 				m_DICT_ToolWindows[item].Close();
 				m_DICT_ToolWindows.Remove(item);
+			}
+		}
+
+		/// <summary>Unpinned panes leave their groups' tabs for the auto-hide area at the side where their group docks; pinned ones go back.</summary>
+		private void UpdateAutoHideAreas()
+		{
+			List<RadPane> LIST_Panes = Panes.ToList();
+			foreach (AutoHideArea area in m_ARR_AutoHideAreas)
+				foreach (RadPane pane in area.Items.OfType<RadPane>().Where(p => p.IsPinned || !LIST_Panes.Contains(p)).ToList())
+					area.Items.Remove(pane);
+			foreach (RadPaneGroup group in EnumeratePaneGroups())
+			{
+				group.MirrorItems();
+				DockState enPosition = RootElements.OfType<RadSplitContainer>().FirstOrDefault(s => s.EnumeratePaneGroups().Contains(group))?.InitialPosition ?? DockState.DockedLeft;
+				foreach (RadPane pane in group.EnumeratePanes().Where(p => !p.IsPinned && p.Parent == null))
+					m_ARR_AutoHideAreas[enPosition >= DockState.FloatingDockable ? 0 : (int)enPosition].Items.Add(pane);
 			}
 		}
 
@@ -586,18 +617,59 @@ namespace Telerik.Windows.Controls.Docking
 		IEnumerable<RadPane> EnumeratePanes();
 	}
 
-	/// <summary>The tab strip of unpinned panes; the stand-in keeps unpinned panes in their groups and shows no such strip.</summary>
+	/// <summary>The tab strip of unpinned panes at an edge of the docking; a click on a tab activates its pane, and the
+	/// selected pane slides out beside the strip (PART_Popup) while it is active.</summary>
+	[TemplatePart(Name = "PART_Popup", Type = typeof(Popup))]
 	public class AutoHideArea : TabControl
 	{
+		static AutoHideArea()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(AutoHideArea), new FrameworkPropertyMetadata(typeof(AutoHideArea)));
+		}
+
+		private Popup m_Popup;
+
+		public AutoHideArea()
+		{
+			// After the tab's own handling (it marks the click handled) and the program's preview handlers.
+			AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) =>
+			{
+				if ((e.OriginalSource as DependencyObject)?.ParentOfType<RadPane>() is RadPane pane && pane.Parent == this && !pane.IsActive)
+					pane.IsActive = true;
+			}), true);
+		}
+
 		public bool AllowDragReorder { get; set; }
 		public RadPane SelectedPane => SelectedItem as RadPane;
 
 		public new event RadSelectionChangedEventHandler SelectionChanged;
 
+		public override void OnApplyTemplate()
+		{
+			base.OnApplyTemplate();
+			m_Popup = GetTemplateChild("PART_Popup") as Popup;
+			UpdateShown();
+		}
+
+		protected override void OnItemsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+		{
+			base.OnItemsChanged(e);
+			UpdateShown();
+		}
+
 		protected override void OnSelectionChanged(SelectionChangedEventArgs e)
 		{
 			base.OnSelectionChanged(e);
+			UpdateShown();
 			SelectionChanged?.Invoke(this, new RadSelectionChangedEventArgs(e.RoutedEvent, e.RemovedItems, e.AddedItems));
+		}
+
+		/// <summary>Shown while it holds a visible pane; the selected pane slides out while it is active.</summary>
+		internal void UpdateShown()
+		{
+			Visibility = Items.OfType<RadPane>().Any(p => !p.IsHidden) ? Visibility.Visible : Visibility.Collapsed;
+			if (m_Popup != null)
+				m_Popup.IsOpen = SelectedPane is RadPane pane && pane.IsActive && !pane.IsHidden;
 		}
 	}
 
