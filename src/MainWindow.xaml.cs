@@ -1436,8 +1436,8 @@ namespace Drabedex
 			paneGroup.DropDownClosed += DockPaneGroup_DropDownClosed;
 
 			// NOTE: ペーンの数を監視しながら MainWindow 画面タイトルを置き換える
-			((INotifyCollectionChanged)paneGroup.Items).CollectionChanged -= DockPaneGroupItems_CollectionChanged;
-			((INotifyCollectionChanged)paneGroup.Items).CollectionChanged += DockPaneGroupItems_CollectionChanged;
+			paneGroup.Items.CollectionChanged -= DockPaneGroupItems_CollectionChanged;
+			paneGroup.Items.CollectionChanged += DockPaneGroupItems_CollectionChanged;
 
 			if (DOCK_InitPaneGroupVisual(paneGroup) == false)
 			{

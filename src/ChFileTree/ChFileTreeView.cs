@@ -62,9 +62,9 @@ namespace Drabedex.Controls
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        protected override void OnGotFocus(RoutedEventArgs e)
+        protected override void OnGotFocus(object sender, RoutedEventArgs e)
         {
-            base.OnGotFocus(e);
+            base.OnGotFocus(sender, e);
             if (IsEditing)
             {
                 // Handling a change of the focus while in editing mode:

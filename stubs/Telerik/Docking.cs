@@ -41,13 +41,11 @@ namespace Telerik.Windows.Controls
 			new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadPane)d).Docking?.OnPinnedChanged((RadPane)d)));
 		public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register(nameof(IsActive), typeof(bool), typeof(RadPane),
 			new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadPane)d).OnIsActiveChanged((bool)e.NewValue)));
-		public static readonly DependencyProperty CanUserCloseProperty = DependencyProperty.Register(nameof(CanUserClose), typeof(bool), typeof(RadPane), new PropertyMetadata(true));
 
 		public object Title { get => GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 		public bool IsHidden { get => (bool)GetValue(IsHiddenProperty); set => SetValue(IsHiddenProperty, value); }
 		public bool IsPinned { get => (bool)GetValue(IsPinnedProperty); set => SetValue(IsPinnedProperty, value); }
 		public bool IsActive { get => (bool)GetValue(IsActiveProperty); set => SetValue(IsActiveProperty, value); }
-		public bool CanUserClose { get => (bool)GetValue(CanUserCloseProperty); set => SetValue(CanUserCloseProperty, value); }
 		public bool IsDockable { get; set; } = true;
 		public bool IsFloatingOnly { get; internal set; }
 		public RadPaneGroup PaneGroup => Parent as RadPaneGroup;
@@ -484,7 +482,7 @@ namespace Telerik.Windows.Controls
 				break;
 			case RadPane pane:
 				WriteElement(writer, pane, null, ("Header", pane.Header as string), ("Title", pane.Title as string), ("IsHidden", pane.IsHidden.ToString()),
-					("IsPinned", pane.IsPinned.ToString()), ("IsFloatingOnly", pane.IsFloatingOnly.ToString()), ("CanUserClose", pane.CanUserClose.ToString()));
+					("IsPinned", pane.IsPinned.ToString()), ("IsFloatingOnly", pane.IsFloatingOnly.ToString()));
 				break;
 			}
 		}
@@ -575,7 +573,6 @@ namespace Telerik.Windows.Controls
 					Header = Attribute("Header", null),
 					IsHidden = Attribute("IsHidden", null) == bool.TrueString,
 					IsPinned = Attribute("IsPinned", null) != bool.FalseString,
-					CanUserClose = Attribute("CanUserClose", null) != bool.FalseString,
 					IsFloatingOnly = Attribute("IsFloatingOnly", null) == bool.TrueString,
 				};
 				if (Attribute("Title", null) is string strTitle)

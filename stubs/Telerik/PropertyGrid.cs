@@ -27,8 +27,6 @@ namespace Telerik.Windows.Controls
 			new PropertyMetadata(false, (d, e) => ((RadPropertyGrid)d).ScheduleRebuild()));
 		public static readonly DependencyProperty EditorTemplateSelectorProperty = DependencyProperty.Register(nameof(EditorTemplateSelector), typeof(DataTemplateSelector), typeof(RadPropertyGrid),
 			new PropertyMetadata(null, (d, e) => ((RadPropertyGrid)d).ScheduleRebuild()));
-		public static readonly DependencyProperty LabelColumnWidthProperty = DependencyProperty.Register(nameof(LabelColumnWidth), typeof(GridLength), typeof(RadPropertyGrid),
-			new PropertyMetadata(new GridLength(1, GridUnitType.Star)));
 
 		public RadPropertyGrid()
 		{
@@ -38,7 +36,6 @@ namespace Telerik.Windows.Controls
 		public object Item { get => GetValue(ItemProperty); set => SetValue(ItemProperty, value); }
 		public bool IsGrouped { get => (bool)GetValue(IsGroupedProperty); set => SetValue(IsGroupedProperty, value); }
 		public DataTemplateSelector EditorTemplateSelector { get => (DataTemplateSelector)GetValue(EditorTemplateSelectorProperty); set => SetValue(EditorTemplateSelectorProperty, value); }
-		public GridLength LabelColumnWidth { get => (GridLength)GetValue(LabelColumnWidthProperty); set => SetValue(LabelColumnWidthProperty, value); }
 		public PropertyDefinitionCollection PropertyDefinitions { get; } = new PropertyDefinitionCollection();
 
 		// Only definitions the program adds are shown; these switches are kept for its markup.
@@ -91,7 +88,7 @@ namespace Telerik.Windows.Controls
 		private FrameworkElement CreateRow(PropertyDefinition def)
 		{
 			Grid row = new Grid { Margin = new Thickness(2), DataContext = def };
-			row.ColumnDefinitions.Add(new ColumnDefinition { Width = LabelColumnWidth });
+			row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 			row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
 			row.SetBinding(VisibilityProperty, new Binding(nameof(PropertyDefinition.Visibility)) { Source = def });
 

@@ -353,11 +353,8 @@ namespace Telerik.Windows.DragDrop
 
 	public static class DragDropManager
 	{
-		public static readonly DependencyProperty AllowCapturedDragProperty = DependencyProperty.RegisterAttached("AllowCapturedDrag", typeof(bool), typeof(DragDropManager),
-			new PropertyMetadata(true));
-
-		public static bool GetAllowCapturedDrag(DependencyObject obj) => (bool)obj.GetValue(AllowCapturedDragProperty);
-		public static void SetAllowCapturedDrag(DependencyObject obj, bool value) => obj.SetValue(AllowCapturedDragProperty, value);
+		// The stand-in's drag and drop never captures the mouse, so there is nothing to allow or refuse.
+		public static void SetAllowCapturedDrag(DependencyObject obj, bool value) { }
 
 		private static void AddHandler(UIElement element, RoutedEvent routedEvent, DragEventHandler handler, bool bHandledEventsToo)
 		{
