@@ -695,6 +695,7 @@ namespace ValvoVia.Sockets.SSH2
 						if ( m_FileTransferStatus?.IsTransferCompleted == true )
 						{
 							m_FileTransferStatus.Reset();
+							m_FileTransferStatus.IsTransferCompleted = true;	// The server's OK ends the completed file; nothing is left in transfer
 						}
 					}
 					break;
@@ -2102,7 +2103,10 @@ namespace ValvoVia.Sockets.SSH2
 						CommitCmd_READ(FileTransferStatus.LastSentReqID, uOffset, _CONST_iDownloadReadSize, false);
 					}
 
-					FileTransferStatus.WaitForLastReply(this);
+					if ( FileTransferStatus.FileSize > 0 )
+					{	// No read request is sent for an empty file: no reply to wait for
+						FileTransferStatus.WaitForLastReply(this);
+					}
 
 					if ( !FileTransferStatus.GotEOF && (m_REPLY.StatusCode == SSH_FX_OK) &&
 						 (FileTransferStatus.LocalFileStream?.Position == FileTransferStatus.FileSize) )
@@ -4548,6 +4552,14 @@ namespace ValvoVia.Sockets.SSH2
 			LocalChannels_REMOVE(CHANNEL_new);
 
 			throw new Exception(TargetChannelSession.ErrorMsg);
+		}
+
+		public void CloseSession()
+		{	// Closes the session channels (SFTP, SCP, exec) opened on this link; the terminal's own channel stays open
+			foreach ( IChChannel CHANNEL_each in m_LIST_LocalChannels.ToArray() )
+			{
+				(CHANNEL_each.ObjUserArgs as IChSessionChannel)?.Close();
+			}
 		}
 
 		public override void Close()

@@ -111,6 +111,7 @@ namespace ValvoVia.Terminal
                 RemoteFileItem.Name,
                 RemoteFileItem.Size,
                 strLocalFolderAbsPath);
+            FileModifiedTime = RemoteFileItem.Timestamp;
         }
 
         public void Init_DOWNLOAD(string strFileName, long iFileSize, string strLocalFolderAbsPath)
