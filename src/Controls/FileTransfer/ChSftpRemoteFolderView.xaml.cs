@@ -24,6 +24,8 @@ namespace Drabedex.Controls.FileTransfer
 	{
 		private const string _CONST_strParentFolderName = "..";
 
+		private IChSSH2 m_CoreSSH2;
+		private CodePage m_enCharCodePage;
 		private IChSSH2.IChSFTP m_SFTP_client;
 		private Task m_TASK_Open;
 		private string m_strCurrentFolderPath = string.Empty;
@@ -36,6 +38,17 @@ namespace Drabedex.Controls.FileTransfer
 		public ChSftpRemoteFolderView()
 		{
 			InitializeComponent();
+			Loaded += ChSftpRemoteFolderView_Loaded;
+		}
+
+		// Shown again after its SFTP was closed (back from a transfer): opens it again and lists the folder.
+		private void ChSftpRemoteFolderView_Loaded(object sender, RoutedEventArgs e)
+		{
+			if (m_SFTP_client == null && m_CoreSSH2 != null)
+			{
+				m_SFTP_client = new IChSSH2.IChSFTP(m_CoreSSH2, m_enCharCodePage);
+				RefreshAfloat();
+			}
 		}
 
 		public string CurrentFolderPath
@@ -49,7 +62,7 @@ namespace Drabedex.Controls.FileTransfer
 			}
 		}
 
-		public IList SelectedItems => MainListView.SelectedItems;
+		public IList SelectedItems => MainListView.SelectedItems.Cast<IChFileTransferItem>().Where(Item => Item.Name != _CONST_strParentFolderName).ToList();
 		public SelectionMode SelectionMode { get => MainListView.SelectionMode; set => MainListView.SelectionMode = value; }
 		public bool ShowCheckBox { get => CheckBoxColumn.Width > 0; set => CheckBoxColumn.Width = value ? 28 : 0; }
 		public FontFamily ItemsFontFamily { get => MainListView.FontFamily; set => MainListView.FontFamily = value; }
@@ -72,6 +85,8 @@ namespace Drabedex.Controls.FileTransfer
 		public void Init(IChSSH2 CoreSSH2, CodePage enCharCodePage, string strRemoteFolderPath)
 		{
 			CloseSftp();
+			m_CoreSSH2 = CoreSSH2;
+			m_enCharCodePage = enCharCodePage;
 			m_SFTP_client = new IChSSH2.IChSFTP(CoreSSH2, enCharCodePage);
 			m_strCurrentFolderPath = strRemoteFolderPath ?? string.Empty;
 			FolderPathTextBox.Text = m_strCurrentFolderPath;
@@ -121,6 +136,8 @@ namespace Drabedex.Controls.FileTransfer
 
 				IChSSH2.IChSFTP.IChFileTransferItemListBuilder ItemListBuilder = new IChSSH2.IChSFTP.IChFileTransferItemListBuilder();
 				await m_SFTP_client.GetFileItemsAsync(strFolderPath, ItemListBuilder, true);
+				if (!string.IsNullOrEmpty(m_SFTP_client.ErrorMsg))
+					throw new Exception(m_SFTP_client.ErrorMsg);
 
 				List<IChFileTransferItem> LIST_Items = ItemListBuilder.Cast<IChFileTransferItem>().Where(Item => Item.Name != "." && Item.Name != _CONST_strParentFolderName).ToList();
 				LIST_Items.Sort(IChFileTransferItem.CompareNameAsc);
@@ -132,6 +149,7 @@ namespace Drabedex.Controls.FileTransfer
 			}
 			catch (Exception ex)
 			{
+				FolderPathTextBox.Text = m_strCurrentFolderPath;
 				m_FUNC_ShowMsgBox?.Invoke(Win32Helper.GetErrorMessage(ex), MessageBoxImage.Error);
 			}
 			finally
