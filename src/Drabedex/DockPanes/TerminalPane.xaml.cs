@@ -329,6 +329,7 @@ namespace Drabedex.DockPanes
         {
             bool bReady = m_Session.IsUserInteractionReady() && !TerminalScreen.TERM.IsXZModemActive();
             SftpDownloadMenuItem.IsEnabled = bReady && m_Session.GetLinkAs<IChSSH2>() != null;
+            SftpUploadMenuItem.IsEnabled = SftpDownloadMenuItem.IsEnabled;
             XModemDownloadMenuItem.IsEnabled = XModemUploadMenuItem.IsEnabled = ZModemDownloadMenuItem.IsEnabled = ZModemUploadMenuItem.IsEnabled = bReady;
             DataCaptureMenuItem.Header = TerminalScreen.TERM.SessionDataCapture_IsEnabled() ? "Stop data capture" : "Data capture...";
             ReconnectMenuItem.IsEnabled = IsSessionClosed && !string.IsNullOrEmpty(m_strRemoteUrl);
@@ -340,6 +341,13 @@ namespace Drabedex.DockPanes
             ChSftpDownloadPane SftpDownloadPane = new ChSftpDownloadPane();
             SftpDownloadPane.Init(m_Session.GetLinkAs<IChSSH2>(), TerminalScreen.TERM, TerminalScreen);
             SftpDownloadPane.Show(LayoutRootGrid);
+        }
+
+        private void SftpUpload_Click(object sender, RoutedEventArgs e)
+        {
+            ChSftpUploadPane SftpUploadPane = new ChSftpUploadPane();
+            SftpUploadPane.Init(m_Session.GetLinkAs<IChSSH2>(), TerminalScreen.TERM, TerminalScreen);
+            SftpUploadPane.Show(LayoutRootGrid);
         }
 
         private void XZModem_Click(object sender, RoutedEventArgs e)

@@ -107,6 +107,32 @@ namespace Drabedex.Controls.FileTransfer
 			m_FUNC_ShowMsgBox = ShowMsgBoxFunc;
 		}
 
+		// Before the status panel shows: the chosen remote folder is checked over SFTP, a failure goes to ShowMsgBox.
+		// Hands back the list of local paths to add (one a line); null: none to add (the check reads no local path).
+		public static async Task<string?> Door_StartCheckRemoteFoler_BeforeShowStatusPanel_Afloat(IChSSH2 CoreSSH2, string strRemoteFolderPath, CodePage enCharCodePage, Action<string, MessageBoxImage> ShowMsgBox)
+		{
+			IChSSH2.IChSFTP SFTP_client = new(CoreSSH2, enCharCodePage);
+			try {
+				await SFTP_client.OpenAsync();
+				await SFTP_client.GetFileItemsAsync(strRemoteFolderPath, new IChSSH2.IChSFTP.IChFileTransferItemListBuilder(), false);
+				if(!string.IsNullOrEmpty(SFTP_client.ErrorMsg)) {
+					ShowMsgBox($"{strRemoteFolderPath}: {SFTP_client.ErrorMsg}", MessageBoxImage.Error);
+				}
+			}
+			catch(Exception ex) {
+				ShowMsgBox(Win32Helper.GetErrorMessage(ex), MessageBoxImage.Error);
+			}
+			finally {
+				SFTP_client.Close();
+			}
+			return null;
+		}
+
+		public static string[] Door_GetLocalAbsPathsFromList(string strLocalPathList)
+		{
+			return strLocalPathList.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Path.GetFullPath).ToArray();
+		}
+
 		public void Init(IChSSH2 CoreSSH2, CodePage enCharCodePage, string strRemoteFolderPath, IList UploadItemList)
 		{
 			m_SETTINGS.Init(CoreSSH2, enCharCodePage, strRemoteFolderPath);
