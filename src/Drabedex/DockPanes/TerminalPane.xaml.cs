@@ -297,22 +297,24 @@ namespace Drabedex.DockPanes
             IChSSH2 SSH2 = (IChSSH2)sender;
             IChUserInputPrompts Prompts = e.UserInputPrompts;
 
-            ChInlineUserInputBox InputBox = new ChInlineUserInputBox();
-            for (int i = 0; i < Prompts.Prompts.Count; i++)
-            {
-                IChUserInputPrompts.IChPrompt Prompt = Prompts.Prompts[i];
-                string strLabel = (i == 0 && !string.IsNullOrEmpty(Prompts.Message)) ? Prompts.Message + "\n\n" + Prompt.Label : Prompt.Label;
-                if (Prompt.IsPassphrase || !Prompt.IsEcho)
-                    InputBox.AddInput_PASSWORD(i.ToString(), strLabel);
-                else
-                    InputBox.AddInput_TEXT(i.ToString(), strLabel, Prompt.DefaultText);
-            }
-
             List<string> LIST_strResponses = null;
             if (Prompts.Prompts.Count == 1 && Prompts.Prompts[0].KeyFileName != null)
                 LIST_strResponses = await AskPrivateKeyPassphraseAsync(Prompts);
-            else if (await InputBox.ShowAsync(LayoutRootGrid, Prompts.Title))
-                LIST_strResponses = Enumerable.Range(0, Prompts.Prompts.Count).Select(i => InputBox.GetUserInputAs<string>(i.ToString())).ToList();
+            else
+            {
+                ChInlineUserInputBox InputBox = new ChInlineUserInputBox();
+                for (int i = 0; i < Prompts.Prompts.Count; i++)
+                {
+                    IChUserInputPrompts.IChPrompt Prompt = Prompts.Prompts[i];
+                    string strLabel = (i == 0 && !string.IsNullOrEmpty(Prompts.Message)) ? Prompts.Message + "\n\n" + Prompt.Label : Prompt.Label;
+                    if (Prompt.IsPassphrase || !Prompt.IsEcho)
+                        InputBox.AddInput_PASSWORD(i.ToString(), strLabel);
+                    else
+                        InputBox.AddInput_TEXT(i.ToString(), strLabel, Prompt.DefaultText);
+                }
+                if (await InputBox.ShowAsync(LayoutRootGrid, Prompts.Title))
+                    LIST_strResponses = Enumerable.Range(0, Prompts.Prompts.Count).Select(i => InputBox.GetUserInputAs<string>(i.ToString())).ToList();
+            }
 
             string strMsg = null;
             await Task.Run(() => SSH2.CheckUserInputForUserAuth(LIST_strResponses, out strMsg, out _));
