@@ -197,6 +197,7 @@ namespace ValvoVia.Terminal.Session
                         }
 
                         /*  do send text    */
+                        m_bMonitorFeed = true;
                         Send(CMD_current);
                         break;
 
@@ -206,7 +207,7 @@ namespace ValvoVia.Terminal.Session
 
                 /*  START MONITORING    */
                 m_bMonitorFeed = true;
-                if (m_WAITFOR.Timeout == 0 || (CMD_peek != null && CMD_peek.Command == EnumCommand.WaitForText))
+                if (m_WAITFOR.Timeout == 0 || (CMD_peek != null && CMD_peek.Command == EnumCommand.WaitForText && m_WAITFOR.Timeout < 0))
                 {
                     m_WAITFOR.Wait();
                 }
