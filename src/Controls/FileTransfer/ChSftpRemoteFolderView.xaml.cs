@@ -126,7 +126,8 @@ namespace Drabedex.Controls.FileTransfer
 			m_FUNC_ShowProgressRing?.Invoke(true);
 			try
 			{
-				m_TASK_Open ??= m_SFTP_client.OpenAsync();
+				if (m_TASK_Open == null || m_TASK_Open.IsFaulted || m_TASK_Open.IsCanceled)
+					m_TASK_Open = m_SFTP_client.OpenAsync();
 				await m_TASK_Open;
 
 				if (string.IsNullOrEmpty(strFolderPath))
