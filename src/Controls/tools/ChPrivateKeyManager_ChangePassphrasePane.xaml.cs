@@ -290,6 +290,11 @@ namespace Drabedex.Controls
 					return (true);
 				}
 			}
+			catch (Exception ex)
+			{
+				this.ShowMsgBoxAfloat_ERROR(ex, this.CurrentPassphraseBox, null);
+				return (false);
+			}
 			finally
 			{
 				this.ShowProgressRing(false);
