@@ -97,8 +97,9 @@ namespace ValvoVia.Sockets
             }
             catch (Exception exError)
             {
-                if (exError.InnerException is not SocketException exSocekt
-                    || exSocekt.SocketErrorCode != SocketError.ConnectionAborted)
+                if (!this.m_bIsClosed
+                    && (exError.InnerException is not SocketException exSocekt
+                        || exSocekt.SocketErrorCode != SocketError.ConnectionAborted))
                 {
                     this.PostErrorEvent(EnumErrorCode.ErrorMsg, exError);
                     return;
@@ -147,6 +148,7 @@ namespace ValvoVia.Sockets
         {
             using (this.m_AccessLock.EnterScope())
             {
+                this.m_bIsClosed = true;
                 Socket SOCKET = this.m_SOCKET;
                 this.m_SOCKET = null;
 
