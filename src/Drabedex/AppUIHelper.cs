@@ -213,7 +213,8 @@ namespace Drabedex
             NewWindow.WindowStartupLocation = (NewWindow.Owner == null) ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
             OnInitCallback?.Invoke(NewWindow);
 
-            bool? bResult = NewWindow.ShowDialog();
+            NewWindow.ShowDialog();
+            bool? bResult = NewWindow.DialogResult;
             OnCloseCallback?.Invoke(NewWindow, bResult);
         }
 
