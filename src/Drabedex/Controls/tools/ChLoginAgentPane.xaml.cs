@@ -443,7 +443,7 @@ namespace Drabedex.Controls
 			string strAbsFolderPath_SSHAuthKeys = App.HomeFolderManager.DIRPATH_SSHAuthKeys;
 			string strMsg = "No private keys are selected.";
 			string strToClipboard = string.Empty;
-			foreach (IChLoginAuthItem itemAuth in MainListView.SelectedItems)
+			foreach (IChLoginAuthItem itemAuth in new ArrayList(MainListView.SelectedItems))
 			{
 				string strPrivateKeyFileName = itemAuth.SourceCachedItem.FileName;
 				if (string.IsNullOrEmpty(strPrivateKeyFileName) == false)
