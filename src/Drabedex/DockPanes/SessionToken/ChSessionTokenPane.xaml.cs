@@ -41,6 +41,7 @@ namespace Drabedex.DockPanes
         private System.Windows.Media.Brush m_BRUSH_SplitterFocusedBackground;
         private bool m_bNotesPanel_IsVisible;
         private double m_dNotesPanel_Height;
+        private bool m_bNotesSaved;
 
         public string SessionTokenFilePath
         {
@@ -421,6 +422,7 @@ namespace Drabedex.DockPanes
                 }
                 if(IsNotesModified) {
                     m_SessionToken.SaveNotes(NotesTextBox.Text, App.HomeFolderManager);
+                    m_bNotesSaved = true;
                     IsNotesModified = false;
                 }
                 return true;
@@ -532,7 +534,7 @@ namespace Drabedex.DockPanes
             var dlg = new ChSessionTokenPane();
             if(dlg.DoShow(PositionRefControl, strRelFilePathWithoutExt) == true) {
                 enConnectionType = dlg.ConnectionType;
-                bIsNotesModified = dlg.IsNotesModified;
+                bIsNotesModified = dlg.IsNotesModified || dlg.m_bNotesSaved;
                 return true;
             }
             enConnectionType = dlg.ConnectionType;
