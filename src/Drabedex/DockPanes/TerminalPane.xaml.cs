@@ -535,8 +535,16 @@ namespace Drabedex.DockPanes
         private void RunMacroFile(string strMacroFile)
         {
             IChMacro Macro = new IChMacro(SendText);
-            using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(App.HomeFolderManager.GetAbsFilePath(IChHomeFolderManager.EnumHomeFolder.Macros, strMacroFile + ".txt")))
-                Macro.Load(STREAM_Macro);
+            try
+            {
+                using (System.IO.Stream STREAM_Macro = System.IO.File.OpenRead(App.HomeFolderManager.GetAbsFilePath(IChHomeFolderManager.EnumHomeFolder.Macros, strMacroFile + ".txt")))
+                    Macro.Load(STREAM_Macro);
+            }
+            catch (System.IO.IOException ex)
+            {
+                TerminalScreen.WriteStatusLine(ex.Message);
+                return;
+            }
             TerminalScreen.TERM.SetMacro(Macro, true);
         }
 
