@@ -157,9 +157,9 @@ namespace ValvoVia.Terminal
                         strmFile.Dispose();
 
                         if (FileModifiedTime is not null && !string.IsNullOrEmpty(strPath))
-                        { File.SetLastWriteTimeUtc(strPath, FileModifiedTime.Value.UtcDateTime); }
+                        { try { File.SetLastWriteTimeUtc(strPath, FileModifiedTime.Value.UtcDateTime); } catch { } }
                     }
-                    catch { }
+                    catch (Exception ex) { EnsureErrorMsg(ex.Message); }
                 }
                 else
                 {
