@@ -106,6 +106,18 @@ namespace ValvoVia.Controls.Extensions
                 BookmarkCollectionChanged(this, EventArgs.Empty);
         }
 
+        private bool RemoveDeletedBookmarks()
+        {
+            bool bRemoved = false;
+            for (int iIdx = m_COLL_Bookmarks.Count - 1; iIdx >= 0; iIdx--)
+                if (m_COLL_Bookmarks[iIdx].SourceTextAnchor.IsDeleted)
+                {
+                    m_COLL_Bookmarks.RemoveAt(iIdx);
+                    bRemoved = true;
+                }
+            return bRemoved;
+        }
+
         public IChBookmarkManager.EnumBookmarkType? FindBookmark(int iLineNumber)
         {
             try
@@ -142,6 +154,7 @@ namespace ValvoVia.Controls.Extensions
         private bool DoSetBookmark(IChBookmarkManager.EnumBookmarkType enBookmarkType, DocumentLine docLine, bool bToggle)
         {
             bool bRedrawNeeded = false;
+            RemoveDeletedBookmarks();
             int iLineNumber = m_COLL_Bookmarks.BinarySearch(docLine.LineNumber, IChBookmarkItem.Compare);
 
             if (iLineNumber < 0)
@@ -250,7 +263,7 @@ namespace ValvoVia.Controls.Extensions
 
             int iIdx;
             int iLineNumber = m_CTRL_TargetEditor.Document.GetLineByOffset(m_CTRL_TargetEditor.CaretOffset).LineNumber;
-            bool bCollectionChanged = false;
+            bool bCollectionChanged = RemoveDeletedBookmarks();
 
             iIdx = m_COLL_Bookmarks.BinarySearch(iLineNumber, IChBookmarkItem.Compare);
             if (iIdx < 0)
@@ -304,7 +317,7 @@ namespace ValvoVia.Controls.Extensions
 
             int iIdx;
             int iLineNumber = m_CTRL_TargetEditor.Document.GetLineByOffset(m_CTRL_TargetEditor.CaretOffset).LineNumber;
-            bool bCollectionChanged = false;
+            bool bCollectionChanged = RemoveDeletedBookmarks();
 
             iIdx = m_COLL_Bookmarks.BinarySearch(iLineNumber, IChBookmarkItem.Compare);
             if (iIdx < 0)
