@@ -53,7 +53,9 @@ namespace ValvoVia.Text
         {
             if (m_ConvertFunc != null && m_ARR_btSaved != null && m_iSavedBytes > 0)
 			{
-				return m_ConvertFunc.Invoke(m_ARR_btSaved, 0, m_iSavedBytes);
+				int iSavedBytes = m_iSavedBytes;
+				m_iSavedBytes = 0;
+				return m_uCodePage == (uint)CharacterEncoding.CodePage.utf8 ? System.Text.Encoding.UTF8.GetString(m_ARR_btSaved, 0, iSavedBytes) : ByteArrayToString(m_ARR_btSaved, 0, iSavedBytes);
 			}
 
             return string.Empty;
@@ -246,6 +248,7 @@ namespace ValvoVia.Text
                                 k += 2;
                                 continue;
                             }
+                            --k;
                         }
                         else
                         {
