@@ -275,6 +275,10 @@ namespace ValvoVia.Sockets.SSH2
             catch
             {
                 // Something went wrong
+                if (UIOwnerWindow != null)
+                {
+                    UIOwnerWindow.Dispatcher.Invoke(() => UIOwnerWindow.IsHitTestVisible = true);
+                }
                 return null;
             }
 
