@@ -167,7 +167,7 @@ namespace ValvoVia.Sockets.SSH2
 			writer.write_BYTES(m_ARR_btOrigin);
 			writer.write_BYTES(ByteUtil.StringToAsciiByteArray(@""""));
 
-			if (Windows.Security.Cryptography.CryptographicBuffer.Compare(writer.GetBytes().AsBuffer(0, writer.Length), m_ARR_btClientData.AsBuffer()))
+			if (m_ARR_btClientData.Length >= writer.Length && Windows.Security.Cryptography.CryptographicBuffer.Compare(writer.GetBytes().AsBuffer(0, writer.Length), m_ARR_btClientData.AsBuffer(0, writer.Length)))
 			{
 				return base.CalcHash(m_ARR_btClientData, out ARR_btHash, btSigFlags);
 			}
