@@ -411,11 +411,26 @@ namespace ValvoVia.Sockets.Serial
 
 		private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
-			if (m_SerialPort == null)
+			var SEL_dev = m_SerialPort;
+
+			if (SEL_dev == null)
 				return;
 
 			int iPos = 0;
-			int iReceived = m_SerialPort.Read(m_ARR_btRecv, 0, _CONST_iReadBufferSize);
+			int iReceived;
+
+			try
+			{
+				iReceived = SEL_dev.Read(m_ARR_btRecv, 0, _CONST_iReadBufferSize);
+			}
+			catch (InvalidOperationException)
+			{
+				return;
+			}
+			catch (System.IO.IOException)
+			{
+				return;
+			}
 			
 			while (iPos < iReceived)
 				iPos = m_FUNC_ProcessData(m_ARR_btRecv, iPos, iReceived);
