@@ -878,6 +878,7 @@ namespace ValvoVia
         {
             if(ARR_btMpint == null || ARR_btMpint.Length == 0)
             {
+                write_UINT32(0);
                 return;
             }
 
