@@ -116,9 +116,21 @@ namespace ValvoVia.Sockets.SSH2
 			IChUserInputPrompts UserInputPrompts = new IChUserInputPrompts(Name,
 				AppendAuthFailedMsg($"The private key '{Path.GetFileName(m_strPrivateKeyAbsFilePath)}' is protected by a passphrase."), true);
 			string strPublicKeyFilePath = m_strPrivateKeyAbsFilePath + ".pub";
-			UserInputPrompts.AddSSHUserAuthPassphraseBox(_CONST_strInputPrompt_Passphrase, File.Exists(strPublicKeyFilePath) ? IChPublicKeyFile.Load(strPublicKeyFilePath).GetAsBlob() : null,
+			UserInputPrompts.AddSSHUserAuthPassphraseBox(_CONST_strInputPrompt_Passphrase, File.Exists(strPublicKeyFilePath) ? TryLoadPublicKeyBlob(strPublicKeyFilePath) : null,
 				bAllowAutoFill, Path.GetFileName(m_strPrivateKeyAbsFilePath));
 			return UserInputPrompts;
+		}
+
+		private static byte[] TryLoadPublicKeyBlob(string strPublicKeyFilePath)
+		{
+			try
+			{
+				return IChPublicKeyFile.Load(strPublicKeyFilePath)?.GetAsBlob();
+			}
+			catch (Exception)
+			{
+				return null;
+			}
 		}
 
 		// The key unlocked earlier in this program run, from the login agent.
@@ -127,7 +139,15 @@ namespace ValvoVia.Sockets.SSH2
 			if (!IsLoginAgentEnabled() || m_strPrivateKeyAbsFilePath == null || !File.Exists(m_strPrivateKeyAbsFilePath + ".pub"))
 				return false;
 
-			IChPublicKeyFile PublicKeyFile = IChPublicKeyFile.Load(m_strPrivateKeyAbsFilePath + ".pub");
+			IChPublicKeyFile PublicKeyFile;
+			try
+			{
+				PublicKeyFile = IChPublicKeyFile.Load(m_strPrivateKeyAbsFilePath + ".pub");
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 			IChLoginAgent.IChCachedItem CachedItem = new IChLoginAgent.IChCachedItem(PublicKeyFile.SSHKeyIdent, PublicKeyFile.GetAsBlob());
 			if (m_FUNC_LoginAgentQuery(IChLoginAgent.EnumQueryCommand.Find, CachedItem) && CachedItem.AuthData is IChPrivateKeyFile PrivateKeyFile)
 			{
