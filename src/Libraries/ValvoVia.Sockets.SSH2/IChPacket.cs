@@ -93,7 +93,7 @@ public class IChPacket
 
     protected static bool read(int iRead, ref int iOffset, int iMaxOffset)
     {
-        if (iOffset + iRead <= iMaxOffset)
+        if (iRead >= 0 && iRead <= iMaxOffset - iOffset)
         {
             iOffset += iRead;
             return true;
@@ -290,16 +290,27 @@ public class IChPacket
 
     public void WriteEnd(Action<IChPacket> SendFunc)
     {
-        DoWriteEnd(false);
-        SendFunc(this);
-        Monitor.Exit(m_ProtocolSettings);
+        try
+        {
+            DoWriteEnd(false);
+            SendFunc(this);
+        }
+        finally
+        {
+            Monitor.Exit(m_ProtocolSettings);
+        }
     }
 
     public byte[] WriteEnd(bool bReturnRawPayload = false)
     {
-        byte[] arrRawPayload = DoWriteEnd(bReturnRawPayload);
-        Monitor.Exit(m_ProtocolSettings);
-        return arrRawPayload;
+        try
+        {
+            return DoWriteEnd(bReturnRawPayload);
+        }
+        finally
+        {
+            Monitor.Exit(m_ProtocolSettings);
+        }
     }
 
     private byte[] DoWriteEnd(bool bReturnRawPayload = false)
