@@ -71,7 +71,14 @@ namespace ValvoVia.Sockets.SSH2
                 {
                     return false;
                 }
-                m_iSize = sizeof(int) + (int)read_UINT32(m_ARR_btData, 0);
+                var uPacketLength = read_UINT32(m_ARR_btData, 0);
+                if (uPacketLength > int.MaxValue - sizeof(int))
+                {
+                    iUsedSize = -1;
+                    // invalid length, drain
+                    return false;
+                }
+                m_iSize = sizeof(int) + (int)uPacketLength;
             }
             // Simplified: all in one allocation, just check if has full packet, else keep buffering.
             if (m_iWriteOffset + iBlobSize < m_iSize)
@@ -100,7 +107,13 @@ namespace ValvoVia.Sockets.SSH2
                     // blocksize or init padding
                     m_ProtocolSettings.REMOTE.Cipher.Crypt(m_ProtocolSettings.REMOTE.PacketSeqNum, m_ARR_btData, 0, m_ProtocolSettings.REMOTE.Cipher.BlockSize);
                 }
-                m_iSize = sizeof(int) + (int)read_UINT32(m_ARR_btData, 0);
+                var uPacketLength = read_UINT32(m_ARR_btData, 0);
+                if (uPacketLength > int.MaxValue - sizeof(int))
+                {
+                    iUsedSize = -1;
+                    return false;
+                }
+                m_iSize = sizeof(int) + (int)uPacketLength;
             }
             if (!WaitForMac(ARR_btBlob, iBlobOffset, iBlobSize, m_ProtocolSettings.REMOTE.MAC!.HashSize, ref iUsedSize))
             {
@@ -186,7 +199,13 @@ namespace ValvoVia.Sockets.SSH2
                 Buffer.BlockCopy(m_ARR_btData, 0, m_ARR_btCryptHeader, 0, sizeof(int));
                 // encryped length
                 m_ProtocolSettings.REMOTE.Cipher.CryptHeader(m_ProtocolSettings.REMOTE.PacketSeqNum, m_ARR_btCryptHeader!, 0, sizeof(int));
-                m_iSize = sizeof(int) + (int)read_UINT32(m_ARR_btCryptHeader!, 0);
+                var uPacketLength = read_UINT32(m_ARR_btCryptHeader!, 0);
+                if (uPacketLength > int.MaxValue - sizeof(int))
+                {
+                    iUsedSize = -1;
+                    return false;
+                }
+                m_iSize = sizeof(int) + (int)uPacketLength;
             }
 
             if (!WaitForMac(ARR_btBlob, iBlobOffset, iBlobSize, m_ProtocolSettings.REMOTE.Cipher!.MacTagSize, ref iUsedSize))
