@@ -447,7 +447,7 @@ public class TerminalView : TextEditor
                 strReplace = new string(chReal, Width) + TerminalView.LineEnd;
                 for (int i = Height - 1; i > 0; i--)
                     strEmptyLine += strReplace;
-                strEmptyLine += strReplace;
+                strEmptyLine += new string(chReal, Width);
             }
             else
                 strEmptyLine = StringUtil.Repeat(TerminalView.LineEnd[0], Height - (line.Length > 0? 0 : 1));
@@ -600,6 +600,7 @@ public class TerminalView : TextEditor
             {
                 m_poCursor = poHome;
                 m_iVisualColumn = 0;
+                m_iLineGridWidth = -1;
                 return true;
             }
             return false;
@@ -1702,7 +1703,7 @@ public class TerminalView : TextEditor
                         lineCursor = lineCursor.NextLine;
                     }
                 }
-                if (m_TerminalGrid.Cursor.X > 0)
+                if (m_TerminalGrid.Cursor.X >= 0)
                     strReplace += StringUtil.Repeat(' ', m_TerminalGrid.Cursor.X + 1);
                 if (lineCursor != lineFirst || lineCursor.Length > 0)
                 {
