@@ -189,14 +189,20 @@ namespace ValvoVia.Terminal.Session
                                         break;
                                     case EnumTcpIpProtocol.TCPDirect:
                                         SessionToken.TCPIP.TCPDirect.RemotePort = iPort;
-                                        bool bEnableTls;
-                                        string strTlsRemoteValidationHostName;
-                                        Sockets.TCPDirect.IChTCPDirect.DecodeSettings(ConnectUrl.Query, out bEnableTls, out strTlsRemoteValidationHostName);
-                                        SessionToken.TCPIP.TCPDirect.EnableTls = bEnableTls;
-                                        SessionToken.TCPIP.TCPDirect.TlsRemoteValidationHostName = strTlsRemoteValidationHostName;
                                         break;
                                 }
                             }
+                        }
+
+                        if (SessionToken.TCPIP.DefaultProtocol == EnumTcpIpProtocol.TCPDirect)
+                        {
+                            bool bEnableTls;
+                            string strTlsRemoteValidationHostName;
+                            Sockets.TCPDirect.IChTCPDirect.DecodeSettings(ConnectUrl.Query, out bEnableTls, out strTlsRemoteValidationHostName);
+                            SessionToken.TCPIP.TCPDirect.EnableTls = bEnableTls;
+                            SessionToken.TCPIP.TCPDirect.TlsRemoteValidationHostName = strTlsRemoteValidationHostName;
+                            if (bEnableTls && StringToValueHelper.ToInt(ConnectUrl.Port, 0) <= 0)
+                                SessionToken.TCPIP.TCPDirect.RemotePort = Sockets.TCPDirect.TCPDirectConst.TlsDefaultPortNumber;
                         }
 
                         if (ConnectUrl.Scheme == "ssh")
