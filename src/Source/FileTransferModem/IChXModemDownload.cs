@@ -173,7 +173,13 @@ namespace ValvoVia.Terminal
                 ARR_btData = m_RxPacket.GetBytes(out iSize)!;
                 iOffset = 0;
             }
+            else
+            {
+                iSize = iPacketSize;
+            }
 
+            m_RxPacket.ResetLength();
+            m_FUNC_ProcessData = ProcessData_DetectHeader;
             SaveDataFunc(ARR_btData, iOffset, iSize);
         }
 
@@ -187,7 +193,8 @@ namespace ValvoVia.Terminal
 
             if (ARR_btData[iOffset] != m_btPacketSeq)
             {
-                if (ARR_btData[iOffset] > m_btPacketSeq) Abort(@"Out of order packet sequence.");
+                if (ARR_btData[iOffset] == (byte)(m_btPacketSeq - 1)) SendReply_ACK();
+                else Abort(@"Out of order packet sequence.");
                 return false;
             }
 
