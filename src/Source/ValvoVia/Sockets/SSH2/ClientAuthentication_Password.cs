@@ -138,6 +138,7 @@ namespace ValvoVia.Sockets.SSH2
 			if (btMsgID == SshMessageCodes.SSH_MSG_USERAUTH_FAILURE)
 			{
 				m_iFailureCount++;
+				m_bPasswordChangeRequest = false;
 
 				if (TryLoginAgent(out UserInputPrompts, PACKET_send) == true)
 					return true;
