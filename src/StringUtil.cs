@@ -533,7 +533,7 @@ namespace ValvoVia
 						{
 							if (!char.IsDigit(strSource[iIdx]))
 							{
-								if ((iIdx + 1) >= strSource.Length)
+								if ((iIdx + 1) >= strSource.Length || (strSource[iIdx] != '-' && strSource[iIdx] != '_' && !char.IsWhiteSpace(strSource[iIdx])))
 								{
 									break;
 								}
@@ -925,7 +925,7 @@ namespace ValvoVia
 					// End of source string reached?
 					if (iIdx >= strSource.Length || (iTokenEndIdx = strSource.IndexOf(chTokenWrapper, iIdx)) < 0)
 					{
-						iTokenStartIdx = strSource.Length;
+						iTokenStartIdx = iIdx - 1;
 						break;
 					}
 
