@@ -159,6 +159,11 @@ namespace ValvoVia
 
 		public static unsafe string MultiByteArrayToString(uint uCodePageId, byte[] ARR_btSourceText, int iOffset, int iLength)
 		{
+			if (iLength == 0)
+			{
+				return string.Empty;
+			}
+
 			fixed (byte* pArray = &ARR_btSourceText[iOffset]) // byte array
 			{
 				int iRequestCount = MultiByteToWideChar(uCodePageId, 0, pArray, iLength, null, 0);
