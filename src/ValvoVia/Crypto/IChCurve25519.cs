@@ -1,5 +1,6 @@
 using ValvoVia.LibInterop;
 using System;
+using System.Security.Cryptography;
 
 namespace ValvoVia.Crypto
 {
@@ -81,8 +82,11 @@ namespace ValvoVia.Crypto
         public byte[] CalculateSharedSecret(byte[] ARR_btRemotePublicKeyBlob)
         {
             byte[] ARR_btSharedSecret = new byte[SharedSecretSize];
-            ValvoViaLib.CryptoCurve25519_CalculateSharedSecret(m_pCurve25519, ARR_btRemotePublicKeyBlob,
-                ARR_btRemotePublicKeyBlob.Length, ARR_btSharedSecret, ARR_btSharedSecret.Length);
+            if (!ValvoViaLib.CryptoCurve25519_CalculateSharedSecret(m_pCurve25519, ARR_btRemotePublicKeyBlob,
+                ARR_btRemotePublicKeyBlob.Length, ARR_btSharedSecret, ARR_btSharedSecret.Length))
+            {
+                throw new CryptographicException("Shared secret calculation failed.");
+            }
 
             return ARR_btSharedSecret;
         }
