@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -260,12 +261,40 @@ namespace ValvoVia
 			return ScrollSource is ScrollViewer Viewer && (Viewer.VerticalOffset < Viewer.ScrollableHeight || Viewer.HorizontalOffset > 0);
 		}
 
+		[StructLayout(LayoutKind.Sequential)]
+		private struct RECT { public int Left, Top, Right, Bottom; }
+
+		[StructLayout(LayoutKind.Sequential)]
+		private struct MONITORINFO { public int cbSize; public RECT rcMonitor; public RECT rcWork; public uint dwFlags; }
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr MonitorFromRect(ref RECT lprc, uint dwFlags);
+
+		[DllImport("user32.dll")]
+		private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MONITORINFO lpmi);
+
+		// The work area of the screen nearest to the window's bounds (the primary one when the position is unknown).
+		private static Rect GetNearestWorkArea(Window Target, double dWidth, double dHeight)
+		{
+			if (double.IsNaN(Target.Left) || double.IsNaN(Target.Top))
+				return SystemParameters.WorkArea;
+			DpiScale Dpi = VisualTreeHelper.GetDpi(Target);
+			RECT rcWindow = new RECT { Left = (int)(Target.Left * Dpi.DpiScaleX), Top = (int)(Target.Top * Dpi.DpiScaleY) };
+			rcWindow.Right = rcWindow.Left + (int)(dWidth * Dpi.DpiScaleX);
+			rcWindow.Bottom = rcWindow.Top + (int)(dHeight * Dpi.DpiScaleY);
+			MONITORINFO Info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
+			if (!GetMonitorInfo(MonitorFromRect(ref rcWindow, 2 /* MONITOR_DEFAULTTONEAREST */), ref Info))
+				return SystemParameters.WorkArea;
+			return new Rect(Info.rcWork.Left / Dpi.DpiScaleX, Info.rcWork.Top / Dpi.DpiScaleY,
+				(Info.rcWork.Right - Info.rcWork.Left) / Dpi.DpiScaleX, (Info.rcWork.Bottom - Info.rcWork.Top) / Dpi.DpiScaleY);
+		}
+
 		// Moves the window back onto the nearest screen's work area.
 		public static void EnsureVisibleOnDesktop(Window Target)
 		{
-			Rect rcWorkArea = SystemParameters.WorkArea;
 			double dWidth = double.IsNaN(Target.Width) ? Target.ActualWidth : Target.Width;
 			double dHeight = double.IsNaN(Target.Height) ? Target.ActualHeight : Target.Height;
+			Rect rcWorkArea = GetNearestWorkArea(Target, dWidth, dHeight);
 			if (!double.IsNaN(Target.Left))
 				Target.Left = Math.Max(rcWorkArea.Left, Math.Min(Target.Left, rcWorkArea.Right - dWidth));
 			if (!double.IsNaN(Target.Top))
