@@ -286,7 +286,7 @@ namespace Drabedex.DockPanes
 
 			UIHelper.DispatchToUI(this, () => SetFont(WatchbirdSettings.FontName, WatchbirdSettings.FontSize));
 
-			m_KeywordHighlightingDefinition.ClearKeywordRules();
+			var keywordRules = new List<IChKeywordHighlightingRule>();
 
 			foreach (var kg in WatchbirdSettings.KeywordGroups)
 			{
@@ -318,8 +318,18 @@ namespace Drabedex.DockPanes
 					BookmarkType = kg.BookmarkType,
 				};
 
-				m_KeywordHighlightingDefinition.AddKeywordRule(rule);
+				keywordRules.Add(rule);
 			}
+
+			Dispatcher.Invoke(() =>
+			{
+				m_KeywordHighlightingDefinition.ClearKeywordRules();
+
+				foreach (var rule in keywordRules)
+				{
+					m_KeywordHighlightingDefinition.AddKeywordRule(rule);
+				}
+			});
 		}
 
 		private void SetFont(string strFontName, double dFontSize)
