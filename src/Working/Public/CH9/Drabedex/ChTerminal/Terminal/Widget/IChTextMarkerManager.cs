@@ -311,9 +311,11 @@ namespace ValvoVia.Terminal
                 }
                 if (bNoTextAttributes && ((m_mkrCurrent.Attribute & (EnumTextAttribute.Bold | EnumTextAttribute.Dim | EnumTextAttribute.Blink | EnumTextAttribute.Reverse | EnumTextAttribute.Hidden | EnumTextAttribute.Italic | EnumTextAttribute.Underline | EnumTextAttribute.Strikethrough)) != 0))
                 {
-                    m_mkrCurrent = IChTextMarker.Create(m_mkrCurrent, iStartOffset, iEndOffset);
-                    m_COLL_Markers.Add(m_mkrCurrent);
-                    m_mkrCurrent.ClearAttribute(EnumTextAttribute.Bold | EnumTextAttribute.Dim | EnumTextAttribute.Blink | EnumTextAttribute.Reverse | EnumTextAttribute.Hidden | EnumTextAttribute.Italic | EnumTextAttribute.Underline | EnumTextAttribute.Strikethrough);
+                    IChTextMarker mkrPlain = IChTextMarker.Create(m_mkrCurrent, iStartOffset, iEndOffset);
+                    m_COLL_Markers.Add(mkrPlain);
+                    mkrPlain.ClearAttribute(EnumTextAttribute.Bold | EnumTextAttribute.Dim | EnumTextAttribute.Blink | EnumTextAttribute.Reverse | EnumTextAttribute.Hidden | EnumTextAttribute.Italic | EnumTextAttribute.Underline | EnumTextAttribute.Strikethrough);
+                    m_CTRL_TargetEditor.TextArea.TextView.Redraw(mkrPlain.StartOffset, mkrPlain.Length, DispatcherPriority.Normal);
+                    return;
                 }
                 else if (!m_mkrCurrent.CombineRange(iStartOffset, iEndOffset))
                 {
