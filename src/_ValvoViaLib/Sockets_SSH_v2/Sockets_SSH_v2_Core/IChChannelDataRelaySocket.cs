@@ -11,6 +11,7 @@ namespace ValvoVia.Sockets.SSH2 {
 		private readonly Action<IChChannel>		m_FUNC_CloseLocalChannel;
 		private readonly TcpClient				m_SOCKET	= new TcpClient();
 		private int								m_iClosed;
+		private readonly TaskCompletionSource<bool>	m_TCS_Connected	= new TaskCompletionSource<bool>();
 
 		public IChChannelDataRelaySocket(IChChannel BaseChannel, ChannelDataCallback SendToRemoteFunc, Action<IChChannel> CloseLocalChannelFunc,
 		                                 string strSocketAddr, int iSocketPort) {
@@ -29,6 +30,7 @@ namespace ValvoVia.Sockets.SSH2 {
 			byte[] ARR_btBuffer = new byte[32 * 1024];
 			try {
 				await m_SOCKET.ConnectAsync(strSocketAddr, iSocketPort);
+				m_TCS_Connected.TrySetResult(true);
 				NetworkStream stream = m_SOCKET.GetStream();
 				int iRead;
 				while ((iRead = await stream.ReadAsync(ARR_btBuffer, 0, ARR_btBuffer.Length)) > 0) {
@@ -43,6 +45,7 @@ namespace ValvoVia.Sockets.SSH2 {
 
 		private void OnChannelData(IChChannel CHANNEL_target, byte[] ARR_btData, int iOffset, int iSize) {
 			try {
+				m_TCS_Connected.Task.Wait();
 				m_SOCKET.GetStream().Write(ARR_btData, iOffset, iSize);
 			}
 			catch {
@@ -68,6 +71,7 @@ namespace ValvoVia.Sockets.SSH2 {
 			}
 
 			m_SOCKET.Dispose();
+			m_TCS_Connected.TrySetResult(false);
 			if (bCloseLocalChannel) {
 				m_FUNC_CloseLocalChannel(m_CHANNEL);
 			}
