@@ -23,7 +23,13 @@ namespace ValvoVia.Controls
 				if (Parent is not Panel ParentPanel)
 					return;
 				BulletPointItems = new ChBulletPointItems();
-				Grid.SetRow(BulletPointItems, (ParentPanel as Grid)?.RowDefinitions.Count ?? 0);
+				if (ParentPanel is Grid ParentGrid)
+				{
+					if (ParentGrid.RowDefinitions.Count == 0)
+						ParentGrid.RowDefinitions.Add(new RowDefinition());		// the implicit row of the present children
+					Grid.SetRow(BulletPointItems, ParentGrid.RowDefinitions.Count);
+					ParentGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+				}
 				ParentPanel.Children.Add(BulletPointItems);
 			}
 
