@@ -332,13 +332,32 @@ internal static class ByteUtil
 
         while (iBase64StartOffset < strBase64Text.Length)
         {
+            var iGroupStart = iBase64StartOffset;
             arrBase64[0] = Base64_ReadEncodedRawByte(strBase64Text, ref iBase64StartOffset);
             arrBase64[1] = Base64_ReadEncodedRawByte(strBase64Text, ref iBase64StartOffset);
             arrBase64[2] = Base64_ReadEncodedRawByte(strBase64Text, ref iBase64StartOffset);
             arrBase64[3] = Base64_ReadEncodedRawByte(strBase64Text, ref iBase64StartOffset);
 
-            Base64_WriteToStream(DestStream, arrBase64);
+            var iCount = Base64_CountEncodedChars(strBase64Text, iGroupStart, iBase64StartOffset);
+            if (iCount == 4)
+                Base64_WriteToStream(DestStream, arrBase64);
+            else
+            {
+                if (iCount > 1)
+                    DestStream.WriteByte((byte)((arrBase64[0] << 2) | (arrBase64[1] >> 4))); // 6 + 2
+                if (iCount > 2)
+                    DestStream.WriteByte((byte)((arrBase64[1] << 4) | (arrBase64[2] >> 2))); // 4 + 4
+            }
         }
+    }
+
+    private static int Base64_CountEncodedChars(string strSrcText, int iStart, int iEnd)
+    {
+        var iCount = 0;
+        for (var i = iStart; i < iEnd; i++)
+            if (ToBase64Value(strSrcText[i]).HasValue)
+                ++iCount;
+        return iCount;
     }
 
     private static byte Base64_ReadEncodedRawByte(string strSrcText, ref int iIdx)
