@@ -70,7 +70,7 @@ namespace ValvoVia.Terminal
                 try
                 {
                     m_strFileContentType = MimeTypeHelper.GetContentType(m_strAbsFilePath, "application/octet-stream");
-                    if (string.IsNullOrEmpty(m_strFileContentType) && IsPlainTextFile(m_strAbsFilePath)) { m_strFileContentType = ContentType_TXT_PLAIN; }
+                    if ((string.IsNullOrEmpty(m_strFileContentType) || m_strFileContentType == "application/octet-stream") && IsPlainTextFile(m_strAbsFilePath)) { m_strFileContentType = ContentType_TXT_PLAIN; }
                 }
                 catch { }
             }
