@@ -233,7 +233,7 @@ namespace ValvoVia.Terminal
             m_STREAM_CoreFile = null;
 
             try { STREAM_CoreFile?.Dispose(); }
-            catch { }
+            catch (Exception ex) { if (string.IsNullOrEmpty(m_strLastMsg)) m_strLastMsg = Win32Helper.GetErrorMessage(ex); }
         }
 
         #endregion
@@ -319,7 +319,7 @@ namespace ValvoVia.Terminal
                 if (m_STREAM_CoreFile != null) TakeStatusSnapshot_CURRENT();
 
                 m_bIsCompleted = true;
-                m_strLastMsg = strErrorMsg ?? string.Empty;
+                m_strLastMsg = strErrorMsg ?? m_strLastMsg;
                 m_FUNC_ProcessData = ProcessData_IGNORE;
 
                 TimeoutChecker_STOP();
