@@ -2632,10 +2632,15 @@ namespace ValvoVia.Sockets.SSH2
 
 				public void WriteEnd(Action<byte[], int, bool> SendFunc, bool bWaitForReply = true)
 				{
-					write_UINT32(0, (uint) (m_iSendDataSize - sizeof(uint)));
-					SendFunc(m_ARR_btSendData, m_iSendDataSize, bWaitForReply);
-
-					Monitor.Exit(m_objSendLock);
+					try
+					{
+						write_UINT32(0, (uint) (m_iSendDataSize - sizeof(uint)));
+						SendFunc(m_ARR_btSendData, m_iSendDataSize, bWaitForReply);
+					}
+					finally
+					{
+						Monitor.Exit(m_objSendLock);
+					}
 				}
 
 				private int m_iRcvdDataSize;
