@@ -2771,7 +2771,8 @@ namespace Drabedex
 				Owner = this,
 				WindowStartupLocation = WindowStartupLocation.CenterOwner,
 			};
-			if (settingsDlg.ShowDialog() == true)
+			settingsDlg.ShowDialog();
+			if (settingsDlg.DialogResult == true)
 			{
 				bool bLayoutLoaded = false;
 				if (string.Compare(IChAppHomeFolderManager.NormalizeHomeFolderPath(settingsDlg.HomeFolder), IChAppHomeFolderManager.NormalizeHomeFolderPath(App.HomeFolderManager.DIRPATH_HomeFolder), true) != 0)
