@@ -30,4 +30,16 @@ public class FileTransferStatusTests
 			Directory.Delete(strDir, true);
 		}
 	}
+
+	// The last write fails when the file is closed (a full disk): the download reports it.
+	[Fact]
+	public void Download_LastWriteFailing_IsReported()
+	{
+		var status = new IChFileTransferStatus();
+		status.Init_DOWNLOAD("full", 4, "/dev");
+		status.LocalFileStream.Write([1, 2, 3, 4]);   // held in the stream's buffer until it is closed
+		status.TransferredBytes = 4;
+		status.EndUpdate(true);
+		Assert.Contains("No space left", status.ErrorMsg);
+	}
 }

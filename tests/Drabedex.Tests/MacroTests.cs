@@ -109,4 +109,34 @@ public class MacroTests
 		run.Macro.Feed("$ ");
 		Assert.True(run.Completed.Wait(10000));
 	}
+
+	// A #wait with a time, then #waitfor: the wait ends after its time and the text is then waited for.
+	[Fact]
+	public void Wait_BeforeWaitFor_EndsAfterItsTime()
+	{
+		var run = new IChRun();
+		run.Macro.Load(new MemoryStream(Encoding.UTF8.GetBytes("#wait 300\n#waitfor ok\n#send done\n")));
+		Assert.True(run.Macro.Run());
+		Thread.Sleep(600);
+		run.Macro.Feed("ok");
+		Assert.Equal("done", run.Next());
+		Assert.True(run.Completed.Wait(10000));
+	}
+
+	// The answer can come in before the send call returns (a fast peer, or the local echo): the #waitfor still sees it.
+	[Fact]
+	public void SendWaitFor_AnswerBeforeTheSendReturns_IsSeen()
+	{
+		var sent = new BlockingCollection<string>();
+		IChMacro macro = null;
+		macro = new IChMacro((strText, bAppendNewLine) => { sent.Add(strText); if (strText == "user") macro.Feed("Password: "); });
+		macro.Load(new MemoryStream(Encoding.UTF8.GetBytes("#send user\n#waitfor Password:\n#send secret\n")));
+		Assert.True(macro.Run());
+		try
+		{
+			Assert.True(sent.TryTake(out string strFirst, 10000)); Assert.Equal("user", strFirst);
+			Assert.True(sent.TryTake(out string strSecond, 10000), "the answer was lost"); Assert.Equal("secret", strSecond);
+		}
+		finally { macro.Abort(); }
+	}
 }

@@ -97,4 +97,15 @@ public class SessionTokenTests : IDisposable
 			out string strCommand, out bool? bX11, out string strDisplay, out string strKeyFile);
 		Assert.Equal(("ls -l /tmp", (bool?)true, "localhost:0", "id_ed25519"), (strCommand, bX11, strDisplay, strKeyFile));
 	}
+
+	// A raw TCP URL asking for TLS with no port: TLS is on, on TLS's own port.
+	[Fact]
+	public async Task Session_TcpUrlWithTlsAndNoPort_TlsOnItsPort()
+	{
+		IChSession session = new IChSession(null);
+		session.SetHomeFolderManager(m_HomeFolderManager);
+		IChSessionToken token = null;
+		Assert.False(await session.StartSessionAsync("tcp://example.org?tls=true", null, (t, _) => { token = t; return Task.FromResult(false); }));
+		Assert.Equal((true, 443), (token.TCPIP.TCPDirect.EnableTls, token.TCPIP.TCPDirect.RemotePort));
+	}
 }

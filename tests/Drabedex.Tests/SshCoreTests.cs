@@ -267,4 +267,55 @@ public class SshCoreTests
 			Directory.Delete(strDir, true);
 		}
 	}
+
+	// A webauthn signature's client data goes on after the origin (",\"crossOrigin\":false}" and more).
+	[Fact]
+	public void HostKey_WebauthnSkEcdsa_VerifiesClientDataWithMoreFields()
+	{
+		using ECDsa ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+		ECParameters Q = ecdsa.ExportParameters(false);
+		byte[] ARR_btKey = [.. SshString("webauthn-sk-ecdsa-sha2-nistp256@openssh.com"), .. SshString("nistp256"), .. SshString([0x04, .. Q.Q.X!, .. Q.Q.Y!]), .. SshString("ssh:")];
+		byte[] ARR_btMessage = Encoding.ASCII.GetBytes("the exchange hash stands in here");
+		string strChallenge = Convert.ToBase64String(ARR_btMessage).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+		byte[] ARR_btClientData = Encoding.ASCII.GetBytes($"{{\"type\":\"webauthn.get\",\"challenge\":\"{strChallenge}\",\"origin\":\"https://example.test\",\"crossOrigin\":false}}");
+		byte[] ARR_btSigned = [.. SHA256.HashData(Encoding.ASCII.GetBytes("ssh:")), 0x01, 0, 0, 0, 7, .. SHA256.HashData(ARR_btClientData)];
+		byte[] ARR_btRS = ecdsa.SignData(ARR_btSigned, HashAlgorithmName.SHA256);
+		byte[] ARR_btSig = [.. SshString("webauthn-sk-ecdsa-sha2-nistp256@openssh.com"), .. SshString([.. SshString([0x00, .. ARR_btRS[..32]]), .. SshString([0x00, .. ARR_btRS[32..]])]),
+			0x01, 0, 0, 0, 7, .. SshString("https://example.test"), .. SshString(ARR_btClientData), .. SshString([])];
+		using IChHostKey hostKey = new IChHostKey_webauthn_sk_ecdsa_sha2_nistp256();
+		Assert.True(hostKey.Init(ARR_btKey, 0, ARR_btKey.Length));
+		Assert.True(hostKey.VerifySignature(ARR_btMessage, ARR_btSig));
+		ARR_btMessage[0] ^= 1;
+		Assert.False(hostKey.VerifySignature(ARR_btMessage, ARR_btSig));
+	}
+
+	[Fact]
+	public void Curve25519_MalformedPeerKeyRefused()
+	{
+		using ValvoVia.Crypto.IChCurve25519 local = ValvoVia.Crypto.IChCurve25519.GeneratePrivateKey()!;
+		Assert.Throws<CryptographicException>(() => local.CalculateSharedSecret(new byte[31]));
+	}
+
+	// Sending fails (the connection was reset): the protocol settings are free for the next packet.
+	[Fact]
+	public void Packet_SendFailure_ReleasesProtocolSettings()
+	{
+		IChProtocolSettings settings = new IChProtocolSettings();
+		IChPacket packet = new IChPacket(settings);
+		packet.WriteStart(SSH2Protocol.MSG_USERAUTH_REQUEST);
+		Assert.Throws<IOException>(() => packet.WriteEnd(_ => throw new IOException("reset")));
+		bool bFree = false;
+		Thread other = new Thread(() => { bFree = Monitor.TryEnter(settings); if (bFree) Monitor.Exit(settings); });
+		other.Start(); other.Join();
+		Assert.True(bFree);
+	}
+
+	[Fact]
+	public void StreamIn_PacketLengthPastInt32_Corrupted()
+	{
+		IChStreamInPacket received = new IChStreamInPacket(new IChProtocolSettings());
+		byte[] ARR_btRaw = [0x80, 0, 0, 0, 0, 0, 0, 0];
+		Assert.False(received.StreamIn(ARR_btRaw, 0, ARR_btRaw.Length, out int iUsed));
+		Assert.Equal(-1, iUsed);
+	}
 }

@@ -34,4 +34,31 @@ public class TextDecodingTests
 
 		Assert.Equal("A\u00e9", buffer.Convert(new byte[] { 0x41, 0xE9 }, 0, 2));
 	}
+
+	[Fact]
+	public void Gb18030_FourByteCharacterSplitAfterItsSecondByte_IsKeptWhole()
+	{
+		IChWideTextBuffer buffer = new IChWideTextBuffer((CharacterEncoding.CodePage)54936);
+		byte[] ARR_btText = { 0x41, 0x81, 0x30, 0x84, 0x36 }; // "A¥" in GB18030
+		Assert.Equal("A", buffer.Convert(ARR_btText, 0, 4));
+		Assert.Equal("¥", buffer.Convert(ARR_btText, 4, 1));
+	}
+
+	// The terminal flushes before a control character: an incomplete character comes out once, and nothing stays.
+	[Fact]
+	public void Utf8_FlushWithIncompleteCharacter_GivesOneReplacementAndEmpties()
+	{
+		IChWideTextBuffer buffer = new IChWideTextBuffer(CharacterEncoding.CodePage.utf8);
+		Assert.Equal("A", buffer.Convert(new byte[] { 0x41, 0xE3, 0x81 }, 0, 3));
+		Assert.Equal("\uFFFD", buffer.Flush());
+		Assert.True(buffer.IsEmpty());
+	}
+
+	// An empty file printed in a single-byte code page.
+	[Fact]
+	public void SingleByteCodePage_EmptyInput_GivesEmptyText()
+	{
+		IChWideTextBuffer buffer = new IChWideTextBuffer((CharacterEncoding.CodePage)1251);
+		Assert.Equal(string.Empty, buffer.Convert(Array.Empty<byte>(), 0, 0));
+	}
 }

@@ -64,4 +64,39 @@ public class UserAuthTests : IDisposable
 		Assert.False(publickey.CheckUserInputForReply(null, out _, out _, out bSkip));
 		Assert.True(bSkip);
 	}
+
+	// A .pub file beside the key that can't be read: the passphrase is still asked for.
+	[Fact]
+	public void PublicKey_UnreadablePubFile_PassphraseStillAsked()
+	{
+		string strKey = Path.Combine(m_strDir, "id_ed25519");
+		KeyFileTests.SshKeygen("-q", "-t", "ed25519", "-N", "open sesame", "-f", strKey);
+		File.WriteAllText(strKey + ".pub", "---- BEGIN SSH2 PUBLIC KEY ----\n");
+		IChUserAuth_publickey publickey = new IChUserAuth_publickey();
+		publickey.SetUserName("bob");
+		Assert.True(publickey.SetPrivateKeyFile(m_strDir, "id_ed25519"));
+		Assert.True(publickey.Start(out IChUserInputPrompts prompts, new IChPacket(new IChProtocolSettings())));
+		Assert.Null(Assert.Single(prompts.Prompts).HostKeyBlob);
+	}
+
+	// The server asks for a new password, then refuses the change: a plain password can be tried again.
+	[Fact]
+	public void Password_RetryAfterRefusedChange()
+	{
+		IChUserAuth_password password = new IChUserAuth_password();
+		password.SetUserName("alice");
+		IChPacket changeReq = new IChPacket(new IChProtocolSettings());
+		changeReq.WriteStart(SshMessageCodes.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ);
+		changeReq.append_STRING_UTF8("Password expired");
+		changeReq.append_STRING(null);
+		changeReq.WriteEnd();
+		IChStreamInPacket rcvd = Sent(changeReq);
+		rcvd.read_BYTE();
+		Assert.True(password.Process(SshMessageCodes.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ, rcvd, null, out IChUserInputPrompts prompts));
+		Assert.Equal(2, prompts.Prompts.Count);
+		Assert.True(password.SendReply(["old", "new"], new IChPacket(new IChProtocolSettings())));
+		Assert.True(password.Process(SshMessageCodes.SSH_MSG_USERAUTH_FAILURE, null, null, out prompts));
+		Assert.Single(prompts.Prompts);
+		Assert.True(password.SendReply(["again"], new IChPacket(new IChProtocolSettings())));
+	}
 }

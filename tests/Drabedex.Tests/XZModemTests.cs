@@ -191,4 +191,42 @@ public class XZModemTests : IDisposable
 		Assert.Equal("File transfer cancelled by the remote peer.", strMsg);
 		Assert.NotEqual(0, iExitCode);
 	}
+
+	// A block that fails its check is NAKed and taken when sent again; a block sent again after its ACK was lost is
+	// ACKed again; a block with a further byte in its read, or in two reads, is taken.
+	[Fact]
+	public void XModemDownload_BadBlocksNakedAndTakenAgain_RepeatedBlockAckedAgain()
+	{
+		string strDst = Path.Combine(Dir("dst"), "received.bin");
+		var download = Make<IChXModemDownload>(strDst);
+		List<string> LIST_strSent = new();
+		download.Init((ARR_btSend, iOffset, iSize) => LIST_strSent.AddRange(ARR_btSend.Skip(iOffset).Take(iSize).Select(bt => $"{bt:X2}")), CharacterEncoding.CodePage.utf8);
+		bool bCompleted = false;
+		download.Completed += (sender, e) => bCompleted = true;
+		static byte[] Block(byte btSeq, byte btFill)
+		{
+			byte[] ARR_btBlock = [1, btSeq, (byte)~btSeq, .. Enumerable.Repeat(btFill, 128), 0, 0];
+			ushort wCrc = 0;
+			for (int i = 3; i < 131; i++) { wCrc ^= (ushort)(ARR_btBlock[i] << 8); for (int j = 0; j < 8; j++) wCrc = (ushort)((wCrc & 0x8000) != 0 ? (wCrc << 1) ^ 0x1021 : wCrc << 1); }
+			ARR_btBlock[131] = (byte)(wCrc >> 8); ARR_btBlock[132] = (byte)wCrc;
+			return ARR_btBlock;
+		}
+		void Feed(byte[] ARR_btData) => download.FeedData(ARR_btData, 0, ARR_btData.Length);
+
+		download.Start();                                  // C
+		byte[] ARR_btBadCrc = Block(1, 0x41); ARR_btBadCrc[132] ^= 1;
+		Feed(ARR_btBadCrc);                                // NAK
+		Feed(Block(1, 0x41));                              // ACK
+		Feed(Block(1, 0x41));                              // sent again (its ACK lost): ACK
+		byte[] ARR_btBadNumber = Block(2, 0x42); ARR_btBadNumber[2] ^= 0x10;
+		Feed(ARR_btBadNumber);                             // NAK
+		Feed([.. Block(2, 0x42), 0x15]);                   // read with a further byte: ACK
+		Feed(Block(3, 0x43)[..40]); Feed(Block(3, 0x43)[40..]);   // in two reads: ACK
+		Feed([4]); Feed([4]);                              // NAK, ACK
+		download.Dispose();
+
+		Assert.Equal(new[] { "43", "15", "06", "06", "15", "06", "06", "15", "06" }, LIST_strSent);
+		Assert.True(bCompleted);
+		Assert.Equal([.. Enumerable.Repeat((byte)0x41, 128), .. Enumerable.Repeat((byte)0x42, 128), .. Enumerable.Repeat((byte)0x43, 128)], File.ReadAllBytes(strDst));
+	}
 }
