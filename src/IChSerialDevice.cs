@@ -187,16 +187,16 @@ namespace ValvoVia.Sockets.Serial
 
 			static public IChSettings Decode(string strEncodedSettings)
 			{
-				var TmpTstSetting = new IChSessionTokenProperties_SerialDevice();
-				TmpTstSetting.DecodeSettings(null, strEncodedSettings);
+				var DecodedSettings = new IChSessionTokenProperties_SerialDevice();
+				DecodedSettings.DecodeSettings(null, strEncodedSettings);
 
 				return new IChSettings()
 				{
-					BaudRate = (int)TmpTstSetting.BaudRate,
-					DataBits = TmpTstSetting.DataBits,
-					Parity = ToParity(TmpTstSetting.Parity),
-					StopBits = ToStopBits(TmpTstSetting.StopBits),
-					Handshake = ToHandshake(TmpTstSetting.Handshake)
+					BaudRate = (int)DecodedSettings.BaudRate,
+					DataBits = DecodedSettings.DataBits,
+					Parity = ToParity(DecodedSettings.Parity),
+					StopBits = ToStopBits(DecodedSettings.StopBits),
+					Handshake = ToHandshake(DecodedSettings.Handshake)
 				};
 			}
 		}

@@ -975,10 +975,10 @@ namespace Drabedex
 			case IChGlobalBaseSettings_BACKGROUND.EnumMode.RandomImage:
 				try
 				{
-					BitmapImage bgImgBrush = await BackgroundImage_LoadAsync(App.GlobalSettings.GENERAL.BACKGROUND.ImageFolderPath, App.GlobalSettings.GENERAL.BACKGROUND.ImageFileName, App.GlobalSettings.GENERAL.BACKGROUND.SearchSubfolders);
-					if (bgImgBrush != null)
+					BitmapImage bgBitmap = await BackgroundImage_LoadAsync(App.GlobalSettings.GENERAL.BACKGROUND.ImageFolderPath, App.GlobalSettings.GENERAL.BACKGROUND.ImageFileName, App.GlobalSettings.GENERAL.BACKGROUND.SearchSubfolders);
+					if (bgBitmap != null)
 					{
-						ImageBrush brsh = new ImageBrush(bgImgBrush);
+						ImageBrush brsh = new ImageBrush(bgBitmap);
 						brsh.Stretch = Stretch.UniformToFill;
 						brsh.Freeze();
 

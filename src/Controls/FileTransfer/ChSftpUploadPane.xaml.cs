@@ -640,9 +640,9 @@ public partial class ChSftpUploadPane : ChDialogUserControl
 
     private void LocalFolderListView_ContextMenuOpening(object sender, Telerik.Windows.RadRoutedEventArgs e)
     {
-        if (sender is RadContextMenu contextMenu && contextMenu.GetClickedElement<ListViewItem>() is ListViewItem item && item.DataContext is IChFileTransferItem cluster)
+        if (sender is RadContextMenu contextMenu && contextMenu.GetClickedElement<ListViewItem>() is ListViewItem item && item.DataContext is IChFileTransferItem TargetItem)
         {
-            m_ContextMenuTargetItem = cluster;
+            m_ContextMenuTargetItem = TargetItem;
         }
         //<--
 

@@ -555,14 +555,14 @@ namespace Drabedex.DockPanes
             }
             else
             {
-                Style summonSubMenuItemStyle = App.SharedResources.TextIconMenuItemStyle;
+                Style SubMenuItemStyle = App.SharedResources.TextIconMenuItemStyle;
                 switch (CmdDesc.CommandParameter)
                 {
                     case EnumLineSenderCommand.FileNew:
                         NewMenuItem.ItemsSource = new RadMenuItem[] {
-                            this.CreateMenuItem_COMMAND(null, "New", EnumLineSenderCommand.FileNew, summonSubMenuItemStyle),
-                            this.CreateMenuItem_COMMAND(null, "Open", EnumLineSenderCommand.FileOpen, summonSubMenuItemStyle),
-                            this.CreateMenuItem_COMMAND("\uE74E", "Save", EnumLineSenderCommand.FileSave, summonSubMenuItemStyle),
+                            this.CreateMenuItem_COMMAND(null, "New", EnumLineSenderCommand.FileNew, SubMenuItemStyle),
+                            this.CreateMenuItem_COMMAND(null, "Open", EnumLineSenderCommand.FileOpen, SubMenuItemStyle),
+                            this.CreateMenuItem_COMMAND("\uE74E", "Save", EnumLineSenderCommand.FileSave, SubMenuItemStyle),
                         }; break;
                 }
             }
