@@ -5,14 +5,14 @@ namespace ValvoVia.Terminal.Session.SessionToken
     /// </summary>
     public class IChSessionTokenProperties_SSH : IChNotifyPropertyChanged
     {
-        private int m_iRemotePort = 22;
+        private int m_iRemotePort = Sockets.SSH2.SSHConst.DefaultPortNumber;
         /// <summary>
         /// TCP port number of the server
         /// </summary>
         public int RemotePort
         {
             get => m_iRemotePort;
-            set => SetValue(ref m_iRemotePort, value > 0 ? value : 22);
+            set => SetValue(ref m_iRemotePort, value > 0 ? value : Sockets.SSH2.SSHConst.DefaultPortNumber);
         }
 
         private string m_strExecCommand = string.Empty;
@@ -70,7 +70,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
         /// </summary>
         public void Reset()
         {
-            RemotePort = 22;
+            RemotePort = Sockets.SSH2.SSHConst.DefaultPortNumber;
             ExecCommand = string.Empty;
             PrivateKeyFileName = string.Empty;
             X11_EnableForwarding = false;

@@ -5,14 +5,14 @@ namespace ValvoVia.Terminal.Session.SessionToken
     /// </summary>
     public class IChSessionTokenProperties_TCPDirect : IChNotifyPropertyChanged
     {
-        private int m_iRemotePort = 80;
+        private int m_iRemotePort = Sockets.TCPDirect.TCPDirectConst.DefaultPortNumber;
         /// <summary>
         /// TCP port number of the server
         /// </summary>
         public int RemotePort
         {
             get => m_iRemotePort;
-            set => SetValue(ref m_iRemotePort, value > 0 ? value : 80);
+            set => SetValue(ref m_iRemotePort, value > 0 ? value : Sockets.TCPDirect.TCPDirectConst.DefaultPortNumber);
         }
 
         private bool m_bEnableTls = false;
@@ -40,7 +40,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
         /// </summary>
         public void Reset()
         {
-            RemotePort = 80;
+            RemotePort = Sockets.TCPDirect.TCPDirectConst.DefaultPortNumber;
             EnableTls = false;
             TlsRemoteValidationHostName = string.Empty;
         }

@@ -5,14 +5,14 @@ namespace ValvoVia.Terminal.Session.SessionToken
     /// </summary>
     public class IChSessionTokenProperties_TELNET : IChNotifyPropertyChanged
     {
-        private int m_iRemotePort = 23;
+        private int m_iRemotePort = Sockets.TELNET.TelnetConst.DefaultPortNumber;
         /// <summary>
         /// TCP port number of the server
         /// </summary>
         public int RemotePort
         {
             get => m_iRemotePort;
-            set => SetValue(ref m_iRemotePort, value > 0 ? value : 23);
+            set => SetValue(ref m_iRemotePort, value > 0 ? value : Sockets.TELNET.TelnetConst.DefaultPortNumber);
         }
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
         /// </summary>
         public void Reset()
         {
-            RemotePort = 23;
+            RemotePort = Sockets.TELNET.TelnetConst.DefaultPortNumber;
         }
     }
 }

@@ -74,7 +74,7 @@ namespace ValvoVia.Sockets.TELNET
         /// <returns></returns>
         public override string GetRemoteAddressCaption(bool bLongText = false)
         {
-            return GetTcpAddressCaption(bLongText, 23, null);
+            return GetTcpAddressCaption(bLongText, TelnetConst.DefaultPortNumber, null);
         }
 
         protected void Init()

@@ -44,7 +44,7 @@ namespace Drabedex.Controls
       {
         RawSourceLine = strRawSourceLine;
         Host = strHost;
-        Port = iPort == 22 ? string.Empty : iPort.ToString();
+        Port = iPort == SSHConst.DefaultPortNumber ? string.Empty : iPort.ToString();
         HostKeyType = strHostKeyType;
         HostKeyLength = iHostKeyLength > 0 ? iHostKeyLength.ToString() : string.Empty;
         FingerprintSHA256 = strFingerprintSHA256;

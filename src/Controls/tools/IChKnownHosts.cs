@@ -98,7 +98,7 @@ namespace ValvoVia.Sockets.SSH2
     private static string FormatHostName(string strHost, int iPort)
     {
       strHost = strHost.ToLowerInvariant();
-      return iPort == 22 ? strHost : $"[{strHost}]:{iPort}";
+      return iPort == SSHConst.DefaultPortNumber ? strHost : $"[{strHost}]:{iPort}";
     }
 
     private static bool IsHostMatch(string strHosts, string strHostName)
@@ -159,7 +159,7 @@ namespace ValvoVia.Sockets.SSH2
       foreach (IChEntry ENTRY in ReadEntries(strFilePath))
       {
         string strHost = ENTRY.Hosts;
-        int iPort = 22;
+        int iPort = SSHConst.DefaultPortNumber;
         Match PortMatch = Regex.Match(strHost, @"^\[(.+)\]:(\d+)$");
 
         if (PortMatch.Success && int.TryParse(PortMatch.Groups[2].Value, out int iParsedPort))

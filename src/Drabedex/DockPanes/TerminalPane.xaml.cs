@@ -274,7 +274,7 @@ namespace Drabedex.DockPanes
             if (enStatus != IChKnownHosts.EnumHostKeyStatus.Match)
             {
                 enResult = await ChSSHKnownHostConfirmPane.ShowAsync(LayoutRootGrid, enStatus == IChKnownHosts.EnumHostKeyStatus.Unknown,
-                    IChConnectUrl.FormatHostInfo(e.HostAddr, e.HostPort, 22, false, true), e.HostKey.GetName(), IChKnownHosts.GetFingerprintSHA256(ARR_btHostKey));
+                    IChConnectUrl.FormatHostInfo(e.HostAddr, e.HostPort, SSHConst.DefaultPortNumber, false, true), e.HostKey.GetName(), IChKnownHosts.GetFingerprintSHA256(ARR_btHostKey));
             }
 
             switch (enResult)

@@ -358,7 +358,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
 		{
 			if (strCurrentElementPath == "Connection/TCPIP/SSH")
 			{
-				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], 22);
+				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], SSHConst.DefaultPortNumber);
 				UpdateTarget.ExecCommand = StringUtil.NoNull(XmlSource["ExecCommand"]);
 				UpdateTarget.PrivateKeyFileName = StringUtil.NoNull(XmlSource["KeyFile_publickey"]);
 				UpdateTarget.X11_EnableForwarding = StringToValueHelper.ToBool(XmlSource["X11_EnableForwarding"], false);
@@ -372,7 +372,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
 		{
 			if (strCurrentElementPath == "Connection/TCPIP/Telnet")
 			{
-				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], 23);
+				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], Sockets.TELNET.TelnetConst.DefaultPortNumber);
 				return true;
 			}
 			return false;
@@ -382,7 +382,7 @@ namespace ValvoVia.Terminal.Session.SessionToken
 		{
 			if (strCurrentElementPath == "Connection/TCPIP/TCPDirect")
 			{
-				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], 80);
+				UpdateTarget.RemotePort = StringToValueHelper.ToInt(XmlSource["Port"], Sockets.TCPDirect.TCPDirectConst.DefaultPortNumber);
 				UpdateTarget.EnableTls = StringToValueHelper.ToBool(XmlSource["EnableTls"], false);
 				UpdateTarget.TlsRemoteValidationHostName = StringUtil.NoNull(XmlSource["TlsRemoteValidationHostName"]);
 				return true;

@@ -3223,7 +3223,7 @@ namespace ValvoVia.Sockets.SSH2
 			this.m_FUNC_LoginAgentQuery = LoginAgentQueryFunc;
 		}
 
-		public override string GetRemoteAddressCaption(bool bLongText = false) => base.GetTcpAddressCaption(bLongText, 22, m_strUserName);
+		public override string GetRemoteAddressCaption(bool bLongText = false) => base.GetTcpAddressCaption(bLongText, SSHConst.DefaultPortNumber, m_strUserName);
 
 		public override async Task<string> GetConnectionInfoAsync()
 		{

@@ -33,7 +33,7 @@ namespace Drabedex.Controls
         private IChSettingsEx m_SETTINGS = new()
         {
             UrlScheme = "ssh",
-            DefaultPortNumber = 22
+            DefaultPortNumber = SSHConst.DefaultPortNumber
         };
         class IChSettingsEx : IChTcpBaseSettings
         {

@@ -21,7 +21,7 @@ public partial class ChConnectOptions_TCPDirectPanel : ChConnectOptions_BasePane
     private IChSettingsEx m_SETTINGS = new()
     {
         UrlScheme = @"tcp",
-        DefaultPortNumber = 80,
+        DefaultPortNumber = TCPDirectConst.DefaultPortNumber,
     };
     class IChSettingsEx : IChTcpBaseSettings
     {
@@ -47,15 +47,15 @@ public partial class ChConnectOptions_TCPDirectPanel : ChConnectOptions_BasePane
         {
             if (m_TCPDirect.EnableTls)
             {
-                if (ValvoVia.StringToValueHelper.ToInt(RemotePort, 80) == 80)
+                if (ValvoVia.StringToValueHelper.ToInt(RemotePort, TCPDirectConst.DefaultPortNumber) == TCPDirectConst.DefaultPortNumber)
                 {
-                    RemotePort = 443.ToString();
+                    RemotePort = TCPDirectConst.TlsDefaultPortNumber.ToString();
                 }
             }
             else
             {
                 m_TCPDirect.TlsRemoteValidationHostName = string.Empty;
-                if (ValvoVia.StringToValueHelper.ToInt(RemotePort, 443) == 443)
+                if (ValvoVia.StringToValueHelper.ToInt(RemotePort, TCPDirectConst.TlsDefaultPortNumber) == TCPDirectConst.TlsDefaultPortNumber)
                 {
                     RemotePort = string.Empty;
                 }

@@ -1,4 +1,5 @@
 using ValvoVia.Sockets;
+using ValvoVia.Sockets.TELNET;
 using ValvoVia.Terminal.Session.SessionToken;
 
 namespace Drabedex.Controls
@@ -18,7 +19,7 @@ namespace Drabedex.Controls
         private IChTcpBaseSettings m_SETTINGS = new()
         {
             UrlScheme = @"telnet",
-            DefaultPortNumber = 23,
+            DefaultPortNumber = TelnetConst.DefaultPortNumber,
         };
 
 

@@ -268,7 +268,7 @@ namespace ValvoVia.Sockets.SSH2 {
 			IChConnectUrl?	URL		= IChConnectUrl.Parse(m_strX11DisplayLocation);
 
 			iScreenNum	= 0;
-			iPortNum	= 6000;	// DEFAULT
+			iPortNum	= SSHConst.X11ServerBasePortNumber;	// DEFAULT
 
 			if (URL != null) {
 				int	iIndex;
