@@ -100,13 +100,13 @@ namespace ValvoVia.Sockets.SSH2
 
             if (ExpectedMsgID == (byte)EnumSSH_MSG_ID.KEXDH_GEX_REPLY)
             {
-                iLen = IChPacket.write_UINT32(ref byTmp, 0, 1024);
+                iLen = IChPacket.write_UINT32(ref byTmp, 0, SSH2Protocol.KEX_DH_GEX_MINGROUP);
                 hash.TransformBlock(byTmp, 0, iLen, null, 0);
 
-                iLen = IChPacket.write_UINT32(ref byTmp, 0, 1536);
+                iLen = IChPacket.write_UINT32(ref byTmp, 0, SSH2Protocol.KEX_DH_GEX_OPTGROUP);
                 hash.TransformBlock(byTmp, 0, iLen, null, 0);
 
-                iLen = IChPacket.write_UINT32(ref byTmp, 0, 2048);
+                iLen = IChPacket.write_UINT32(ref byTmp, 0, SSH2Protocol.KEX_DH_GEX_MAXGROUP);
                 hash.TransformBlock(byTmp, 0, iLen, null, 0);
 
                 iLen = IChPacket.write_STRING(ref byTmp, 0, m_ARR_btBN_p);
@@ -369,9 +369,9 @@ namespace ValvoVia.Sockets.SSH2
             }
 
             PACKET_send.WriteStart((byte)EnumSSH_MSG_ID.KEXDH_GEX_REQUEST_SHA256);
-            PACKET_send.append_UINT32(1024);
-            PACKET_send.append_UINT32(1536);
-            PACKET_send.append_UINT32(2048);
+            PACKET_send.append_UINT32(SSH2Protocol.KEX_DH_GEX_MINGROUP);
+            PACKET_send.append_UINT32(SSH2Protocol.KEX_DH_GEX_OPTGROUP);
+            PACKET_send.append_UINT32(SSH2Protocol.KEX_DH_GEX_MAXGROUP);
             PACKET_send.WriteEnd();
 
             SetExpectedMsgID((byte)EnumSSH_MSG_ID.KEXDH_GEX_GROUP);
@@ -388,7 +388,7 @@ namespace ValvoVia.Sockets.SSH2
                 BigInteger BigInt_p = CryptoHelper.SystemBigInteger_FromBigEndian(m_ARR_btBN_p);
                 BigInteger BigInt_g = CryptoHelper.SystemBigInteger_FromBigEndian(m_ARR_btBN_g);
 
-                if (BigInt_p.Sign <= 0 || BigInt_p.IsEven || BigInt_p.GetBitLength() < 1024
+                if (BigInt_p.Sign <= 0 || BigInt_p.IsEven || BigInt_p.GetBitLength() < SSH2Protocol.KEX_DH_GEX_MINGROUP
                     || BigInt_g <= BigInteger.One || BigInt_g >= BigInt_p - BigInteger.One)
                 {
                     return false;

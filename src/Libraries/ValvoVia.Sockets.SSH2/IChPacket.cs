@@ -459,7 +459,7 @@ public class IChPacket
 
     public void append_BOOL(bool bValue)
     {
-        append_BYTE((byte)(bValue ? 1 : 0));
+        append_BYTE(bValue ? SSHConst.ByteForTrue : SSHConst.ByteForFalse);
     }
 
     public void write_UINT32(int iWriteOffset, uint uValue)
@@ -535,7 +535,7 @@ public class IChPacket
 
     public static int write_BOOL(ref byte[] ARR_btDest, int iDestOffset, bool bValue)
     {
-        return write_BYTE(ref ARR_btDest, iDestOffset, (byte)(bValue ? 1 : 0));
+        return write_BYTE(ref ARR_btDest, iDestOffset, bValue ? SSHConst.ByteForTrue : SSHConst.ByteForFalse);
     }
 
     public static int write_UINT32(ref byte[] ARR_btDest, int iDestOffset, uint uValue)

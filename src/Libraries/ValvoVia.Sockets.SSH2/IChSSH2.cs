@@ -420,7 +420,7 @@ namespace ValvoVia.Sockets.SSH2
 
 			protected bool BuildRemoteCtrlMsg(byte[] ARR_btData, ref int iOffset, ref int iSize)
 			{   // Returns true if a complete control message is built. Otherwise returns false.
-				if ( (m_BLOB_RemoteCtrlMsg.Length == 0) && (ARR_btData[iOffset] == 0x00) )
+				if ( (m_BLOB_RemoteCtrlMsg.Length == 0) && (ARR_btData[iOffset] == _CONST_btReplyCode_OK) )
 				{
 					m_BLOB_RemoteCtrlMsg.Append(ARR_btData, iOffset, 1);
 					iOffset ++;
@@ -579,7 +579,7 @@ namespace ValvoVia.Sockets.SSH2
 				await OpenAsync();
 
 				int  iBlobSize;
-				byte[] ARR_btReplyAck_OK = new byte[] { 0 };
+				byte[] ARR_btReplyAck_OK = new byte[] { _CONST_btReplyCode_OK };
 				byte[] ARR_btCmdLine = CmdLineBlob.Pack(out iBlobSize);
 
 				if ( await RunAsync(ARR_btCmdLine, iBlobSize, this.OnChannelData_FEED, ARR_btReplyAck_OK) )
@@ -3300,7 +3300,7 @@ namespace ValvoVia.Sockets.SSH2
 					}
 					break;
 
-					case 4 :	// SSH_MSG_DEBUG
+					case SSH2Protocol.MSG_DEBUG :
 					{
 						int _;
 						for ( _ = m_LIST_LocalChannels.Count - 1; _ >= 0; _-- )
@@ -3321,7 +3321,7 @@ namespace ValvoVia.Sockets.SSH2
 
 					case SSH_MSG_ExtInfo.MsgID :
 					case SSH_MSG_KexInit.MsgID: case SSH_MSG_NewKeys.MsgID:
-					case SSH_MSG_KexDhReply.MsgID: case 33:	// SSH_MSG_KEX_DH_GEX_REPLY
+					case SSH_MSG_KexDhReply.MsgID: case SSH2Protocol.MSG_KEX_DH_GEX_REPLY:
 					{
 						ProcessPayload_KEX(btMsgID);
 					}
@@ -3555,7 +3555,7 @@ namespace ValvoVia.Sockets.SSH2
 		protected virtual void ProcessPayload_CHANNEL_OPEN()
 		{
 			m_PACKET_rcvd.ReadSkip_STRING();	// Request type
-			ChannelMsg_SendOpenFailure(m_PACKET_rcvd.read_UINT32(), 3);	// SSH_OPEN_UNKNOWN_CHANNEL_TYPE
+			ChannelMsg_SendOpenFailure(m_PACKET_rcvd.read_UINT32(), SSH2Protocol.OPEN_UNKNOWN_CHANNEL_TYPE);
 		}
 
 		protected IChChannel LocalChannels_FIND(uint uLocalChannelID)
@@ -3904,7 +3904,7 @@ namespace ValvoVia.Sockets.SSH2
 			IChPacket PACKET_send = new IChPacket(m_ProtocolSettings);
 
 			PACKET_send.WriteStart(SSH_MSG_KexInit.MsgID);
-			PACKET_send.append_BLOB(IChCipher.RandomBytes(16));
+			PACKET_send.append_BLOB(IChCipher.RandomBytes(SSHConst.KeyExCookieSize));
 
 			EnumErrorCode enErrorCode_Kex;
 			string strPref = m_ProtocolSettings.PREF.KeyEx;
@@ -4035,7 +4035,7 @@ namespace ValvoVia.Sockets.SSH2
 				}
 				break;
 
-				case SSH_MSG_KexDhReply.MsgID : case 33 :	// SSH_MSG_KEX_DH_GEX_REPLY
+				case SSH_MSG_KexDhReply.MsgID : case SSH2Protocol.MSG_KEX_DH_GEX_REPLY :
 				{
 					KeyExchangeGot_KEXDH_REPLY(btMsgID);
 				}
@@ -4457,9 +4457,9 @@ namespace ValvoVia.Sockets.SSH2
 				this.m_ProtocolSettings.LOCAL.SoftwareIdent += " " + strComment;
 			}
 
-			if ( m_ProtocolSettings.LOCAL.SoftwareIdent.Length > 253 )
+			if ( m_ProtocolSettings.LOCAL.SoftwareIdent.Length > SSHConst.MaxSoftwareIdentLength )
 			{
-				m_ProtocolSettings.LOCAL.SoftwareIdent = m_ProtocolSettings.LOCAL.SoftwareIdent.Substring(0, 253);
+				m_ProtocolSettings.LOCAL.SoftwareIdent = m_ProtocolSettings.LOCAL.SoftwareIdent.Substring(0, SSHConst.MaxSoftwareIdentLength);
 			}
 		}
 
@@ -4577,8 +4577,8 @@ namespace ValvoVia.Sockets.SSH2
 			SOCKET_Close();
 		}
 
-		protected void SendPacket_DISCONNECT(uint uReasonCode = 11, string strDesc = null)
-		{   // 11: SSH_DISCONNECT_BY_APPLICATION
+		protected void SendPacket_DISCONNECT(uint uReasonCode = SSH2Protocol.DISCONNECT_BY_APPLICATION, string strDesc = null)
+		{
 			if ( m_ProtocolSettings.COMMON.HostKey == null )
 			{
 				return;
