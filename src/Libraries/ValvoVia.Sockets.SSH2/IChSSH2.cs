@@ -1335,7 +1335,7 @@ namespace ValvoVia.Sockets.SSH2
 						}
 
 						iSaved = (int) IChDataBuffer.read_UINT32(ARR_btData, iOffset, iSize);
-						if ( (iSaved <= 0) || (iSaved > 1024*1024*5) )
+						if ( (iSaved <= 0) || (iSaved > SFTPConst.MAX_PAYLOAD_SIZE) )
 						{
 							CloseChannel(SSH_FX_BadMessage);
 							break;
@@ -2674,7 +2674,7 @@ namespace ValvoVia.Sockets.SSH2
 					}
 
 					int iPayloadSize = (int) read_UINT32(m_ARR_btRcvdData, 0, m_iRcvdDataSize);
-					if ( (iPayloadSize <= 0) || (iPayloadSize > (1024 * 1024 * 5)) )
+					if ( (iPayloadSize <= 0) || (iPayloadSize > SFTPConst.MAX_PAYLOAD_SIZE) )
 					{
 						return (-1);
 					}
@@ -3588,7 +3588,7 @@ namespace ValvoVia.Sockets.SSH2
 
 		protected void ChannelMsg_SendOpen_SESSION(IChChannel CHANNEL_selected)
 		{
-			ChannelMsg_SendOpen(CHANNEL_selected, "session", 2 * 1024 * 1024, 32 * 1024);
+			ChannelMsg_SendOpen(CHANNEL_selected, "session", SSHConst.ChannelInitWindowSize_SESSION, SSHConst.ChannelMaxPacketSize_SESSION);
 		}
 
 		protected void ChannelMsg_SendOpen(IChChannel CHANNEL_target, string strOpenType, int iInitWindowSize, int iMaxPacketSize, byte[] ARR_btTypeData = null)

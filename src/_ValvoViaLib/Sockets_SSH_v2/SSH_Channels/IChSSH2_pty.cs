@@ -79,9 +79,9 @@ namespace ValvoVia.Sockets.SSH2 {
 
 			CHANNEL.REMOTE.ID					= uRemoteChannelID;
 			CHANNEL.REMOTE.SetStateFlag(IChChannel.EnumStateFlags.opened);
-			CHANNEL.REMOTE.DataWindowSize		= 64 * 1024;	// 64 KB (initial buffer size, may be increased by REMOTE)
-			CHANNEL.REMOTE.DataInitWindowSize	= 64 * 1024;	// 64 KB (required buffer size for normal operation)
-			CHANNEL.REMOTE.MaxPacketSize		= 16 * 1024;	// 16 KB (max SSH packet payload size, MUST NOT be increased)
+			CHANNEL.REMOTE.DataWindowSize		= SSHConst.ChannelInitWindowSize_AUTH_AGENT;	// 64 KB (initial buffer size, may be increased by REMOTE)
+			CHANNEL.REMOTE.DataInitWindowSize	= SSHConst.ChannelInitWindowSize_AUTH_AGENT;	// 64 KB (required buffer size for normal operation)
+			CHANNEL.REMOTE.MaxPacketSize		= SSHConst.ChannelMaxPacketSize_AUTH_AGENT;	// 16 KB (max SSH packet payload size, MUST NOT be increased)
 
 			ChannelMsg_SendOpenConfirmation(CHANNEL);
 
@@ -341,9 +341,9 @@ namespace ValvoVia.Sockets.SSH2 {
 
 			CHANNEL.REMOTE.ID					= uRemoteChannelID;
 			CHANNEL.REMOTE.SetStateFlag(IChChannel.EnumStateFlags.opened);
-			CHANNEL.REMOTE.DataWindowSize		= 2 * 1024 * 1024;	// 2 MB (initial buffer size, may be increased by REMOTE)
-			CHANNEL.REMOTE.DataInitWindowSize	= 2 * 1024 * 1024;	// 2 MB (required buffer size for normal operation)
-			CHANNEL.REMOTE.MaxPacketSize		= 32 * 1024;		// 32 KB (max SSH packet payload size, MUST NOT be increased)
+			CHANNEL.REMOTE.DataWindowSize		= SSHConst.ChannelInitWindowSize_X11;	// 2 MB (initial buffer size, may be increased by REMOTE)
+			CHANNEL.REMOTE.DataInitWindowSize	= SSHConst.ChannelInitWindowSize_X11;	// 2 MB (required buffer size for normal operation)
+			CHANNEL.REMOTE.MaxPacketSize		= SSHConst.ChannelMaxPacketSize_X11;		// 32 KB (max SSH packet payload size, MUST NOT be increased)
 
 			ChannelMsg_SendOpenConfirmation(CHANNEL);
 
