@@ -4659,17 +4659,17 @@ namespace ValvoVia.Sockets.SSH2
 				return (true);
 			}
 
-			if ( strPrivateKeyFileName == PivCard.KeyRefId_ToReservedFileName(0x9A) )
+			if ( strPrivateKeyFileName == PivCard.KeyRefId_ToReservedFileName(PivCard.BT_KEYREFID_AUTH) )
 			{
 				strKey = _CONST_strUrlArg_PivCardId;
-				strValue = ByteUtil.EncodeToHexString(new byte[] { 0x9A }).ToLowerInvariant();
+				strValue = ByteUtil.EncodeToHexString(new byte[] { PivCard.BT_KEYREFID_AUTH }).ToLowerInvariant();
 				return (true);
 			}
 
-			if ( strPrivateKeyFileName == PivCard.KeyRefId_ToReservedFileName(0x9E) )
+			if ( strPrivateKeyFileName == PivCard.KeyRefId_ToReservedFileName(PivCard.BT_KEYREFID_CARDAUTH) )
 			{
 				strKey = _CONST_strUrlArg_PivCardId;
-				strValue = ByteUtil.EncodeToHexString(new byte[] { 0x9E }).ToLowerInvariant();
+				strValue = ByteUtil.EncodeToHexString(new byte[] { PivCard.BT_KEYREFID_CARDAUTH }).ToLowerInvariant();
 				return (true);
 			}
 
@@ -4732,7 +4732,7 @@ namespace ValvoVia.Sockets.SSH2
 							try
 							{
 								byte[] ARR_btKeyRefId = ByteUtil.DecodeFromHexString(strValue);
-								if ( (ARR_btKeyRefId.Length == 1) && ((ARR_btKeyRefId[0] == 0x9A) || (ARR_btKeyRefId[0] == 0x9E)) )
+								if ( (ARR_btKeyRefId.Length == 1) && ((ARR_btKeyRefId[0] == PivCard.BT_KEYREFID_AUTH) || (ARR_btKeyRefId[0] == PivCard.BT_KEYREFID_CARDAUTH)) )
 								{
 									strPrivateKeyFileName = PivCard.KeyRefId_ToReservedFileName(ARR_btKeyRefId[0]);
 								}

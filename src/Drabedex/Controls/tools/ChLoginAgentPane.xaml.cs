@@ -567,7 +567,7 @@ namespace Drabedex.Controls
 			try
 			{
 				int iKeyCount = 0;
-				byte btKeyRefId = 0x9E;
+				byte btKeyRefId = PivCard.BT_KEYREFID_CARDAUTH;
 				byte[] ARR_btPublicKeyBlob = await PivCardHelper.OpenSSH_GetPublicKeyBlobAsync(LayoutRootGrid, btKeyRefId);
 				if (ARR_btPublicKeyBlob == null)
 					return;
@@ -578,7 +578,7 @@ namespace Drabedex.Controls
 						return;
 				}
 
-				btKeyRefId = 0x9A;
+				btKeyRefId = PivCard.BT_KEYREFID_AUTH;
 				ARR_btPublicKeyBlob = await PivCardHelper.OpenSSH_GetPublicKeyBlobAsync(LayoutRootGrid, btKeyRefId);
 				if (ARR_btPublicKeyBlob == null)
 					return;
