@@ -35,7 +35,7 @@ namespace ValvoVia.Sockets.Serial
 			set { if (m_SerialPort != null) { try { m_SerialPort.RtsEnable = value; } catch (Exception ex) { this.WriteStatusLine(ex); } } }
 		}
 
-		public int BreakSignalLength { get; set; } = 500;
+		public int BreakSignalLength { get; set; } = SerialDeviceConst.BreakSignalLength;
 
 		public IChSerialDevice(IIChTerminalScreen TerminalScreen) : base(TerminalScreen)
 		{

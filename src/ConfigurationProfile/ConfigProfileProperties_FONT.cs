@@ -17,7 +17,7 @@ namespace ValvoVia.Terminal.Session.ConfigurationProfile
             set => SetValue(ref m_strFontName, value);
         }
 
-        private double m_dFontSize = 12;
+        private double m_dFontSize = TerminalConst.DefaultFontSize;
         /// <summary>
         /// Font size (em) to use when drawing characters to the screen
         /// </summary>
@@ -53,7 +53,7 @@ namespace ValvoVia.Terminal.Session.ConfigurationProfile
         public void Reset()
         {
             FontName = "Consolas";
-            FontSize = 12;
+            FontSize = TerminalConst.DefaultFontSize;
             UseBoldFontStyle = true;
             CharCodePage = CodePage.utf8;
         }

@@ -5,7 +5,7 @@ namespace ValvoVia.Terminal.Session.ConfigurationProfile
     /// </summary>
     public class IChConfigurationProfileProperties_SerialDevice : IChNotifyPropertyChanged
     {
-        private int m_iBreakSignalLength = 500;
+        private int m_iBreakSignalLength = Sockets.Serial.SerialDeviceConst.BreakSignalLength;
         /// <summary>
         /// Time length in milliseconds to send a break signal on the serial port
         /// </summary>
@@ -20,7 +20,7 @@ namespace ValvoVia.Terminal.Session.ConfigurationProfile
         /// </summary>
         public void Reset()
         {
-            BreakSignalLength = 500;
+            BreakSignalLength = Sockets.Serial.SerialDeviceConst.BreakSignalLength;
         }
     }
 }

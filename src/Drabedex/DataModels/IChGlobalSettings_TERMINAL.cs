@@ -8,7 +8,7 @@ namespace Drabedex.DataModels
     public class IChGlobalSettings_TERMINAL : IChOptions
     {
         private string m_strDefaultConfigurationProfileName = string.Empty;
-        private int m_iScrollbackBufferSize = 1000;
+        private int m_iScrollbackBufferSize = ValvoVia.Terminal.TerminalConst.DefaultScrollbackBufferSize;
         private bool m_bAutoClearScrollbackBuffer = true;
 
         #region Properties: Terminal
@@ -39,7 +39,7 @@ namespace Drabedex.DataModels
             base.Reset();
 
             DefaultConfigurationProfileName = string.Empty;
-            ScrollbackBufferSize = 1000;
+            ScrollbackBufferSize = ValvoVia.Terminal.TerminalConst.DefaultScrollbackBufferSize;
             AutoClearScrollbackBuffer = true;
         }
         #endregion
@@ -55,7 +55,7 @@ namespace Drabedex.DataModels
 
             // Default.
             DefaultConfigurationProfileName = StringUtil.NoNull(XmlSource["DefaultConfigurationProfileName"]);
-            ScrollbackBufferSize = StringToValueHelper.ToInt(XmlSource["ScrollbackBufferSize"], 1000);
+            ScrollbackBufferSize = StringToValueHelper.ToInt(XmlSource["ScrollbackBufferSize"], ValvoVia.Terminal.TerminalConst.DefaultScrollbackBufferSize);
             AutoClearScrollbackBuffer = StringToValueHelper.ToBool(XmlSource["AutoClearScrollbackBuffer"], true);
         }
 

@@ -121,7 +121,7 @@ private bool OnReadXmlElement_ConfigurationProfile(string strCurrentElementPath,
 {
 	switch (strCurrentElementPath) {
 		case "Connection/SerialDevice":
-			CONNECTION.SerialDevice.BreakSignalLength	= StringToValueHelper.ToInt(XmlSource["BreakSignalLength"], 500);
+			CONNECTION.SerialDevice.BreakSignalLength	= StringToValueHelper.ToInt(XmlSource["BreakSignalLength"], Sockets.Serial.SerialDeviceConst.BreakSignalLength);
 			return true;
 	}
 	
@@ -234,7 +234,7 @@ private bool ReadOptions_SCREEN(IChConfigurationProfile_SCREEN UpdateTarget, str
 
 		case "Screen/Font":
 			SCREEN.FONT.FontName		= StringUtil.NoEmpty(XmlSource["Name"], "Consolas");
-			SCREEN.FONT.FontSize		= StringToValueHelper.ToDouble(XmlSource["SizeInPixel"], 12);
+			SCREEN.FONT.FontSize		= StringToValueHelper.ToDouble(XmlSource["SizeInPixel"], TerminalConst.DefaultFontSize);
 			SCREEN.FONT.UseBoldFontStyle= StringToValueHelper.ToBool(XmlSource["UseBoldFontStyle"], true);
 			SCREEN.FONT.CharCodePage	= (CodePage)StringToValueHelper.ToInt(XmlSource["CharCodePage"], 65001);
 			return true;

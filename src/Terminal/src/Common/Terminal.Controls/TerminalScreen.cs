@@ -43,7 +43,7 @@ namespace ValvoVia.Terminal {
 
 		private byte[] m_ARR_btText = Array.Empty<byte>();
 
-		private int m_iScrollbackBufferSize = 1000;
+		private int m_iScrollbackBufferSize = TerminalConst.DefaultScrollbackBufferSize;
 
 		private bool m_bIsScrolled;
 
