@@ -71,29 +71,29 @@ namespace ValvoVia.Terminal
 
             switch (m_ARR_btRxHeader[0])
             {
-            case 0: // ZRQINIT
+            case ZRQINIT:
                 SendHeader_ZRINIT();
                 break;
-            case 2: // ZSINIT
-            case 4: // ZFILE
+            case ZSINIT:
+            case ZFILE:
                 return true;
-            case 10: // ZDATA
+            case ZDATA:
                 if (m_STREAM_CoreFile != null)
                     m_STREAM_CoreFile.Position = (long)ReadHeaderData_ZP();
                 return true;
-            case 11: // ZEOF
+            case ZEOF:
                 NotifyNewFileInfo();
                 SendHeader_ZRINIT();
                 break;
-            case 8: // ZFIN
-                m_btActiveHeader = 8;
-                SendHeader_HEX(8, 0);
+            case ZFIN:
+                m_btActiveHeader = ZFIN;
+                SendHeader_HEX(ZFIN, 0);
                 RxPacket_RESET();
 
                 // Set DoneOO
                 m_FUNC_ProcessData = ProcessData_ZFIN_OO;
                 return false;
-            case 6: // ZNAK
+            case ZNAK:
                 OnTimeout();
                 break;
             }
@@ -143,11 +143,11 @@ namespace ValvoVia.Terminal
             if (btHeader != null)
             switch (btHeader.Value)
             {
-            case 4: // ZFILE
+            case ZFILE:
                 SubDataBlob.Process(ProcessSubDataPacket_ZFILE);
                 bDidProcess = true;
                 break;
-            case 10: // ZDATA
+            case ZDATA:
                 SubDataBlob.Process(ProcessSubDataPacket_ZDATA);
                 break;
             }
@@ -264,7 +264,7 @@ namespace ValvoVia.Terminal
 
         protected override void HandleCrcError()
         {
-            if (m_btActiveHeader == 9 /*ZRPOS*/ && SendHeader_ZRPOS())
+            if (m_btActiveHeader == ZRPOS && SendHeader_ZRPOS())
                 ProcessData_RESET();
             else
                 base.HandleCrcError();
@@ -273,18 +273,18 @@ namespace ValvoVia.Terminal
 
         private void SendHeader_ZRINIT()
         {
-            m_btActiveHeader = 1;
+            m_btActiveHeader = ZRINIT;
             ResetFileInfo();
-            SendHeader_HEX(1, GetAsHeaderData_ZF(0x67, 0, 0, 0));
+            SendHeader_HEX(ZRINIT, GetAsHeaderData_ZF(0x67, 0, 0, 0));
         }
 
 
         private bool SendHeader_ZRPOS()
         {
-            m_btActiveHeader = 9;
+            m_btActiveHeader = ZRPOS;
             if (GetFilePosition(out uint ulPosition))
             {
-                SendHeader_HEX(9, ulPosition);
+                SendHeader_HEX(ZRPOS, ulPosition);
                 return true;
             }
             else
@@ -302,16 +302,16 @@ namespace ValvoVia.Terminal
             {
                 switch (m_btActiveHeader)
                 {
-                case 1: // ZRINIT
+                case ZRINIT:
                     SendHeader_ZRINIT();
                     break;
-                case 9: // ZRPOS
+                case ZRPOS:
                     if (m_btRxFrameType != null && SendHeader_ZRPOS()) break;
                     SendHeader_ZNAK();
                     ProcessData_RESET();
                     break;
                 case null:
-                    m_btActiveHeader = 1;
+                    m_btActiveHeader = ZRINIT;
                     break;
                 }
             }

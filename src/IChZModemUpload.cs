@@ -10,7 +10,7 @@ namespace ValvoVia.Terminal
     {
         private readonly List<string> m_LIST_UploadFiles = [];
         private IChBlob m_TxZDATA = new(256);
-        private byte[] m_btTxZDATA = new byte[1024];  // ZMODEM spec. max block length is 1024.
+        private byte[] m_btTxZDATA = new byte[ZMAXSPLEN];  // ZMODEM spec. max block length is 1024.
         private bool m_bCANFDX = true;
 
         private bool m_bZDATA_ContinueSubPacketsLoop = true;
@@ -95,21 +95,21 @@ namespace ValvoVia.Terminal
 
             switch (m_ARR_btRxHeader[0])
             {
-            case 1: // ZRINIT
-                m_bCANFDX = IsHeaderFlagSet(3, 1);  // Set CANFDX flag.
-                SendHeader_ZFILE(m_btActiveHeader == 11 /*ZEOF*/);
+            case ZRINIT:
+                m_bCANFDX = IsHeaderFlagSet(ZF0, CANFDX);  // Set CANFDX flag.
+                SendHeader_ZFILE(m_btActiveHeader == ZEOF);
                 break;
-            case 3: // ZACK
-                if (m_btActiveHeader == 10 /*ZDATA*/)
-                    SendHeader_ZDATA(ReadHeaderData_ZP(), (m_btZDATA_LastFrameEnd == 0x6B)); // ZCRCW
+            case ZACK:
+                if (m_btActiveHeader == ZDATA)
+                    SendHeader_ZDATA(ReadHeaderData_ZP(), (m_btZDATA_LastFrameEnd == ZCRCW));
                 break;
-            case 9: // ZRPOS
+            case ZRPOS:
                 SendHeader_ZDATA(ReadHeaderData_ZP());
                 break;
-            case 6: // ZNAK
+            case ZNAK:
                 OnTimeout();
                 break;
-            case 8: // ZFIN
+            case ZFIN:
                 lock (m_TxPacket)
                 {
                     m_TxPacket.ResetLength();
@@ -137,10 +137,10 @@ namespace ValvoVia.Terminal
             case null:
                 SendHeader_ZRQINIT();
                 break;
-            case 4:  // ZFILE
+            case ZFILE:
                 SendHeader_ZFILE();
                 break;
-            case 11: // ZEOF
+            case ZEOF:
                 SendHeader_ZEOF();
                 break;
             default:
@@ -156,7 +156,7 @@ namespace ValvoVia.Terminal
 
         private void SendHeader_ZRQINIT()
         {
-            SendHeader_HEX(0, 0);
+            SendHeader_HEX(ZRQINIT, 0);
         }
 
 
@@ -178,7 +178,7 @@ namespace ValvoVia.Terminal
             }
 
             // Update the first file only. The sub-method gets called repeatedly for next send.
-            m_btActiveHeader = 4;
+            m_btActiveHeader = ZFILE;
             UpdateFileInfo(m_LIST_UploadFiles[0]);
 
             NotifyNewFileInfo();
@@ -201,8 +201,8 @@ namespace ValvoVia.Terminal
             oZFileData.Append((byte)0); // null byte to terminate file info text
 
             // Header & Sub-packet data
-            SendHeader_BIN32(4, GetAsHeaderData_ZF(0x03, 0, 0, 0));
-            SendSubPacket_BIN32(oZFileData.GetBytes(out int iActualOutputLength), 0, iActualOutputLength, 0x6B);  // ZCRCW
+            SendHeader_BIN32(ZFILE, GetAsHeaderData_ZF(0x03, 0, 0, 0));
+            SendSubPacket_BIN32(oZFileData.GetBytes(out int iActualOutputLength), 0, iActualOutputLength, ZCRCW);
         }
 
 
@@ -233,7 +233,7 @@ namespace ValvoVia.Terminal
                 return;
             }
 
-            if (ulFilePosition == m_ulZRPOS_LastOffset && m_ARR_btRxHeader[0] == 9)  // ZRPOS
+            if (ulFilePosition == m_ulZRPOS_LastOffset && m_ARR_btRxHeader[0] == ZRPOS)
             {
                 if (++m_iZRPOS_RepeatCount > 10)
                 {
@@ -262,10 +262,10 @@ namespace ValvoVia.Terminal
 
             #region FileStream-sending loop task
             // Send a ZDATA header and read file data to asynchronously and sequentially serialize sub-data packets.
-            m_btActiveHeader = 10;
+            m_btActiveHeader = ZDATA;
             m_btZDATA_LastFrameEnd = 0;
 
-            if (bSendHeader) SendHeader_BIN32(0x0A, (uint)Math.Min(lPosition, uint.MaxValue));
+            if (bSendHeader) SendHeader_BIN32(ZDATA, (uint)Math.Min(lPosition, uint.MaxValue));
 
             m_bZDATA_ContinueSubPacketsLoop = true;
             m_EVENT_ZDATA_SubPacketsLoopDone.Reset();
@@ -311,14 +311,14 @@ namespace ValvoVia.Terminal
                     iBytesLeftToTriggerProgressUpdate -= iActualDataLength;
                     bool bReachedEOF = (m_STREAM_CoreFile.Position >= m_STREAM_CoreFile.Length);
 
-                    m_btZDATA_LastFrameEnd = 0x69;  // ZCRCG
+                    m_btZDATA_LastFrameEnd = ZCRCG;
                     if (bReachedEOF)
                     {
-                        m_btZDATA_LastFrameEnd = 0x68;  // ZCRCE
+                        m_btZDATA_LastFrameEnd = ZCRCE;
                     }
                     else if (iBytesLeftToTriggerProgressUpdate <= 0)
                     {
-                        m_btZDATA_LastFrameEnd = (m_bCANFDX) ? (byte)0x6A : (byte)0x6B; // ZCRCQ : ZCRCW
+                        m_btZDATA_LastFrameEnd = (m_bCANFDX) ? ZCRCQ : ZCRCW;
                     }
 
                     // Append a sub-data-packet to send buffer.
@@ -336,7 +336,7 @@ namespace ValvoVia.Terminal
                         break;
                     }
 
-                    if (m_btZDATA_LastFrameEnd == 0x6A || m_btZDATA_LastFrameEnd == 0x6B) // ZCRCQ || ZCRCW
+                    if (m_btZDATA_LastFrameEnd == ZCRCQ || m_btZDATA_LastFrameEnd == ZCRCW)
                         break;
                 }
             }
@@ -357,15 +357,15 @@ namespace ValvoVia.Terminal
 
         private void SendHeader_ZEOF()
         {
-            m_btActiveHeader = 11;
-            SendHeader_BIN32(0x0B, (uint)Math.Min(uint.MaxValue, m_TransferStatus.CURRENT.Size ?? 0));
+            m_btActiveHeader = ZEOF;
+            SendHeader_BIN32(ZEOF, (uint)Math.Min(uint.MaxValue, m_TransferStatus.CURRENT.Size ?? 0));
         }
 
 
         private void SendHeader_ZFIN()
         {
-            m_btActiveHeader = 8;
-            SendHeader_HEX(8, 0);
+            m_btActiveHeader = ZFIN;
+            SendHeader_HEX(ZFIN, 0);
         }
 
 
