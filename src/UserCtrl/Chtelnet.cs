@@ -101,7 +101,7 @@ namespace ValvoVia.Sockets.TELNET
 
             while (iSize > 0)
             {
-                int iPosIAC = Array.IndexOf(ARR_btSend, (byte)255, iOffset, iSize);
+                int iPosIAC = Array.IndexOf(ARR_btSend, TelnetProtocol.IAC, iOffset, iSize);
 
                 if (iPosIAC < iOffset)
                     break;
@@ -130,7 +130,7 @@ namespace ValvoVia.Sockets.TELNET
         /// </summary>
         private void SendData_RawIAC()
         {
-            byte[] ARR_btIAC = { 255, 255 }; // IAC, IAC
+            byte[] ARR_btIAC = { TelnetProtocol.IAC, TelnetProtocol.IAC };
             base.SOCKET_SendData(ARR_btIAC, 0, ARR_btIAC.Length);
         }
 
@@ -181,13 +181,13 @@ namespace ValvoVia.Sockets.TELNET
         {
             switch (btCmdOpt)
             {
-                case 0: return EnumTelnetOptFlag.BINARY; //  0 : Transmit Binary
-                case 1: return EnumTelnetOptFlag.ECHO; //  1 : Echo < RFC857 >
-                case 3: return EnumTelnetOptFlag.SGA; //  3 : Suppress Go Ahead < RFC858 >
-                case 24: return EnumTelnetOptFlag.TERMTYPE; //		  : Terminal-Type
-                case 31: return EnumTelnetOptFlag.NAWS; /* 31 : Negotiate About Window Size (Screen Size) */
-                case 32: return EnumTelnetOptFlag.TERMSPEED; /* 32 : Terminal Speed (Baudrate for data communication) - 'RFC 1079' 에 정의 됨 */
-                case 33: return EnumTelnetOptFlag.TFLOWCNTRL; /* 33 : Remote Flow Control */
+                case TelnetProtocol.OPT_BINARY: return EnumTelnetOptFlag.BINARY; //  0 : Transmit Binary
+                case TelnetProtocol.OPT_ECHO: return EnumTelnetOptFlag.ECHO; //  1 : Echo < RFC857 >
+                case TelnetProtocol.OPT_SGA: return EnumTelnetOptFlag.SGA; //  3 : Suppress Go Ahead < RFC858 >
+                case TelnetProtocol.OPT_TERMTYPE: return EnumTelnetOptFlag.TERMTYPE; //		  : Terminal-Type
+                case TelnetProtocol.OPT_NAWS: return EnumTelnetOptFlag.NAWS; /* 31 : Negotiate About Window Size (Screen Size) */
+                case TelnetProtocol.OPT_TERMSPEED: return EnumTelnetOptFlag.TERMSPEED; /* 32 : Terminal Speed (Baudrate for data communication) - 'RFC 1079' 에 정의 됨 */
+                case TelnetProtocol.OPT_TFLOWCNTRL: return EnumTelnetOptFlag.TFLOWCNTRL; /* 33 : Remote Flow Control */
                 default: return EnumTelnetOptFlag.NONE;
             }
         }
@@ -211,7 +211,7 @@ namespace ValvoVia.Sockets.TELNET
 
             for (; iOffset < iOffsetUpperBound; iOffset++)
             {
-                if (ARR_btData[iOffset] == 255) // Received 'IAC' -> go to next-state
+                if (ARR_btData[iOffset] == TelnetProtocol.IAC) // Received 'IAC' -> go to next-state
                 {
                     if (iOffset > iOld) // Process skiped normal chars
                         m_CALLBACK_OnReceiveData(ARR_btData, iOld, iOffset);
@@ -243,13 +243,13 @@ namespace ValvoVia.Sockets.TELNET
                     case EnumIAC.Unknown:
                         switch (ARR_btData[iOffset])
                         {
-                            case 251: m_enIAC = EnumIAC.WILL; break;
-                            case 252: m_enIAC = EnumIAC.WONT; break;
-                            case 253: m_enIAC = EnumIAC.DO; break;
-                            case 254: m_enIAC = EnumIAC.DONT; break;
-                            case 250: m_enIAC = EnumIAC.SB; break;
-                            case 255: /* IAC, IAC  - escaped control code(0xff) */ m_CALLBACK_OnReceiveData(ARR_btData, iOffset, (iOffset + 1)); break; // IAC, IAC: Binary processing
-                            case 242: break; // RFC 854, Data Mark
+                            case TelnetProtocol.CMD_OptWILL: m_enIAC = EnumIAC.WILL; break;
+                            case TelnetProtocol.CMD_OptWONT: m_enIAC = EnumIAC.WONT; break;
+                            case TelnetProtocol.CMD_OptDO: m_enIAC = EnumIAC.DO; break;
+                            case TelnetProtocol.CMD_OptDONT: m_enIAC = EnumIAC.DONT; break;
+                            case TelnetProtocol.CMD_SB: m_enIAC = EnumIAC.SB; break;
+                            case TelnetProtocol.IAC: /* IAC, IAC  - escaped control code(0xff) */ m_CALLBACK_OnReceiveData(ARR_btData, iOffset, (iOffset + 1)); break; // IAC, IAC: Binary processing
+                            case TelnetProtocol.CMD_DM: break; // RFC 854, Data Mark
                             default: break;
                         }
 
@@ -291,19 +291,19 @@ namespace ValvoVia.Sockets.TELNET
                 if (!LocalOptFlag_ISSET(EnumTelnetOptFlag.NAWS))
                 {
                     LocalOptFlag_SET(EnumTelnetOptFlag.NAWS);
-                    SendData_IAC(251, 31); // WILL NAWS
+                    SendData_IAC(TelnetProtocol.CMD_OptWILL, TelnetProtocol.OPT_NAWS);
                 }
 
                 if (!LocalOptFlag_ISSET(EnumTelnetOptFlag.SGA))
                 {
                     LocalOptFlag_SET(EnumTelnetOptFlag.SGA);
-                    SendData_IAC(251, 3); // WILL SGA
+                    SendData_IAC(TelnetProtocol.CMD_OptWILL, TelnetProtocol.OPT_SGA);
                 }
 
                 if (!LocalOptFlag_ISSET(EnumTelnetOptFlag.TERMTYPE))
                 {
                     LocalOptFlag_SET(EnumTelnetOptFlag.TERMTYPE);
-                    SendData_IAC(251, 24); // WILL TERMTYPE
+                    SendData_IAC(TelnetProtocol.CMD_OptWILL, TelnetProtocol.OPT_TERMTYPE);
                 }
             }
 
@@ -314,24 +314,24 @@ namespace ValvoVia.Sockets.TELNET
         {
             switch (btCmdOpt)
             {
-                case 0: // Binary
-                case 3: // Suppress Go Ahead(SGA)
-                case 24: // TERMTYPE
-                case 32: // TERMSPEED
-                case 33: // TFLOWCNTRL
-                    SendData_ReplyToCmdOpt(251, btCmdOpt);
+                case TelnetProtocol.OPT_BINARY:
+                case TelnetProtocol.OPT_SGA:
+                case TelnetProtocol.OPT_TERMTYPE:
+                case TelnetProtocol.OPT_TERMSPEED:
+                case TelnetProtocol.OPT_TFLOWCNTRL:
+                    SendData_ReplyToCmdOpt(TelnetProtocol.CMD_OptWILL, btCmdOpt);
                     break;
-                case 1: // 비표준
+                case TelnetProtocol.OPT_ECHO: // 비표준
                     m_TerminalScreen.IsLocalEchoEnabled = true;
-                    SendData_ReplyToCmdOpt(251, btCmdOpt);
+                    SendData_ReplyToCmdOpt(TelnetProtocol.CMD_OptWILL, btCmdOpt);
                     break;
-                case 31: // NAWS
-                    SendData_ReplyToCmdOpt(251, btCmdOpt);
+                case TelnetProtocol.OPT_NAWS:
+                    SendData_ReplyToCmdOpt(TelnetProtocol.CMD_OptWILL, btCmdOpt);
                     SendData_NAWS();
                     break;
                 default:
                     LocalOptFlag_CLEAR(ConvertTelnetOptByteToFlag(btCmdOpt));
-                    SendData_IAC(252, btCmdOpt); // WONT
+                    SendData_IAC(TelnetProtocol.CMD_OptWONT, btCmdOpt);
                     break;
             }
         }
@@ -340,24 +340,24 @@ namespace ValvoVia.Sockets.TELNET
         {
             switch (btCmdOpt)
             {
-                case 0: // BINARY
-                case 3: // SGA
-                    SendData_ReplyToCmdOpt(253, btCmdOpt);
+                case TelnetProtocol.OPT_BINARY:
+                case TelnetProtocol.OPT_SGA:
+                    SendData_ReplyToCmdOpt(TelnetProtocol.CMD_OptDO, btCmdOpt);
                     break;
-                case 1: // ECHO
+                case TelnetProtocol.OPT_ECHO:
                     m_TerminalScreen.IsLocalEchoEnabled = false;
-                    SendData_ReplyToCmdOpt(253, btCmdOpt);
+                    SendData_ReplyToCmdOpt(TelnetProtocol.CMD_OptDO, btCmdOpt);
                     break;
                 default:
                     RemoteOptFlag_CLEAR(ConvertTelnetOptByteToFlag(btCmdOpt));
-                    SendData_IAC(254, btCmdOpt); // DONT
+                    SendData_IAC(TelnetProtocol.CMD_OptDONT, btCmdOpt);
                     break;
             }
         }
 
         private void ProcessIAC_DONT(byte btCmdOpt)
         {
-            if (btCmdOpt == 1)
+            if (btCmdOpt == TelnetProtocol.OPT_ECHO)
                 m_TerminalScreen.IsLocalEchoEnabled = false;
 
             LocalOptFlag_CLEAR(ConvertTelnetOptByteToFlag(btCmdOpt));
@@ -365,7 +365,7 @@ namespace ValvoVia.Sockets.TELNET
 
         private void ProcessIAC_WONT(byte btCmdOpt)
         {
-            if (btCmdOpt == 1)
+            if (btCmdOpt == TelnetProtocol.OPT_ECHO)
                 m_TerminalScreen.IsLocalEchoEnabled = true;
 
             RemoteOptFlag_CLEAR(ConvertTelnetOptByteToFlag(btCmdOpt));
@@ -380,39 +380,39 @@ namespace ValvoVia.Sockets.TELNET
             {
                 if (m_LST_SubNegoIAC[0] == 0) // For usual data
                 {
-                    if (ARR_btRcvd[iOffset] == 255)
-                        m_LST_SubNegoIAC[0] = 255;
+                    if (ARR_btRcvd[iOffset] == TelnetProtocol.IAC)
+                        m_LST_SubNegoIAC[0] = TelnetProtocol.IAC;
                     else
                         m_LST_SubNegoIAC.Add(ARR_btRcvd[iOffset]);
                 }
-                else if (m_LST_SubNegoIAC[0] == 255) // For end of data[IAC-SE]
+                else if (m_LST_SubNegoIAC[0] == TelnetProtocol.IAC) // For end of data[IAC-SE]
                 {
                     m_LST_SubNegoIAC[0] = 0; // Clear flag
                     switch (ARR_btRcvd[iOffset])
                     {
-                        case 240: // End of sub-negotiation parameters 
+                        case TelnetProtocol.CMD_SE: // End of sub-negotiation parameters 
                             if (m_LST_SubNegoIAC.Count > 1)
                             {
                                 switch (m_LST_SubNegoIAC[1])
                                 {
-                                    case 33: break; // Remote Flow Control
-                                    case 24: // Terminal Type
+                                    case TelnetProtocol.OPT_TFLOWCNTRL: break; // Remote Flow Control
+                                    case TelnetProtocol.OPT_TERMTYPE: // Terminal Type
                                         byte[] ARR_btTermName = ByteUtil.StringToAsciiByteArray(m_TerminalScreen.TERM.TerminalAnswerback);
                                         if (ARR_btTermName.Length <= 0 || m_LST_SubNegoIAC.Count <= 2 || m_LST_SubNegoIAC[2] != 1) break;
 
                                         m_LST_SubNegoIAC.Clear();
 
-                                        m_LST_SubNegoIAC.Add((byte)255);
-                                        m_LST_SubNegoIAC.Add((byte)250);
-                                        m_LST_SubNegoIAC.Add((byte)24);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.IAC);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.CMD_SB);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.OPT_TERMTYPE);
                                         m_LST_SubNegoIAC.Add((byte)0);
                                         m_LST_SubNegoIAC.AddRange(ARR_btTermName);
-                                        m_LST_SubNegoIAC.Add((byte)255);
-                                        m_LST_SubNegoIAC.Add((byte)240);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.IAC);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.CMD_SE);
 
                                         base.SOCKET_SendData(m_LST_SubNegoIAC.ToArray());
                                         break;
-                                    case 32: // Negotiate about Terminal-Speed
+                                    case TelnetProtocol.OPT_TERMSPEED: // Negotiate about Terminal-Speed
                                         if (m_LST_SubNegoIAC.Count <= 2 || m_LST_SubNegoIAC[2] != 1) break;
 
                                         byte[] ARR_btProperty = ByteUtil.StringToAsciiByteArray("115200,115200");
@@ -421,31 +421,31 @@ namespace ValvoVia.Sockets.TELNET
 
                                         m_LST_SubNegoIAC.Clear();
 
-                                        m_LST_SubNegoIAC.Add((byte)255);
-                                        m_LST_SubNegoIAC.Add((byte)250);
-                                        m_LST_SubNegoIAC.Add((byte)32);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.IAC);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.CMD_SB);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.OPT_TERMSPEED);
                                         m_LST_SubNegoIAC.Add((byte)0);
                                         m_LST_SubNegoIAC.AddRange(ARR_btProperty);
-                                        m_LST_SubNegoIAC.Add((byte)255);
-                                        m_LST_SubNegoIAC.Add((byte)240);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.IAC);
+                                        m_LST_SubNegoIAC.Add(TelnetProtocol.CMD_SE);
 
                                         base.SOCKET_SendData(m_LST_SubNegoIAC.ToArray());
                                         break;
                                     default: // Unknown otpion code
-                                        SendData_IAC(252, m_LST_SubNegoIAC[1]);
+                                        SendData_IAC(TelnetProtocol.CMD_OptWONT, m_LST_SubNegoIAC[1]);
                                         break;
                                 }
                             }
                             m_LST_SubNegoIAC = null; // clear telnet-data
                             return false;
-                        case 251: // WILL
-                        case 252: // WONT
-                        case 253: // DO
-                        case 254: // DONT
+                        case TelnetProtocol.CMD_OptWILL:
+                        case TelnetProtocol.CMD_OptWONT:
+                        case TelnetProtocol.CMD_OptDO:
+                        case TelnetProtocol.CMD_OptDONT:
                             iOffset++; // Step over the option code
                             break;
-                        case 255: // IAC, IAC - escaped control code(0xff)
-                            m_LST_SubNegoIAC.Add((byte)255);
+                        case TelnetProtocol.IAC: // IAC, IAC - escaped control code(0xff)
+                            m_LST_SubNegoIAC.Add(TelnetProtocol.IAC);
                             break;
                     }
                 }
@@ -460,14 +460,14 @@ namespace ValvoVia.Sockets.TELNET
             EnumTelnetOptFlag enFlag = ConvertTelnetOptByteToFlag(btCmdOpt);
             switch (btCmdType)
             {
-                case 251: // WILL
+                case TelnetProtocol.CMD_OptWILL:
                     if (LocalOptFlag_ISSET(enFlag)) return;
                     {
                         LocalOptFlag_SET(enFlag);
                         SendData_IAC(btCmdType, btCmdOpt);
                     }
                     break;
-                case 253: // DO
+                case TelnetProtocol.CMD_OptDO:
                     if (RemoteOptFlag_ISSET(enFlag)) return;
                     {
                         RemoteOptFlag_SET(enFlag);
@@ -484,7 +484,7 @@ namespace ValvoVia.Sockets.TELNET
         /// <param name="btCmdOpt"></param>
         protected void SendData_IAC(byte btCmdType, byte btCmdOpt)
         {
-            byte[] _arr_btIAC = { 255/* IAC */, btCmdType, btCmdOpt };
+            byte[] _arr_btIAC = { TelnetProtocol.IAC, btCmdType, btCmdOpt };
             base.SOCKET_SendData(_arr_btIAC);
         }
 
@@ -505,7 +505,7 @@ namespace ValvoVia.Sockets.TELNET
 
             /* IAC, SB, NAWS, WIDTH[1], WIDTH[0], HEIGHT[1], HEIGHT[0], IAC, SE = FF FA 1F 00 52 00 17 FF F0 */
             /* cf. FF FA 1F 00 50 00 18 FF F0 - 80X24 */
-            byte[] _a_byNAWS_params = { 255, 250, 31, 0, (byte)iWidthInChar, 0, (byte)iHeightInChar, 255, 240 };
+            byte[] _a_byNAWS_params = { TelnetProtocol.IAC, TelnetProtocol.CMD_SB, TelnetProtocol.OPT_NAWS, 0, (byte)iWidthInChar, 0, (byte)iHeightInChar, TelnetProtocol.IAC, TelnetProtocol.CMD_SE };
 
             base.SOCKET_SendData(_a_byNAWS_params);
         }
@@ -534,7 +534,7 @@ namespace ValvoVia.Sockets.TELNET
                 LocalOptFlag_SET(EnumTelnetOptFlag.BINARY);
                 RemoteOptFlag_SET(EnumTelnetOptFlag.BINARY);
 
-                byte[] ARR_btOpt = { 255, 251, 0, 255, 253, 0 }; // IAC-WILL-Opt_Binary, IAC-DO-Opt_Binary
+                byte[] ARR_btOpt = { TelnetProtocol.IAC, TelnetProtocol.CMD_OptWILL, TelnetProtocol.OPT_BINARY, TelnetProtocol.IAC, TelnetProtocol.CMD_OptDO, TelnetProtocol.OPT_BINARY };
 
                 base.SOCKET_SendData(ARR_btOpt);
             }
@@ -543,7 +543,7 @@ namespace ValvoVia.Sockets.TELNET
                 LocalOptFlag_CLEAR(EnumTelnetOptFlag.BINARY);
                 RemoteOptFlag_CLEAR(EnumTelnetOptFlag.BINARY);
 
-                byte[] ARR_btOpt = { 255, 252, 0, 255, 254, 0 }; // IAC-WONT-Opt_Binary, IAC-DONT-Opt_Binary
+                byte[] ARR_btOpt = { TelnetProtocol.IAC, TelnetProtocol.CMD_OptWONT, TelnetProtocol.OPT_BINARY, TelnetProtocol.IAC, TelnetProtocol.CMD_OptDONT, TelnetProtocol.OPT_BINARY };
 
                 base.SOCKET_SendData(ARR_btOpt);
             }
