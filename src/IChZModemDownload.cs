@@ -79,7 +79,7 @@ namespace ValvoVia.Terminal
                 return true;
             case ZDATA:
                 if (m_STREAM_CoreFile != null)
-                    m_STREAM_CoreFile.Position = (long)ReadHeaderData_ZP();
+                    m_STREAM_CoreFile.Position = ReadHeaderData_ZP();
                 return true;
             case ZEOF:
                 NotifyNewFileInfo();

@@ -1120,7 +1120,7 @@ namespace Drabedex
 
 		private Brush BackgroundImage_GetCurrentBrush()
 		{
-			Grid BgVisualGrid = (BackgroundImage_VisualRootGrid() as Grid);
+			Grid BgVisualGrid = BackgroundImage_VisualRootGrid();
 			if (BgVisualGrid != null && BgVisualGrid.Children.Count > 0)
 			{
 				// NOTE: アニメーション中の現在の画像を取得できないか確認する

@@ -697,7 +697,7 @@ public static class WinWebAuthN
                         case 3:
                             if (cbor.PeekState() == CborReaderState.NegativeInteger && m_iAlgorithmId == 0)
                             {
-                                m_iAlgorithmId = (int)cbor.ReadInt32();
+                                m_iAlgorithmId = cbor.ReadInt32();
                                 return true;
                             }
 
@@ -707,7 +707,7 @@ public static class WinWebAuthN
                     break;
 
                 case CborReaderState.NegativeInteger: // The next value is a negative integer.
-                    iKeyLabel = (int)cbor.ReadInt32();
+                    iKeyLabel = cbor.ReadInt32();
                     switch(cbor.PeekState())
                     {
                         case CborReaderState.UnsignedInteger:

@@ -3508,11 +3508,11 @@ namespace ValvoVia.Sockets.SSH2
 							if ( CHANNEL_target.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.opened) &&
 									(CHANNEL_target.LOCAL.OnChannelData != null) )
 							{
-								CHANNEL_target.LOCAL.OnChannelData(CHANNEL_target, uStrDataStart, uStrDataOffset, (int) uStrDataSize);
+								CHANNEL_target.LOCAL.OnChannelData(CHANNEL_target, uStrDataStart, uStrDataOffset, uStrDataSize);
 							}
 						}
 
-						ChannelMsg_SendWindowAdjust(CHANNEL_target, (int) uStrDataSize + sizeof(byte) + sizeof(uint) * 2);
+						ChannelMsg_SendWindowAdjust(CHANNEL_target, uStrDataSize + sizeof(byte) + sizeof(uint) * 2);
 					}
 				}
 				break;
@@ -3530,11 +3530,11 @@ namespace ValvoVia.Sockets.SSH2
 							if ( CHANNEL_target.LOCAL.IsStateFlagSet(IChChannel.EnumStateFlags.opened) &&
 									(CHANNEL_target.LOCAL.OnChannelExtData != null) )
 							{
-								CHANNEL_target.LOCAL.OnChannelExtData(CHANNEL_target, uDataType, uStrDataStart, uStrDataOffset, (int) uStrDataSize);
+								CHANNEL_target.LOCAL.OnChannelExtData(CHANNEL_target, uDataType, uStrDataStart, uStrDataOffset, uStrDataSize);
 							}
 						}
 
-						ChannelMsg_SendWindowAdjust(CHANNEL_target, (int) uStrDataSize + sizeof(byte) + sizeof(uint) * 3);
+						ChannelMsg_SendWindowAdjust(CHANNEL_target, uStrDataSize + sizeof(byte) + sizeof(uint) * 3);
 					}
 				}
 				break;

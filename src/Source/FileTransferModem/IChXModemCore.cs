@@ -75,7 +75,7 @@ namespace ValvoVia.Terminal
 
         protected override Task SendCancelAsync()
         {
-            byte[] ARR_btCmd = { (byte)_CONST_btCAN, (byte)_CONST_btCAN };
+            byte[] ARR_btCmd = { _CONST_btCAN, _CONST_btCAN };
             SendData(ARR_btCmd, 0, ARR_btCmd.Length);
 
             return Task.CompletedTask;

@@ -116,7 +116,7 @@ namespace ValvoVia.Terminal
                     else if (iOffset == iOffsetUpperBound)
                     {
                         //Detect EOT without organizer, save
-                        m_RxPacket.Append((byte)_CONST_btEOT);
+                        m_RxPacket.Append(_CONST_btEOT);
                         SendReply_NAK();            //retry
                     }
 
@@ -167,7 +167,7 @@ namespace ValvoVia.Terminal
 
             if (m_RxPacket.Length > 0)
             {
-                iSize = Math.Min(iSize, iPacketSize - (int)m_RxPacket.Length);
+                iSize = Math.Min(iSize, iPacketSize - m_RxPacket.Length);
                 m_RxPacket.Append(ARR_btData, iOffset, iSize);
 
                 ARR_btData = m_RxPacket.GetBytes(out iSize)!;

@@ -53,7 +53,7 @@ namespace ValvoVia.Terminal
 
         public bool CurrentAttribute_HasBackgroundColor()
         {
-            return (((EnumTextAttribute)(m_mkrCurrent?.Attribute ?? EnumTextAttribute.None) & (EnumTextAttribute.BackgroundIndex | EnumTextAttribute.BackgroundRGB)) != 0);
+            return (((m_mkrCurrent?.Attribute ?? EnumTextAttribute.None) & (EnumTextAttribute.BackgroundIndex | EnumTextAttribute.BackgroundRGB)) != 0);
         }
 
         private void ReplaceCurrentMarker(EnumTextAttribute enAddAttr)

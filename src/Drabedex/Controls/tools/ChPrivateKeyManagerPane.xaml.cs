@@ -151,7 +151,7 @@ namespace Drabedex.Controls
 			{
 				strFileName = $"{strFileName} • ERROR: {Win32Helper.GetErrorMessage(ex)}";
 
-				Dispatcher.Invoke(() => AppUIHelper.ShowTimedTextBar(LayoutRootGrid, (string)strFileName, null, 3000));
+				Dispatcher.Invoke(() => AppUIHelper.ShowTimedTextBar(LayoutRootGrid, strFileName, null, 3000));
 			}
 			
 			return true;
