@@ -214,8 +214,7 @@ namespace Drabedex
             OnInitCallback?.Invoke(NewWindow);
 
             NewWindow.ShowDialog();
-            bool? bResult = NewWindow.DialogResult;
-            OnCloseCallback?.Invoke(NewWindow, bResult);
+            OnCloseCallback?.Invoke(NewWindow, NewWindow.DialogResult);
         }
 
         #endregion

@@ -1469,8 +1469,7 @@ public static class WinWebAuthN
 
     private static nint GetHWND(Window? winBase)
     {
-        WindowInteropHelper wndHelper = new(winBase);
-        return wndHelper.Handle;
+        return new WindowInteropHelper(winBase).Handle;
     }
 
 

@@ -602,8 +602,7 @@ public class IChPacket
 
     public static int write_MPINT(ref byte[] ARR_btDest, int iDestOffset, Crypto.IChBigInteger BN_value)
     {
-        byte[] arrValue = BN_value.ToByteArray();
-        return write_STRING(ref ARR_btDest, iDestOffset, arrValue);
+        return write_STRING(ref ARR_btDest, iDestOffset, BN_value.ToByteArray());
     }
 
     public static int write_BLOB(ref byte[] ARR_btDest, int iDestOffset, byte[] ARR_btBlob, int iValueOffset, int iValueSize)
