@@ -22,7 +22,6 @@ namespace ValvoVia.Sockets.SSH2
         protected bool Send_KEXDH_INIT(IChPacket PACKET_send, byte btSendMsgID = (byte)EnumSSH_MSG_ID.KEXDH_INIT, byte btExpectedMsgID = (byte)EnumSSH_MSG_ID.KEXDH_REPLY)
         {
             BigInteger BigInt_x;
-            BigInteger zero = BigInteger.One;
             m_ARR_btBN_x = new byte[_CONST_iSecretKeySize];
 
             do
@@ -30,7 +29,7 @@ namespace ValvoVia.Sockets.SSH2
                 RandomNumberGenerator.Fill(m_ARR_btBN_x);
                 m_ARR_btBN_x[m_ARR_btBN_x.Length - 1] = (byte)((int)m_ARR_btBN_x[m_ARR_btBN_x.Length - 1] & ~128);
                 BigInt_x = new BigInteger(m_ARR_btBN_x);
-            } while (BigInt_x <= zero);
+            } while (BigInt_x <= BigInteger.One);
 
             m_ARR_btBN_e = BigIntegerModPow(m_ARR_btBN_g, BigInt_x, m_ARR_btBN_p);
             m_ARR_btBN_x = CryptoHelper.SystemBigInteger_ToBigEndianArray(BigInt_x, false);
