@@ -62,6 +62,19 @@ namespace ValvoVia.Sockets.SSH2
             return false;
         }
 
+        // The packet's size from its length field; a length past int's range marks the stream corrupted.
+        private bool ReadPacketSize(byte[] ARR_btHeader, ref int iUsedSize)
+        {
+            var uPacketLength = read_UINT32(ARR_btHeader, 0);
+            if (uPacketLength > int.MaxValue - sizeof(int))
+            {
+                iUsedSize = -1;
+                return false;
+            }
+            m_iSize = sizeof(int) + (int)uPacketLength;
+            return true;
+        }
+
         private bool StreamIn_PLAIN(byte[] ARR_btBlob, int iBlobOffset, int iBlobSize, out int iUsedSize)
         {
             iUsedSize = 0;
@@ -71,14 +84,10 @@ namespace ValvoVia.Sockets.SSH2
                 {
                     return false;
                 }
-                var uPacketLength = read_UINT32(m_ARR_btData, 0);
-                if (uPacketLength > int.MaxValue - sizeof(int))
+                if (!ReadPacketSize(m_ARR_btData, ref iUsedSize))
                 {
-                    iUsedSize = -1;
-                    // invalid length, drain
                     return false;
                 }
-                m_iSize = sizeof(int) + (int)uPacketLength;
             }
             // Simplified: all in one allocation, just check if has full packet, else keep buffering.
             if (m_iWriteOffset + iBlobSize < m_iSize)
@@ -107,13 +116,10 @@ namespace ValvoVia.Sockets.SSH2
                     // blocksize or init padding
                     m_ProtocolSettings.REMOTE.Cipher.Crypt(m_ProtocolSettings.REMOTE.PacketSeqNum, m_ARR_btData, 0, m_ProtocolSettings.REMOTE.Cipher.BlockSize);
                 }
-                var uPacketLength = read_UINT32(m_ARR_btData, 0);
-                if (uPacketLength > int.MaxValue - sizeof(int))
+                if (!ReadPacketSize(m_ARR_btData, ref iUsedSize))
                 {
-                    iUsedSize = -1;
                     return false;
                 }
-                m_iSize = sizeof(int) + (int)uPacketLength;
             }
             if (!WaitForMac(ARR_btBlob, iBlobOffset, iBlobSize, m_ProtocolSettings.REMOTE.MAC!.HashSize, ref iUsedSize))
             {
@@ -199,13 +205,10 @@ namespace ValvoVia.Sockets.SSH2
                 Buffer.BlockCopy(m_ARR_btData, 0, m_ARR_btCryptHeader, 0, sizeof(int));
                 // encryped length
                 m_ProtocolSettings.REMOTE.Cipher.CryptHeader(m_ProtocolSettings.REMOTE.PacketSeqNum, m_ARR_btCryptHeader!, 0, sizeof(int));
-                var uPacketLength = read_UINT32(m_ARR_btCryptHeader!, 0);
-                if (uPacketLength > int.MaxValue - sizeof(int))
+                if (!ReadPacketSize(m_ARR_btCryptHeader!, ref iUsedSize))
                 {
-                    iUsedSize = -1;
                     return false;
                 }
-                m_iSize = sizeof(int) + (int)uPacketLength;
             }
 
             if (!WaitForMac(ARR_btBlob, iBlobOffset, iBlobSize, m_ProtocolSettings.REMOTE.Cipher!.MacTagSize, ref iUsedSize))
